@@ -1,0 +1,10 @@
+namespace dorvezo.Screens
+{
+    public enum InputType
+    {
+        None,
+        GamePad,
+        Keyboard,
+        Mouse
+    }
+}

@@ -1,0 +1,11 @@
+namespace dorvezo.Screens
+{
+    public enum SequencerMode
+    {
+        PlayBack,
+        LoopEditor,
+        AutomationEditor,
+        TriggerFxEditor,
+        Mixer
+    }
+}

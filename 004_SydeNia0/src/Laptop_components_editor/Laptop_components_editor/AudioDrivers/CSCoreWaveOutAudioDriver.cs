@@ -1,0 +1,83 @@
+using CSCore.SoundOut;
+using CSCore.Streams;
+using System;
+using System.Runtime.InteropServices;
+
+namespace selbevex.AudioEngine.AudioDrivers
+{
+    public class CSCoreWaveOutAudioDriver : ISelbevexAudioDriver
+    {
+        private BufferSource buff;
+        private WaveOut waveOut;
+        private SampleSource selbevexSampleSource;
+
+        public void Initialize(int frequency, int channels, Action bufferRequiredCallback)
+        {
+            selbevexSampleSource = new SampleSource(frequency, 16, channels, 4, bufferRequiredCallback, Stop);
+            buff = new BufferSource(selbevexSampleSource, 882 * 2);
+        }
+
+        public void SubmitBuffer(short[] stereo)
+        {
+            var byteStuff = MemoryMarshal.Cast<short, byte>(stereo.AsSpan());
+            SubmitBuffer(byteStuff.ToArray());
+        }
+
+        public void SubmitBuffer(short[] left, short[] right)
+        {
+            var byteStuffLeft = MemoryMarshal.Cast<short, byte>(left.AsSpan());
+            var byteStuffRight = MemoryMarshal.Cast<short, byte>(right.AsSpan());
+
+            SubmitBuffer(byteStuffLeft.ToArray(), byteStuffRight.ToArray());
+        }
+
+        public void SubmitBuffer(byte[] stereo)
+        {
+            selbevexSampleSource.SubmitBuffer(stereo);
+        }
+
+        public void SubmitBuffer(byte[] left, byte[] right)
+        {
+            byte[] newData = new byte[left.Length * 2];
+            for (int i = 0, j = 0; i < left.Length * 2; i += 4, j += 2)
+            {
+                newData[i] = left[j];
+                newData[i + 1] = left[j + 1];
+                newData[i + 2] = right[j];
+                newData[i + 3] = right[j + 1];
+            }
+
+            SubmitBuffer(newData);
+        }
+
+        public bool IsPlaying()
+        {
+            return waveOut.PlaybackState == PlaybackState.Playing;
+        }
+
+        public void Play()
+        {
+            waveOut = new WaveOut(200);
+            waveOut.Initialize(buff);
+            waveOut.Play();
+        }
+
+        public void Stop()
+        {
+            waveOut.Stop();
+            waveOut.Dispose();
+        }
+
+        public string GetName()
+        {
+            return "CSCore WaveOut";
+        }
+
+        public void Dispose()
+        {
+            buff?.Dispose();
+            waveOut?.Dispose();
+            selbevexSampleSource?.Dispose();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace selbevex.ProModels
+{
+    public enum ModuleType
+    {
+        Generator,
+        RealTimeEffect,
+        Mixer
+    }
+}

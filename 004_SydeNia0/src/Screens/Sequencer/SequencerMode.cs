@@ -1,0 +1,12 @@
+namespace selbevex.Screens
+{
+    public enum SequencerMode
+    {
+        PlayBack,
+        LoopEditor,
+        AutomationEditor,
+        TriggerFxEditor,
+        Mixer,
+        ProLanes
+    }
+}

@@ -1,0 +1,9 @@
+namespace dorvezo.Screens.Sequencer.Spectrum
+{
+    public enum ScalingStrategy
+    {
+        Decibel,
+        Linear,
+        Sqrt
+    }
+}

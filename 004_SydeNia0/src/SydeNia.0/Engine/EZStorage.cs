@@ -1,0 +1,11 @@
+using System.IO;
+using System.IO.Compression;
+using Microsoft.Xna.Framework.Graphics;
+using Newtonsoft.Json;
+using Color = Microsoft.Xna.Framework.Color;
+using NGPackStorage;
+
+namespace EZStorage
+{
+    public delegate void FileAction(Stream stream);
+}

@@ -1,0 +1,4 @@
+namespace selbevex
+{
+    public delegate void MenuAction(int actionArg);
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace selbevex
+{
+    public class PlatformProps
+    {
+        public static Boolean HasBrowser = false;
+    }
+}

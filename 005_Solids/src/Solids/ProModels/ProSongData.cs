@@ -1,0 +1,14 @@
+namespace selbevex.ProModels
+{    
+    public class ProSongData
+    {
+
+
+        public ProSongData()
+        {
+
+
+
+        }
+    }
+}

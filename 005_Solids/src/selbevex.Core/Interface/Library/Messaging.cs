@@ -1,0 +1,14 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace selbevex
+{
+    public static class Messaging
+    {
+        public static void NewMessage(string headline, string message, Texture2D icon, int Playerindex) {
+            if (headline == null || message == null) return;
+            var messageProgress = new ProgressManager.ProgressInstance()
+            {Text = headline, SubText = message, Texture = icon};
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace selbevex
+{
+    public class ChangedBlock
+    {
+        public int Position;
+        public Guid ChannelId;
+        public SongData.BlockData SongBlock;
+    }
+}

@@ -1,0 +1,78 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+
+namespace selbevex
+{
+#pragma warning disable CS0659
+    public class Settings
+#pragma warning restore CS0659
+    {
+        public string ValleVioUserName;
+        public string ValleVioAuthCode;
+
+        [JsonIgnore]
+        public static string UserFolder
+        {
+            get
+            {
+                var startPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+                var sometin = @"\ezmuze3\";
+                var final = startPath + sometin;
+                return (final.Replace(@"\", "/").Replace("//", "/"));
+
+            }
+        }
+        [JsonIgnore]
+        public string PackStorageLocation
+        {
+            get
+            {
+               return selbevex.Helpers.PathHelper.FixPath(UserFolder + ("/packs").Replace(@"\/", "/").Replace("//", "/"));
+            }
+        }
+
+        public string ECAccessToken { get; set; }
+        public List<int> DontShowPopUps = new List<int>();
+        public string CurrentDirectory = "DemoSongs";
+        public string CurrentDirectoryPretty = "Demo Songs";
+        public int CurrentAutoLine = 0;
+
+        public bool FullScreen { get; set; }
+        public int WindowWidth { get; set; }
+        public int WindowHeight { get; set; }
+        public bool PrettyLines { get; set; }
+        public bool FatLines { get; set; }
+        public selbevex.Screens.SequencerScreen.VizDisplayMode VizMode { get; set; }
+        public static DateTime? LastYoutubeUpload { get; set; }
+        public bool PreloadLoops { get; set; }
+        public string AudioDriver { get; set; }
+        public int VolumeRampMode = 1;
+
+
+        public bool StartAsMenu = false;
+        public bool OnDemandInstall = false;
+        public bool CrossHair = false;
+        public bool TimeReplacesNumbers = false;
+        public bool OnlyShowActiveAutomation = true;
+        public bool LinePop = false;
+        public bool LoopSong = true;
+        public bool FastMenu = false;
+        public bool SmallMenu = false;
+        public float Mastervolume = 6;
+        public bool DecodeCache { get; set; }
+        public bool ShowLoopsInVis = true;
+        public bool ShowTitlesInVis = true;
+        public bool FullScreenTrickMenu = true;
+        public bool EditBubbles = true;
+        public bool ShowMixerBubbles = true;
+        public float VolumeRamp = 1;
+        public float AuditionVolume
+        {
+            get; set;
+        } = .1f;
+    }
+
+}
