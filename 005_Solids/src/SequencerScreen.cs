@@ -4,7 +4,6 @@ using selbevex.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Solids;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -30,7 +30,7 @@ public class CrashDebugGame : Game
 	        this.exception = exception;
 	        graphics = new GraphicsDeviceManager(this);
 			Content.RootDirectory = "C";
-			selbevex.Game1.quitGame = true;
+			selbevex.SelbevexCoreGame.quitGame = true;
 		}
 
     protected override void Initialize()

@@ -3,11 +3,10 @@
 using EZStorage;
 
 using dorvezo;
-using dorvezo.AudioEngine;
-using dorvezo.BeatRising;
-using dorvezo.Screens;
-using dorvezo.TriggerFX;
-using dorvezo.valleVio;
+using selbevex.AudioEngine;
+using selbevex.Screens;
+using static dorvezo.TriggerFX;
+using selbevex.valleVio;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -29,7 +28,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 using Color = Microsoft.Xna.Framework.Color;
 using Graphics = Microsoft.Xna.Framework.Graphics;
@@ -42,7 +40,7 @@ namespace selbevex
     /// <summary>
     /// Main entry point of program / it create all class objects and make with graphics codes.
     /// </summary>
-    public class Game1 : Microsoft.Xna.Framework.Game
+    public class SelbevexCoreGame : Microsoft.Xna.Framework.Game
     {
         private static IsolatedStorageFile IS = GetUserStoreAsAppropriateForCurrentPlatform();
 
@@ -51,7 +49,7 @@ namespace selbevex
         public static bool avoidpopups = false;
 
         public dorvezo.TriggerFX.Manager TriggerFXManager;
-        public static Game1 GameShortCut;
+        public static SelbevexCoreGame GameShortCut;
         public AudioCore AudioCore;
 
         public valleVioCore ValleVio;
@@ -203,7 +201,7 @@ namespace selbevex
         public bool Licensed = false;
         public UpdateChecker UpdateChecker;
 
-        public Game1()
+        public SelbevexCoreGame()
         {
             ProgressManager.game = this;
             UpdateChecker = new UpdateChecker(this);
@@ -376,7 +374,7 @@ namespace selbevex
             }
         }
 
-        private void LoggedIn(Game1 game)
+        private void LoggedIn(SelbevexCoreGame game)
         {
             Messaging.NewMessage("Logged in to selbevex central",
                 $"Welcome, {game.ValleVio.UserName}! Good to have you.",
@@ -452,7 +450,7 @@ namespace selbevex
 
             List<string> atypes = TFS.RootFolder.Folders["tricks"].Directory("");
 
-            Game1.LoadingMessage = "Setting Up";
+            SelbevexCoreGame.LoadingMessage = "Setting Up";
             foldername[0] = "breaks";
             foldername[1] = "lead";
             foldername[2] = "bass";
@@ -501,7 +499,7 @@ namespace selbevex
 
             NGPackStorage = new NGPackStorage(this);
 
-            Game1.LoadingMessage = "Loading Image Slider";
+            SelbevexCoreGame.LoadingMessage = "Loading Image Slider";
             loadChannelTypes(0);
 
             for (int by = 0; by < 15; by++)
@@ -511,7 +509,7 @@ namespace selbevex
             }
 
             Debug.WriteLine("Loading count reached:" + LoadingCount);
-            Game1.LoadingMessage = "";
+            SelbevexCoreGame.LoadingMessage = "";
             Assets.Load(NPC);
         }
 
@@ -819,7 +817,7 @@ namespace selbevex
 
         public static bool quitGame = false;
 
-        public void ShowMissingProductUi(NGProduct product)
+        public void ShowMissingProductUi(global::valleVio.DataModels.NGProduct product)
         {
             var sb = this.spriteBatch;
             var game = this;

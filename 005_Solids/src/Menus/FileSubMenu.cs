@@ -1,7 +1,5 @@
 using Selbevex;
-using Selbevex.Screens;
-using Selbevex.Screens.Menus.ContextMenu;
-using Selbevex.Structure;
+using static selbevex.Screens.ContextMenu;
 using selbevex.Helpers;
 using Microsoft.Xna.Framework;
 using System;

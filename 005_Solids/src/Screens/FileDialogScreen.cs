@@ -3,14 +3,13 @@ using Microsoft.Win32;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Solids;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GPButton = Microsoft.Xna.Framework.Input.Buttons;
 using KButton = Microsoft.Xna.Framework.Input.Keys;
-using MButton = selbevex.MouseButtons;
+using MButton = selbevex.Screens.MouseButtons;
 
 namespace selbevex.Screens
 {

@@ -1,4 +1,4 @@
-using ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using selbevex.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,7 +1,6 @@
-using selbevex.NGPackStorage;
+using static selbevex.NGPackStorage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Solids;
 using System;
 using System.Linq;
 
@@ -9,7 +8,7 @@ namespace selbevex.Screens
 {
     public partial class SequencerScreen : IInputableScreen
     {
-        void DrawVolumeMarkers(Solids.SelbevexCoreGame game, int xScrollOffsetForDraw, float actualChannelHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, int lineHeight)
+        void DrawVolumeMarkers(SelbevexCoreGame game, int xScrollOffsetForDraw, float actualChannelHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, int lineHeight)
         {
             RestartBatch(false);
 
@@ -154,7 +153,7 @@ namespace selbevex.Screens
             }
         }
 
-        void DrawLabels(Solids.SelbevexCoreGame game, int xScrollOffsetForDraw, float actualChannelHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, int lineHeight)
+        void DrawLabels(SelbevexCoreGame game, int xScrollOffsetForDraw, float actualChannelHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, int lineHeight)
         {
             SpriteBatchManager.EndBatch();
 

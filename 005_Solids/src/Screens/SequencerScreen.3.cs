@@ -2,26 +2,17 @@ namespace selbevex.Screens
 {
     using AudioEngine.Effects;
     using AudioEngine.Effects.Effectors;
-    using AudioEngine.DSP.Filters;
-    using selbevex.AudioEngine.DAW.Triggers;
-    using selbevex.AudioEngine.DSP.Filters;
-    using selbevex.BundleFactory;
-    using selbevex.EzCommon;
     using selbevex.Helpers;
-    using FilterAppLib;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using Microsoft.Xna.Framework.Input;
     using MoreLinq;
-    using NGPackStorage;
-    using SongData;
-    using Solids;
+    using static selbevex.NGPackStorage;
+    using static selbevex.SongData;
     using System;
     using System.IO.Compression;
     using System.Linq;
-    using static selbevex.AudioEngine.Channels.DrumChannel;
     using static selbevex.Helpers.DrawingHelper;
-    using static MPTZ.PTZCamera;
 
     public partial class SequencerScreen : IInputableScreen
     {

@@ -1,12 +1,10 @@
-using selbevex.Common;
 using selbevex.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using ProLanesExpreso;
-using SongData;
+using static selbevex.SongData;
 using System;
 using System.Collections.Generic;
 using System.Linq;

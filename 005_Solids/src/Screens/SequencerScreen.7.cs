@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using selbevex.AudioEngine;
 using selbevex.AudioEngine.Effects.Effectors;
-using selbevex.Storage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MoreLinq;
-using static selbevex.AudioEngine.MasterSoundMixer2;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using selbevex.Components;
 
 namespace selbevex.Screens
 {

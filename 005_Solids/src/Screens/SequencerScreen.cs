@@ -3,34 +3,13 @@
 using selbevex.AudioEngine.Effects;
 using selbevex.AudioEngine.Effects.InPlaceEffects;
 using selbevex.Helpers;
-using selbevex.Screens.Facets.Solid;
-using selbevex.Screens.Sequencer.Graphing.Sections;
-using selbevex.Screens.Sequencer.NGPackStorage;
-using selbevex.Screens.Sequencer.Recorder;
-using selbevex.Screens.Sequencer.Resizing.Elements;
-using selbevex.Screens.Sequencer.SecondaryUi.Controller;
-using selbevex.Screens.Sequencer.SecondaryUi.Dialogues.BlockEditor;
-using selbevex.Screens.Sequencer.SecondaryUi.Dialogues.PatternEditor;
-using selbevex.Screens.Sequencer.SecondaryUi.Dialogues.SongInfoEditor;
-using selbevex.Screens.Sequencer.SecondaryUi.Dialogues.ToolBox;
-using selbevex.Screens.Sequencer.SplashIntro.Data;
-using selbevex.Screens.Sequencer.TriggerFXArbitration;
-using selbevex.Screens.Sequencer.Utilities;
-using selbevex.Screens.Settings;
-using selbevex.Screens.Summit;
-using selbevex.Screens.Summit.UI;
-using selbevex.Screens.Summit.UserData;
-using selbevex.Screens.UI.ContextMenu;
-using selbevex.Screens.UI.DeclareClass;
-using selbevex.Screens.UI.Dialogues;
-using selbevex.Screens.UI.Sample;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TextureStorage;
+using static selbevex.TextureStorage;
 
 #endregion using
 

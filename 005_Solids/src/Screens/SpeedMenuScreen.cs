@@ -1,4 +1,4 @@
-using selbevex.AudioEngine.Effects.Effectors.EffectorManager;
+using static selbevex.AudioEngine.Effects.Effectors.EffectorManager;
 using selbevex.Helpers;
 using selbevex.Screens.Menus;
 using Microsoft.Xna.Framework;
@@ -6,8 +6,7 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Solids;
-using SongData;
+using static selbevex.SongData;
 using System;
 using System.Linq;
 

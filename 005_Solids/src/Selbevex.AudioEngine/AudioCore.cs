@@ -11,7 +11,7 @@ using selbevex.AudioEngine.AudioDrivers;
 using selbevex.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using selbevex.NGPackStorage;
+using static selbevex.NGPackStorage;
 using CSCore.DSP;
 using Microsoft.Xna.Framework;
 using SolmeTro;
@@ -188,7 +188,7 @@ namespace selbevex.AudioEngine
         SongData.BlockData dummyBlockData = new SongData.BlockData();
 
         private SongData MasterSong;
-        NGPackStorage.NGPackStorage NGPackStorage;
+        NGPackStorage NGPackStorage;
         private SelbevexCoreGame game;
         private int loopSize;
 

@@ -1,6 +1,3 @@
-using Selbevex.Helpers;
-using Selbevex.Helpers.Drawing;
-using Selbevex.Render;
 using selbevex;
 using selbevex.Helpers;
 using selbevex.Screens;
@@ -8,12 +5,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Newtonsoft.Json;
-using Solids;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using static selbevex.MasterVectorClass;
 
 namespace selbevex.Screens
 {

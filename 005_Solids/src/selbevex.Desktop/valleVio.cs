@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using selbevex.Helpers;
-using valleVio.DataModels;
+using static global::valleVio.DataModels;
 using SysaZoShared;
 using Newtonsoft.Json;
 

@@ -1,7 +1,7 @@
 using CSCore.DSP;
 using SolmeTro;
 using System;
-using selbevex.AudioEngine.AudioCore;
+using static selbevex.AudioEngine.AudioCore;
 using selbevex.AudioEngine.Effects;
 using selbevex.AudioEngine.Effects.Effectors;
 using selbevex.Helpers;
@@ -16,9 +16,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using valleVio.Helpers;
-using valleVio.DataModels;
-using valleVio.DataModels.Communication;
+using static global::valleVio.DataModels;
 
 namespace selbevex
 {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Windows;
-using valleVio.DataModels;
+using static global::valleVio.DataModels;
 using System.Linq;
 using QRCoder;
 using Microsoft.Xna.Framework;

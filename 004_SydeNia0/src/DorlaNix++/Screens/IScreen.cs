@@ -5,8 +5,10 @@ namespace dorvezo.Screens
 {
     public interface IScreen
     {
-        bool Update(GameTime gameTime, Game1 game);
+        bool IsActive { get; set; }
 
-        bool Draw(GameTime gameTime, Game1 game);
+        bool Update(GameTime gameTime, SelbevexCoreGame game);
+
+        bool Draw(GameTime gameTime, SelbevexCoreGame game);
     }
 }

@@ -1,4 +1,3 @@
-using dorvezo.AudioEngine;
 using Microsoft.Xna.Framework;
 using System;
 using System.Diagnostics;

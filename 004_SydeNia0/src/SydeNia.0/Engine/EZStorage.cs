@@ -3,7 +3,7 @@ using System.IO.Compression;
 using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json;
 using Color = Microsoft.Xna.Framework.Color;
-using NGPackStorage;
+using static selbevex.NGPackStorage;
 
 namespace EZStorage
 {

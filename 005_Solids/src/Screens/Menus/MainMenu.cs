@@ -1,13 +1,10 @@
 using Selbevex;
-using Selbevex.Screens;
-using selbevex.Screens.Menus.ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using AtomEngine;
-using Selbevex.Structure;
 using Discord;
 using selbevex.Helpers;
 

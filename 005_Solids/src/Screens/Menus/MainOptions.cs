@@ -1,5 +1,4 @@
-using Selbevex.Screens;
-using selbevex.Screens.Menus.ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,10 @@
 using selbevex.Helpers;
-using ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static ContextMenu.ContextMenuModel;
+using static selbevex.Screens.ContextMenu.ContextMenuModel;
 
 namespace selbevex.Screens.Menus
 {

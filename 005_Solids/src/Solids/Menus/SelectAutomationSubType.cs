@@ -1,8 +1,8 @@
-using ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;
-using static ContextMenu.ContextMenuModel;
+using static selbevex.Screens.ContextMenu.ContextMenuModel;
 
 namespace selbevex.Screens.Menus
 {

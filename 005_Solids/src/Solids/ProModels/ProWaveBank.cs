@@ -1,4 +1,4 @@
-using selbevex.AudioEngine.AudioCore;
+using static selbevex.AudioEngine.AudioCore;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using selbevex.AudioEngine.Implementation;
 using Microsoft.Xna.Framework;
 using System;
 

@@ -5,12 +5,12 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using TextureStorage;
+using static selbevex.TextureStorage;
 using Xbox360Game4;
 using System.Threading.Tasks;
 using selbevex.Helpers;
 using selbevex.Screens.Menus;
-using valleVio.DataModels;
+using static global::valleVio.DataModels;
 using MoreLinq;
 
 namespace selbevex.Screens

@@ -6,8 +6,7 @@ using selbevex.Screens.Menus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Solids;
-using Xbox360Game4.XboxButtons;
+using static Xbox360Game4.XboxButtons;
 using GameTime = Microsoft.Xna.Framework.GameTime;
 
 namespace selbevex.Screens

@@ -1,4 +1,3 @@
-using Solids;
 using System.Collections.Generic;
 using System;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,17 +1,13 @@
 using selbevex.Helpers;
 using selbevex.Screens.Menus;
-using selbevex.Screens.Sequencer.KeyHelpers;
 using selbevex.Screens.Sequencer.Spectrum;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Solids;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using static selbevex.PatternFunctionHelpers;
-using static selbevex.Screens.InstrumentsScreen;
 using static selbevex.SongData;
 using Color = Microsoft.Xna.Framework.Color;
 using SongData = selbevex.SongData;

@@ -3,24 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using selbevex.Helpers;
-using EZLibrarySD;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using just_shapes.RectExtensions;
 
 namespace selbevex.Screens
 {
     public class PackSyncScreen : IInputableScreen
     {
         private List<NGPackStorage.InstalledPackDetails> installed = new List<NGPackStorage.InstalledPackDetails>();
-        private List<valleVio.DataModels.NGProduct> licensed = new List<valleVio.DataModels.NGProduct>();
+        private List<global::valleVio.DataModels.NGProduct> licensed = new List<global::valleVio.DataModels.NGProduct>();
         private IEnumerable<NGPackStorage.InstalledPackDetails> badChecksums = new List<NGPackStorage.InstalledPackDetails>();
-        private List<valleVio.DataModels.NGProduct> toInstall = new List<valleVio.DataModels.NGProduct>();
+        private List<global::valleVio.DataModels.NGProduct> toInstall = new List<global::valleVio.DataModels.NGProduct>();
         private bool allLoaded = false;
         private bool buttonsActive = true;
         private float progress = 0f;
         private bool waitForExit = false;
-        private valleVio.DataModels.NGProduct installMe;
+        private global::valleVio.DataModels.NGProduct installMe;
         private readonly SpriteBatchManager spriteBatch;
         private readonly Assets assets;
 
@@ -164,9 +162,9 @@ namespace selbevex.Screens
 
             var licensedPacks = game.ValleVio.GetLicensedSamplePacks(game.ValleVio.AccessToken);
             
-            var licensedLoopPacks = licensedPacks.Where(x=>x.ProductType == valleVio.DataModels.ProductType.LoopPack).ToList();
+            var licensedLoopPacks = licensedPacks.Where(x=>x.ProductType == global::valleVio.DataModels.ProductType.LoopPack).ToList();
             
-            licensed = new List<valleVio.DataModels.NGProduct>();
+            licensed = new List<global::valleVio.DataModels.NGProduct>();
             foreach (var lp in licensedLoopPacks)
             {
                 if (licensed.All(x=>x.Id != lp.Id))

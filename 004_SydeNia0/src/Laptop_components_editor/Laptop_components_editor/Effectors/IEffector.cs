@@ -1,5 +1,5 @@
 using selbevex.AudioEngine.Effects.Effectors;
-using NGPackStorage;
+using static selbevex.NGPackStorage;
 using Microsoft.Xna.Framework;
 
 namespace selbevex.AudioEngine.Effects.Effectors

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 namespace selbevex.AudioDecoder
 {
@@ -7,6 +6,6 @@ namespace selbevex.AudioDecoder
     {
         List<string> SupportedExtensions();
 
-        (byte[], byte[]) DecodeAudio(byte[] rawData);
+        (byte[] leftBytes, byte[] rightBytes) DecodeAudio(byte[] rawData);
     }
 }

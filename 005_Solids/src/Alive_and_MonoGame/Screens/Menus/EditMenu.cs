@@ -1,7 +1,5 @@
-using selbevex.Screens.KeyboardGridEditor.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Gui.Input;
 using System.Collections.Generic;
 using selbevex.AudioEngine.Effects;
 

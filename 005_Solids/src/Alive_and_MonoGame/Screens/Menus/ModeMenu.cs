@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Gui.Input;
 using System;
 using System.Collections.Generic;
 using static selbevex.Screens.DialogScreen;

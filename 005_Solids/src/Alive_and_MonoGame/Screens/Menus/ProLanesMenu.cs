@@ -1,9 +1,7 @@
-using selbevex.Screens.KeyboardGridEditor.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Gui.Input;
 using System;
 using System.Collections.Generic;
 using static selbevex.Screens.DialogScreen;

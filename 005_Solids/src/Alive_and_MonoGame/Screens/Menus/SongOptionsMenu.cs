@@ -1,10 +1,8 @@
 using selbevex;
-using selbevex.Screens.KeyboardGridEditor.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Gui.Input;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +13,7 @@ using selbevex.valleVio;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
-using NGPackStorage;
+using static selbevex.NGPackStorage;
 using static selbevex.Screens.FileDialogScreen;
 
 namespace selbevex.Screens.Menus

@@ -4,8 +4,7 @@ using System.Linq;
 using selbevex;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Solids;
-using SelbevexCoreGame;
+using static selbevex.SelbevexCoreGame;
 
 namespace selbevex.Helpers
 {

@@ -3,8 +3,8 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text;
-using SelbevexCoreGame;
-using NGPackStorage;
+using static selbevex.SelbevexCoreGame;
+using static selbevex.NGPackStorage;
 
 namespace selbevex.Helpers
 {

@@ -1,8 +1,7 @@
-using SelbevexCoreGame;
+using static selbevex.SelbevexCoreGame;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using NGPackStorage;
-using Solids;
+using static selbevex.NGPackStorage;
 using System;
 using System.Collections.Generic;
 using System.Linq;

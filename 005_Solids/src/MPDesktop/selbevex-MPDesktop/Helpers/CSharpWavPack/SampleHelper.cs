@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
-using SelbevexCoreGame;
+using static selbevex.SelbevexCoreGame;
 
 namespace selbevex.Helpers.CSharpWavPack
 {

@@ -1,4 +1,4 @@
-using valleVio.DataModels;
+using static global::valleVio.DataModels;
 using selbevex.Helpers;
 using selbevex.Helpers.CSVHelper;
 using Microsoft.Xna.Framework;

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using MoreLinq;
 using Newtonsoft.Json;
 using Color = Microsoft.Xna.Framework.Color;
-using ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using System.Xml.Serialization;
 using selbevex.AudioEngine.Effects.Effectors;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;

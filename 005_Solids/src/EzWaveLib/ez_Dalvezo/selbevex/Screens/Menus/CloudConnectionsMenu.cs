@@ -1,6 +1,5 @@
-using ContextMenu;
+using static selbevex.Screens.ContextMenu;
 using Discord;
-using selbevex.Security;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;

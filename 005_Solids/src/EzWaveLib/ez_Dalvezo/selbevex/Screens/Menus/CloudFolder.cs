@@ -1,7 +1,4 @@
-using ContextMenu;
-using ez;
-using ez.Fs;
-using selbevex.Security;
+using static selbevex.Screens.ContextMenu;
 using Microsoft.Xna.Framework;
 using System;
 using System.Linq;

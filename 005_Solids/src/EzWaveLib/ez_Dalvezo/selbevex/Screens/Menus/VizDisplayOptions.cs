@@ -1,15 +1,8 @@
-using ContextMenu;
-using ez.Asset;
+using static selbevex.Screens.ContextMenu;
 using System;
 using System.Collections.Generic;
 
-using ez.Asset.Loaders;
-using ez.Json;
-using ez.Media;
 
-using selbevex.FileIO;
-using ez.XboxTest;
-using ez.Audio;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -18,9 +11,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
 
 using Newtonsoft.Json;
-using ez._3P.AI;
-using ez.Console;
-using selbevex.Screens.Pages;
 
 namespace selbevex.Screens.Menus
 {

@@ -1,6 +1,5 @@
 using selbevex.Helpers;
 using selbevex.ProModels;
-using selbevex.Undo;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using NGPackStorage;
+using static selbevex.NGPackStorage;
 using static selbevex.AudioEngine.Effects.Effectors.EffectorManager;
 
 namespace selbevex.AudioEngine.Effects.Effectors

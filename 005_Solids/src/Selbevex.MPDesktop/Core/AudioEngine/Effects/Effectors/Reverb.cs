@@ -1,6 +1,6 @@
 using System.Linq;
 using selbevex.AudioEngine;
-using NGPackStorage;
+using static selbevex.NGPackStorage;
 using static selbevex.AudioEngine.Effects.Effectors.EffectorManager;
 
 namespace selbevex.AudioEngine.Effects.Effectors

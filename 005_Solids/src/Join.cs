@@ -1,0 +1,2 @@
+global using dorvezo;          // TriggerFX for the V3 code
+global using dorvezo.Screens;  // IScreen for the V3 code
