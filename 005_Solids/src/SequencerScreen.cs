@@ -33,16 +33,16 @@ namespace selbevex.Screens
       this.assets = assets;
       using (FileStream fs = File.OpenRead("Content/dots.png"))
       {
-        dots = Texture2D.FromStream(SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
+        dots = Texture2D.FromStream(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
       }
       using (FileStream fs = File.OpenRead("Content/vizoverlay.png"))
       {
-        vizOverlay = Texture2D.FromStream(SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
+        vizOverlay = Texture2D.FromStream(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
       }
 
       using (FileStream fs = File.OpenRead("Content/tinyLogo.png"))
       {
-        tinyLogo = Texture2D.FromStream(SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
+        tinyLogo = Texture2D.FromStream(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, fs);
       }
     }
 
@@ -225,19 +225,19 @@ namespace selbevex.Screens
 
       if (previousViz1 == null || previousViz2 == null || previousViz1.Width != game.rightEdge || previousViz1.Height != game.bottomEdge || previousViz2.Width != game.rightEdge || previousViz2.Height != game.bottomEdge)
       {
-        var gd = SpriteBatchManager.SpriteBatch.GraphicsDevice;
+        var gd = Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice;
         var pp = gd.PresentationParameters;
 
 
 
         if (game.rightEdge > 0 && game.bottomEdge > 0)
         {
-          previousViz1 = new RenderTarget2D(SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
-          previousViz2 = new RenderTarget2D(SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
-          SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz1);
-          SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
-          SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz2);
-          SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
+          previousViz1 = new RenderTarget2D(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
+          previousViz2 = new RenderTarget2D(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz1);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz2);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
         }
       }
 
@@ -388,7 +388,7 @@ namespace selbevex.Screens
         CursY = channelLanes(game.MasterSong) - 1;
       }
 
-      SpriteBatchManager.StartBatch(Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend, null);
+      Solids.SpriteBatchManager.StartBatch(Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend, null);
       if (Mode != SequencerMode.PlayBack || !visModeInPlayback)
       {
         DrawSequencer(true, game, gameTime);
@@ -424,23 +424,23 @@ namespace selbevex.Screens
           DrawViz(game, playbackLines, vizDisplay);
         }
       }
-      SpriteBatchManager.EndBatch();
+      Solids.SpriteBatchManager.EndBatch();
       return false;
     }
 
     private void RestartBatch(bool setRenderTarget = false)
     {
-      SpriteBatchManager.EndBatch();
+      Solids.SpriteBatchManager.EndBatch();
       if (setRenderTarget)
       {
-        SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget((RenderTarget2D)null);
+        Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget((RenderTarget2D)null);
       }
-      SpriteBatchManager.StartBatch();
+      Solids.SpriteBatchManager.StartBatch();
     }
 
     private void RestartBatchDestructive()
     {
-      SpriteBatchManager.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend;
+      Solids.SpriteBatchManager.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend;
     }
 
 

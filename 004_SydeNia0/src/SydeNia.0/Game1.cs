@@ -16,6 +16,7 @@ using Microsoft.Xna.Framework.Input;
 using BriroLin;
 
 using SolmeTro;
+using selbevex.Helpers;
 
 using Newtonsoft.Json;
 
@@ -169,11 +170,11 @@ namespace selbevex
         private string[] channelname = new string[20];
 
         private int LoadingCount = 0;
-        private BriroLin.ExtendedContentManager NPC;
+        public ExtendedContentManager NPC;
 
         public bool AllLoaded = false;
 
-        private BriroLin.ExtendedSpriteBatch spriteBatch;
+        public SpriteBatchManager spriteBatch;
 
         public int rightEdge = 1280;
         public int bottomEdge = 720;
@@ -198,8 +199,28 @@ namespace selbevex
         private int actualBottomEdge = 768;
         private DateTime lastUpdateCheck = System.DateTime.Now;
 
-        public bool Licensed = false;
+        public bool? Licensed = false;
         public UpdateChecker UpdateChecker;
+        public UserSettings UserSettings = new UserSettings();
+        public Content content;
+        public string RenderFile;
+        public string AutoLoadFile;
+        public bool UnsavedChanges;
+        public bool DiscordConnected;
+        public bool RamLimited;
+        public ProModels.ProSong ProSong;
+
+        public string WindowTitle
+        {
+            get { return Window.Title; }
+            set { Window.Title = value; }
+        }
+
+        public void ToggleFullScreen()
+        {
+            Settings.FullScreen = !Settings.FullScreen;
+            DoSaveSettings();
+        }
 
         public SelbevexCoreGame()
         {
@@ -272,9 +293,9 @@ namespace selbevex
             ValleVio = new valleVioCore(this);
             MasterSong = new SongData(true); //force initialize
 
-            NPC = new ExtendedContentManager(Services);
+            Solids.DefaultContentManager = NPC = new ExtendedContentManager(GraphicsDevice, new ContentManager(Services, "Content"));
 
-            content.init();
+            (content = new Content(NPC)).Init();
             graphics.PreferMultiSampling = false;
             graphics.SynchronizeWithVerticalRetrace = false;
             
@@ -305,7 +326,7 @@ namespace selbevex
         /// </summary>
         protected override void LoadContent()
         {
-            ((ContentManager)NPC).RootDirectory = "NonPackContent";
+            Content.RootDirectory = "NonPackContent";
             SetupRenderTargets();
 
             TriggerFXManager = new Manager();
@@ -314,7 +335,7 @@ namespace selbevex
             // Create a new SpriteBatch, which can be used to draw textures.
             COREspriteBatch = new SpriteBatch(GraphicsDevice);
 
-            spriteBatch = new ExtendedSpriteBatch(pixel);
+            spriteBatch = Solids.SpriteBatchManager = new SpriteBatchManager(COREspriteBatch);
 
             pixel = new Texture2D(GraphicsDevice, 1, 1, false, Graphics.SurfaceFormat.ColorSRgb);
             Graphics.Texture2D pixel2 = new Texture2D(GraphicsDevice, 1, 1, false, Graphics.SurfaceFormat.Color);
@@ -322,7 +343,6 @@ namespace selbevex
 
             pixel.SetData(pixels, 0, pixel.Width * pixel.Height);
 
-            spriteBatch.Initialize((SpriteBatch)COREspriteBatch, (ContentManager)NPC);
 
             languagelistarray = languagelist.Split(Convert.ToChar(","));
 
@@ -331,19 +351,19 @@ namespace selbevex
                 LoadLanguage(k);
             }
 
-            Assets.esfont = ((ContentManager)NPC).Load<SpriteFont>("epicsmall");
+            Assets.esfont = Content.Load<SpriteFont>("epicsmall");
 
-            Assets.sbfont = ((ContentManager)NPC).Load<SpriteFont>("SpriteFont4");
+            Assets.sbfont = Content.Load<SpriteFont>("SpriteFont4");
 
-            Assets.textule = ((ContentManager)NPC).Load<SpriteFont>("SpriteFont1");
+            Assets.textule = Content.Load<SpriteFont>("SpriteFont1");
 
-            Assets.TextEntryFont = ((ContentManager)NPC).Load<SpriteFont>("TextEntryFont");
+            Assets.TextEntryFont = Content.Load<SpriteFont>("TextEntryFont");
 
-            Assets.largeText = ((ContentManager)NPC).Load<SpriteFont>("SpriteFont2");
+            Assets.largeText = Content.Load<SpriteFont>("SpriteFont2");
 
-            Assets.uberlargeText = ((ContentManager)NPC).Load<SpriteFont>("SpriteFont5");
+            Assets.uberlargeText = Content.Load<SpriteFont>("SpriteFont5");
 
-            smallerText = ((ContentManager)NPC).Load<SpriteFont>("SpriteFont3");
+            smallerText = Content.Load<SpriteFont>("SpriteFont3");
             AlertComponents.Initialize(NPC, Assets.largeText, smallerText);
 
             Assets.AutoLineColor[0] = Color.Green;
@@ -354,7 +374,7 @@ namespace selbevex
             GraphicsDevice.SetRenderTarget(colorBuffer);
 
             LoadImages();
-            ScreenManager.AddScreen(new dorvezo.Screens.LoadingSplashScreen(spriteBatch, Assets));
+            ScreenManager.AddScreen(new LoadingSplashScreen(Assets));
 
             DelayedStartup();
         }
@@ -370,7 +390,7 @@ namespace selbevex
             await Task.Delay(TimeSpan.FromSeconds(2));
             if (!ValleVio.Authenticated)
             {
-                ValleVio.Login(() => LoggedIn(this));
+                ValleVio.Login(() => LoggedIn(this), Assets);
             }
         }
 
@@ -441,7 +461,7 @@ namespace selbevex
 
         private async Task LoadImages()
         {
-            string mnf = File.ReadAllText(@"c\manifest.manifest");
+            string mnf = File.ReadAllText(Helpers.PathHelper.FixPath(@"c\manifest.manifest"));
 
             List<string> mfs = mnf.Replace("\n", "").Split('\r').ToList();
             TFS = new TransparentFileSystem(mfs, IS);
@@ -517,7 +537,7 @@ namespace selbevex
 
         private void LoadLanguage(int langid)
         {
-            string filepath = "C\\Languages\\" + languagelistarray[langid] + ".txt";
+            string filepath = Helpers.PathHelper.FixPath("C\\Languages\\" + languagelistarray[langid] + ".txt");
 
             if (File.Exists(filepath))
             {
@@ -540,7 +560,7 @@ namespace selbevex
         {
             for (int m = 0; m < 6; m++)
             {
-                content.TSList.Remove(Assets.ctypemask[m]);
+                selbevex.Content.TSList.Remove(Assets.ctypemask[m]);
 
                 Assets.ctypemask[m] = NPC.ContentLoad(@"Interface\GuiImages\channelType\" + folder + @"\" + Convert.ToString(m));
             }
@@ -627,6 +647,7 @@ namespace selbevex
         }
 
         public string settingsfilename = "eee2_v1M.Settings";
+        public string usersettingsfilename = "eee2_v1M.UserSettings";
 
         public string saveDeviceBuildPath(string inp1)
         {
@@ -674,11 +695,16 @@ namespace selbevex
                 EZSetAlert("Settings Loaded", "and have been applied", AlertTypes.disk);
             }
 
+            if (File.Exists(saveDeviceBuildPath(usersettingsfilename)))
+            {
+                UserSettings = JsonConvert.DeserializeObject<UserSettings>(File.ReadAllText(saveDeviceBuildPath(usersettingsfilename)));
+            }
+
             if (File.Exists("packs.txt"))
             {
                 var text = File.ReadAllText("packs.txt");
 
-                Settings.PackLocation = text;
+                Settings.PackStorageLocation = text;
             }
 
             cursX = 0;
@@ -760,6 +786,7 @@ namespace selbevex
         public void DoSaveSettingsNew()
         {
             File.WriteAllText(saveDeviceBuildPath(settingsfilename), JsonConvert.SerializeObject(Settings));
+            File.WriteAllText(saveDeviceBuildPath(usersettingsfilename), JsonConvert.SerializeObject(UserSettings));
         }
 
         /// <summary>
@@ -792,8 +819,8 @@ namespace selbevex
                 graphics.ApplyChanges();
             }
 
-            if (spriteBatch.pixel == null && pixel != null)
-                spriteBatch.pixel = pixel;
+            if (Solids.BlankTexture == null && pixel != null)
+                Solids.BlankTexture = pixel;
 
             if (NGPackStorage?.NonDrawActions.Count > 0)
             {
@@ -810,7 +837,7 @@ namespace selbevex
 
             ScreenManager.Draw(gameTime, this);
 
-            ProgressManager.Draw(this, spriteBatch);
+            ProgressManager.Draw(this);
         }
 
         #region Central
@@ -831,14 +858,14 @@ namespace selbevex
             dialogParams.OkayAction = () =>
             {
                 var url = string.Format("http://www.musicstore.example/store/product/{0}", product.Id);
-                System.Diagnostics.Process.Start(url);
+                url.OpenBrowser();
             };
             dialogParams.CancelAction = () =>
             {
                 Debug.WriteLine("Cancelled");
             };
 
-            ScreenManager.AddScreen(new DialogScreen(sb, game, dialogParams));
+            ScreenManager.AddScreen(new DialogScreen(game, dialogParams));
         }
 
         #endregion Central

@@ -97,6 +97,7 @@ namespace selbevex.Screens
             public string StringPlaceHolder;
             public string StarterFileName;
             public Action<SongData> SongOkayAction;
+            public Action<string> FileNameOkayAction; // save mode: gets the folder + the typed name
             public Action CancelAction;
             public string OkayText;
             public string CancelText;
@@ -143,23 +144,23 @@ namespace selbevex.Screens
                 dialogRectangle = new Rectangle(0, 0, game.rightEdge, game.bottomEdge);
             }
 
-            SpriteBatchManager.StartBatch();
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, game.bottomEdge), Color.Black * 0.8f);
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, dialogRectangle, Color.White * 0.8f);
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(dialogRectangle.X, dialogRectangle.Y, dialogRectangle.Width, 45), Color.Purple * 0.8f);
-            SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, dialogParams.Title, new Vector2(dialogRectangle.X + 12, dialogRectangle.Y + 2), Color.White);
+            Solids.SpriteBatchManager.StartBatch();
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, game.bottomEdge), Color.Black * 0.8f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, dialogRectangle, Color.White * 0.8f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(dialogRectangle.X, dialogRectangle.Y, dialogRectangle.Width, 45), Color.Purple * 0.8f);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, dialogParams.Title, new Vector2(dialogRectangle.X + 12, dialogRectangle.Y + 2), Color.White);
 
             Rectangle r = new Rectangle(dialogRectangle.X + 24, dialogRectangle.Y + 65 + 37,
                 dialogRectangle.Width - 48, ((int)xy.Y - 65 - 37));
 
             var str = ("Path: /" + currentPath + "/").Replace(@"//", "/");
             var v = new Vector2(r.X, dialogRectangle.Y + 65);
-            SpriteBatchManager.SpriteBatch.DrawString(wordFont, str, v, Color.Black);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(wordFont, str, v, Color.Black);
 
 
             maxItems = (int)Math.Floor(r.Height / (float)itemHeight);
             int contentWidth = r.Width;
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, r, Color.Gray * 0.6f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, r, Color.Gray * 0.6f);
             int counter = 0;
             isInAMenu = false;
 
@@ -197,7 +198,7 @@ namespace selbevex.Screens
                         }
                         if (inside || cf == currentlySelectedSong)
                         {
-                            SpriteBatchManager.SpriteBatch.Draw(game.pixel, itemRectangle, color*opacity*0.7f);
+                            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, itemRectangle, color*opacity*0.7f);
                         }
 
                         var icon = icon_eee;
@@ -205,8 +206,8 @@ namespace selbevex.Screens
                         {
                             icon = icon_folder;
                         }
-                        SpriteBatchManager.SpriteBatch.Draw(icon.GetTexture(), new Rectangle((int)itemPos.X, (int)itemPos.Y, itemHeight, itemHeight), Color.White);
-                        SpriteBatchManager.SpriteBatch.DrawString(wordFont, cf.Name, itemPos + textOffset + new Vector2(itemHeight, 2), textColor);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(icon.GetTexture(), new Rectangle((int)itemPos.X, (int)itemPos.Y, itemHeight, itemHeight), Color.White);
+                        Solids.SpriteBatchManager.SpriteBatch.DrawString(wordFont, cf.Name, itemPos + textOffset + new Vector2(itemHeight, 2), textColor);
                         if (!cf.IsFolder)
                         {
                             var bpm = cf.Author;
@@ -219,7 +220,7 @@ namespace selbevex.Screens
                                 bpm = "BPM:" + cf.BPM.ToString();
                             }
                             var xa = wordFont.MeasureString(bpm);
-                            SpriteBatchManager.SpriteBatch.DrawString(wordFont, bpm, itemPos + textOffset + new Vector2(0, 2) + new Vector2(r.Width - 15 - indent - xa.X, 0), textColor);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(wordFont, bpm, itemPos + textOffset + new Vector2(0, 2) + new Vector2(r.Width - 15 - indent - xa.X, 0), textColor);
                         }
 
                         counter++;
@@ -236,11 +237,11 @@ namespace selbevex.Screens
                 var barHeight = backgroundHeight * shownFileRatio;
                 var barSpace = backgroundHeight - barHeight;
                 var yOff = barSpace * ((scrollOffset) / (float)(CurrentFiles.Count - maxItems)) + 5f;
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(r.Right - 20, r.Y + (int)yOff, 10, (int)barHeight), Color.Black * 0.6f);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(r.Right - 20, r.Y + (int)yOff, 10, (int)barHeight), Color.Black * 0.6f);
             }
             var buttonArea = new Rectangle(dialogRectangle.X, dialogRectangle.Bottom - 90, dialogRectangle.Width, 90);
             buttonsActive = buttonArea.Contains(mousePos);
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, buttonArea, Color.Black * 0.6f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, buttonArea, Color.Black * 0.6f);
             var buttonWidth = 0;
 
             var okString = okSelected && buttonsActive ? 0.95f : 0.5f;
@@ -249,37 +250,37 @@ namespace selbevex.Screens
             {
                 var text = !string.IsNullOrWhiteSpace(dialogParams.CancelText) ? dialogParams.CancelText : "Cancel";
                 cancelPosition = new Rectangle(dialogRectangle.Right - 10 - (dialogRectangle.Width) / 4, dialogRectangle.Bottom - 80, dialogRectangle.Width / 4, 70);
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, cancelPosition, Color.Red * cancelString );
-                SpriteBatchManager.SpriteBatch.DrawString(assets.textule, text, new Vector2((cancelPosition.X + (cancelPosition.Width / 2) - (assets.textule.MeasureString(text).X / 2)), dialogRectangle.Bottom - 60), Color.White*cancelString);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cancelPosition, Color.Red * cancelString );
+                Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, text, new Vector2((cancelPosition.X + (cancelPosition.Width / 2) - (assets.textule.MeasureString(text).X / 2)), dialogRectangle.Bottom - 60), Color.White*cancelString);
                 buttonWidth = dialogRectangle.Width / 4 + 20;
             }
-            var text2 = "Open Song";
+            var text2 = dialogParams.OkayText ?? "Open Song";
             if (currentlySelectedSong != null && currentlySelectedSong.IsFolder)
             {
                 text2 = "Open Folder";
             }
             okayPosition = new Rectangle(dialogRectangle.Right - 10 - (dialogRectangle.Width) / 4 - buttonWidth, dialogRectangle.Bottom - 80, dialogRectangle.Width / 4, 70);
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, okayPosition, Color.Green * okString);
-            SpriteBatchManager.SpriteBatch.DrawString(assets.textule, text2, new Vector2((okayPosition.X + (okayPosition.Width / 2) - (assets.textule.MeasureString(text2).X / 2)), dialogRectangle.Bottom - 60), Color.White * okString);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, okayPosition, Color.Green * okString);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, text2, new Vector2((okayPosition.X + (okayPosition.Width / 2) - (assets.textule.MeasureString(text2).X / 2)), dialogRectangle.Bottom - 60), Color.White * okString);
 
             if (!buttonsActive && !mouseActive)
             {
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(dialogRectangle.X, dialogRectangle.Bottom - 90, dialogRectangle.Width, 90), Color.White * 0.5f);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(dialogRectangle.X, dialogRectangle.Bottom - 90, dialogRectangle.Width, 90), Color.White * 0.5f);
             }
             int sectionHeight = 155;
-            ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight, r.Width, 55), Color.Black);
-            if (!buttonsActive) ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(r.X - 1, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight - 1, r.Width + 2, 57), Color.Green);
-            if (!buttonsActive) ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(r.X - 2, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight - 2, r.Width + 4, 59), Color.Green);
+            ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight, r.Width, 55), Color.Black);
+            if (!buttonsActive) ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(r.X - 1, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight - 1, r.Width + 2, 57), Color.Green);
+            if (!buttonsActive) ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(r.X - 2, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight - 2, r.Width + 4, 59), Color.Green);
             if (string.IsNullOrWhiteSpace(textEntry))
             {
                 if (!string.IsNullOrWhiteSpace(dialogParams.StringPlaceHolder))
                 {
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, dialogParams.StringPlaceHolder, new Vector2(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight) + new Vector2(5, 13), Color.Black * 0.5f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, dialogParams.StringPlaceHolder, new Vector2(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight) + new Vector2(5, 13), Color.Black * 0.5f);
                 }
             }
             else
             {
-                SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, textEntry, new Vector2(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight) + new Vector2(5, 13), Color.Black);
+                Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, textEntry, new Vector2(r.X, dialogRectangle.Y + (dialogRectangle.Height) - sectionHeight) + new Vector2(5, 13), Color.Black);
             }
             if (dialogParams.CanEdit)
             {
@@ -287,10 +288,10 @@ namespace selbevex.Screens
                 if ((System.DateTime.Now.Second % 2 == 0) || ((System.DateTime.Now - lastPress).TotalMilliseconds < 1000))
                 {
                     var rectState = new Rectangle(r.X + 5 + (textEntry == null ? 0 : (int)assets.TextEntryFont.MeasureString(textEntry.Substring(0, cursorPos)).X), dialogRectangle.Y + (dialogRectangle.Height) - 140 - 8, 1, 40);
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, rectState, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, rectState, Color.Black);
                 }
             }
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
             return false;
         }
 
@@ -496,7 +497,13 @@ namespace selbevex.Screens
         }
         public void ClickOkay()
         {
-            
+            if (dialogParams.FileNameOkayAction is object && !string.IsNullOrWhiteSpace(textEntry) && (currentlySelectedSong == null || !currentlySelectedSong.IsFolder))
+            {
+                killMe = true;
+                ScreenManager.RemoveAllMenus();
+                dialogParams.FileNameOkayAction(System.IO.Path.Combine(currentPath, textEntry.Trim()));
+                return;
+            }
             if (currentlySelectedSong != null)
             {
                 if (currentlySelectedSong.IsFolder)

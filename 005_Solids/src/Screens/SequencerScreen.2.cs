@@ -44,8 +44,8 @@ namespace selbevex.Screens
                         {
                             volumePopup = new Rectangle(volumePopup.X, volumeMarkRect.Bottom - volumePopup.Height, volumePopup.Width, volumePopup.Height);
                         }
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
-                        SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f * alpha, 0f, Vector2.Zero, new Vector2(0.60f * limitedVerticalZoom, 0.60f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
+                        Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f * alpha, 0f, Vector2.Zero, new Vector2(0.60f * limitedVerticalZoom, 0.60f * limitedVerticalZoom), SpriteEffects.None, 1f);
                     }
 
 
@@ -83,9 +83,9 @@ namespace selbevex.Screens
 
                     Rectangle volumePopup = new Rectangle((int)(wPosition.X - (tileDrawerClip.Width * 0.36f) - cursOffset), wPosition.Y + (int)((actualChannelHeight + channelGap) * (1 - axl)), (int)(tileDrawerClip.Width * 0.36f), (int)(tileDrawerClip.Height * 0.5f));
                  
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelStart, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.60f * VerticalZoom, 0.60f * VerticalZoom), SpriteEffects.None, 1f);
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelStartAmp, new Vector2(volumePopup.X + 6, volumePopup.Y + 2 + tileDrawerClip.Height * 0.25f), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.60f * VerticalZoom, 0.60f * VerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelStart, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.60f * VerticalZoom, 0.60f * VerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelStartAmp, new Vector2(volumePopup.X + 6, volumePopup.Y + 2 + tileDrawerClip.Height * 0.25f), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.60f * VerticalZoom, 0.60f * VerticalZoom), SpriteEffects.None, 1f);
                 }
             }
 
@@ -119,9 +119,9 @@ namespace selbevex.Screens
                         }
 
                         Rectangle volumePopup = new Rectangle(Math.Min(game.rightEdge - (int)(tileDrawerClip.Width * 0.36f),wPosition.X + cursOffset), wPosition.Y + (int)((actualChannelHeight + channelGap) * (1 - axr)), (int)(tileDrawerClip.Width * 0.36f), (int)(tileDrawerClip.Height * 0.5f));
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
-                        SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelEnd, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.6f * VerticalZoom, 0.6f * VerticalZoom), SpriteEffects.None, 1f);
-                        SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelEndAmp, new Vector2(volumePopup.X + 6, volumePopup.Y + 2 + tileDrawerClip.Height * 0.25f), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.6f * VerticalZoom, 0.6f * VerticalZoom), SpriteEffects.None, 1f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, volumePopup, Color.Black);
+                        Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelEnd, new Vector2(volumePopup.X + 6, volumePopup.Y + 2), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.6f * VerticalZoom, 0.6f * VerticalZoom), SpriteEffects.None, 1f);
+                        Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, labelEndAmp, new Vector2(volumePopup.X + 6, volumePopup.Y + 2 + tileDrawerClip.Height * 0.25f), Color.White, Color.White * 0.15f, 0f, Vector2.Zero, new Vector2(0.6f * VerticalZoom, 0.6f * VerticalZoom), SpriteEffects.None, 1f);
                     }
                 }
             }
@@ -155,7 +155,7 @@ namespace selbevex.Screens
 
         void DrawLabels(SelbevexCoreGame game, int xScrollOffsetForDraw, float actualChannelHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, int lineHeight)
         {
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
 
             int channelCount = 0;
             int realChannelCount = 0;
@@ -291,9 +291,9 @@ namespace selbevex.Screens
                                             rst.CullMode = CullMode.CullCounterClockwiseFace;
                                             rst.DepthBias = 0;
                                             rst.SlopeScaleDepthBias = 0f;
-                                            SpriteBatchManager.SpriteBatch.GraphicsDevice.ScissorRectangle = clampper;
+                                            Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.ScissorRectangle = clampper;
                                             rst.ScissorTestEnable = true;
-                                            SpriteBatchManager.SpriteBatch.Begin(samplerState: SamplerState.AnisotropicClamp, blendState: BlendState.AlphaBlend
+                                            Solids.SpriteBatchManager.SpriteBatch.Begin(samplerState: SamplerState.AnisotropicClamp, blendState: BlendState.AlphaBlend
                                                     ,depthStencilState: DepthStencilState.None
                                                     ,rasterizerState: rst
                                                     ,sortMode: SpriteSortMode.Immediate);
@@ -302,11 +302,11 @@ namespace selbevex.Screens
                                                 for(int y = -1; y < 2; y++)
                                                 {
                                                     if (x != 0 || y != 0)
-                                                        SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, textPos + new Vector2(x, y), Color.Black * .5f);
+                                                        Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, textPos + new Vector2(x, y), Color.Black * .5f);
                                                 }
                                             }
-                                            SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, textPos, Color.White);
-                                            SpriteBatchManager.SpriteBatch.End();
+                                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, textPos, Color.White);
+                                            Solids.SpriteBatchManager.SpriteBatch.End();
 
                                         }
                                         prevloop = loop;
@@ -329,7 +329,7 @@ namespace selbevex.Screens
                 realChannelCount += channelsFakedByAutomations(game.MasterSong, songChannel);
             }
 
-            SpriteBatchManager.StartBatch();
+            Solids.SpriteBatchManager.StartBatch();
         }
 
         public Rectangle GetAutomationCursorRect(int x, int subx, int y, float chas, float actualSliceWidth, float actualChannelHeight, float channelGap)
@@ -365,16 +365,16 @@ namespace selbevex.Screens
 
             var eachXExtraspace = extrasize / options.Count;
 
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, 30), null, Color.White * 0.75f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, 30), null, Color.White * 0.75f);
 
             if (game.Settings.FullScreen)
             {
                 if(hoveringRestoreButton)
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(game.rightEdge - 120, 0, 60, 30), Color.Black * 0.5f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(game.rightEdge - 120, 0, 60, 30), Color.Black * 0.5f);
                 if(hoveringCloseButton)
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(game.rightEdge - 60, 0, 60, 30), Color.Red * 0.5f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(game.rightEdge - 60, 0, 60, 30), Color.Red * 0.5f);
 
-                SpriteBatchManager.SpriteBatch.Draw(game.Assets.MacMenuButtons.GetTexture(), new Vector2(game.rightEdge - 120, 0), Color.White);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.Assets.MacMenuButtons.GetTexture(), new Vector2(game.rightEdge - 120, 0), Color.White);
             }
             if (eachXExtraspace > 20)
             {
@@ -390,11 +390,11 @@ namespace selbevex.Screens
                 Rectangle menuSizer = new Rectangle(workingX - (eachXExtraspace / 4), 0, (int)meas.X + (eachXExtraspace / 2), 30);
                 if (menuSizer.Contains(mousePos))
                 {
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, menuSizer, null, Color.Black * 0.5f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, menuSizer, null, Color.Black * 0.5f);
                     SelectedMacMenu = options[i];
                     SelectedMacMenuPos = menuSizer;
                 }
-                SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont, tex, new Vector2(workingX, 5), Color.Black);
+                Solids.SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont, tex, new Vector2(workingX, 5), Color.Black);
                 workingX += (int)(meas.X + eachXExtraspace);
             }
 
@@ -404,7 +404,7 @@ namespace selbevex.Screens
         {
             int sx = 30;
 
-            SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
+            Solids.SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
 
 
 
@@ -438,22 +438,22 @@ namespace selbevex.Screens
                     Rectangle cut = new Rectangle(drawer.X, drawer.Y, (int)(drawer.Width - bugerWidth), drawer.Height);
 
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, Color.Black);
                     if (!mouseOverHeaders || activeHeaderChan != channelCount)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, ctm.Color * 0.75f * alpha);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, ctm.Color * 0.75f * alpha);
                     }
                     else if(mouseOverHeaders)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, ctm.Color * 0.75f * alpha * .5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cut, ctm.Color * 0.75f * alpha * .5f);
                     }
 
 
                     var actualName = songChannel.Name + " TFX";
 
                     String label = "";
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, actualName, new Vector2(drawer.X + 5, drawer.Y + drawer.Height * 0.05f), ctm.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, new Vector2(drawer.X + 5, drawer.Y + drawer.Height * 0.3f), ctm.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, actualName, new Vector2(drawer.X + 5, drawer.Y + drawer.Height * 0.05f), ctm.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, label, new Vector2(drawer.X + 5, drawer.Y + drawer.Height * 0.3f), ctm.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
                 }
             }
         }

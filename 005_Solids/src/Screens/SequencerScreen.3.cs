@@ -19,7 +19,7 @@ namespace selbevex.Screens
         private void DrawAutomationHeader(SelbevexCoreGame game, float actualChannelHeight, float channelHeaderActualSize, float channelGap, Channel songChannel, Channel.AutomationLane songChannelAutomationLane, int channelCount)
         {
             const int xOffset = 30;
-            SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
+            Solids.SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
             float colorHand = 0.3f;
             if (activeHeaderChan == channelCount)
             {
@@ -44,28 +44,28 @@ namespace selbevex.Screens
                         chanHeader = new Rectangle(xOffset, (int)(y + (mousePos.Y - dragChannelOffset)), (int)x - xOffset, (int)actualChannelHeight);
                     }
                     Rectangle actualHeader = new Rectangle(chanHeader.X, chanHeader.Y, (int)(chanHeader.Width - rectangleOffset), chanHeader.Height);
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, Color.Black);
                     if (!mouseOverHeaders || activeHeaderChan != channelCount)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelAutomationLane.Color * 0.75f * colorHand);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelAutomationLane.Color * 0.75f * colorHand);
                     }
                     else
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelAutomationLane.Color * 0.75f * colorHand * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelAutomationLane.Color * 0.75f * colorHand * 0.5f);
                     }
 
                     var effector = songChannelAutomationLane.Effector;
                     var param = EffectorManager.GetEffector(songChannelAutomationLane.Effector).GetParams()[songChannelAutomationLane.EffectorParam].Name;
 
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, effector, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, param, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.3f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, effector, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, param, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.3f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
                 }
             }
         }
 
         private void DrawChannelHeader(SelbevexCoreGame game, float actualChannelHeight, float channelHeaderActualSize, float channelGap, Channel songChannel, int channelCount)
         {
-            SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
+            Solids.SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
             float colorHand = 0.3f;
             if (activeHeaderChan == channelCount)
             {
@@ -90,14 +90,14 @@ namespace selbevex.Screens
                         chanHeader = new Rectangle(0, (int)(y + (mousePos.Y - dragChannelOffset)), (int)x, (int)actualChannelHeight);
                     }
                     Rectangle actualHeader = new Rectangle(chanHeader.X, chanHeader.Y, (int)(chanHeader.Width - rectangleOffset), chanHeader.Height);
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, Color.Black);
                     if (!mouseOverHeaders || activeHeaderChan != channelCount)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelFormat.Color * 0.75f * colorHand);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelFormat.Color * 0.75f * colorHand);
                     }
                     else
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelFormat.Color * 0.75f * colorHand * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, actualHeader, songChannelFormat.Color * 0.75f * colorHand * 0.5f);
                     }
 
                     if (activeHeaderChan == channelCount && !MouseMode && IsActive)
@@ -118,28 +118,28 @@ namespace selbevex.Screens
                                 name = name.Substring(0, 17) + "...";
                             }
 
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, text, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, name, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.3f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, text, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, name, new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.3f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.65f * limitedVerticalZoom, 0.65f * limitedVerticalZoom), SpriteEffects.None, 1f);
 
                         }
                         else
                         {
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "Master", new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "Master", new Vector2(chanHeader.X + 5, chanHeader.Y + (chanHeader.Height * 0.05f)), songChannelFormat.Color, 0f, Vector2.Zero, new Vector2(0.75f * limitedVerticalZoom, 0.75f * limitedVerticalZoom), SpriteEffects.None, 1f);
                         }
                     }
                     
                     Rectangle preview = new Rectangle((int)(chanHeader.X + (chanHeader.Width - rectangleOffset)), chanHeader.Y, (int)rectangleOffset, chanHeader.Height);
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, preview, Color.Black);
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, preview, songChannelFormat.Color * 0.15f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, preview, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, preview, songChannelFormat.Color * 0.15f);
 
                     if (InMixerMode)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(preview.X, preview.Y + (int)(preview.Height - (preview.Height * songChannel.Mixer)), preview.Width, (int)(preview.Height * songChannel.Mixer)), Color.Green * 0.5f * colorHand);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(preview.X, preview.Y + (int)(preview.Height - (preview.Height * songChannel.Mixer)), preview.Width, (int)(preview.Height * songChannel.Mixer)), Color.Green * 0.5f * colorHand);
                     }
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(preview.X, preview.Y + (int)(preview.Height - (preview.Height * songChannel.Mixer)), preview.Width, 1), (Color.White * colorHand));
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(preview.X, preview.Y + (int)(preview.Height - (preview.Height * songChannel.Mixer)), preview.Width, 1), (Color.White * colorHand));
 
-                    ExtendSpriteBatch.DrawLine(SpriteBatchManager.SpriteBatch, new Vector2(0, y), new Vector2(game.rightEdge, y), (Color.White * 0.25f));
-                    ExtendSpriteBatch.DrawLine(SpriteBatchManager.SpriteBatch, new Vector2(0, y + actualChannelHeight), new Vector2(game.rightEdge, y + actualChannelHeight), (Color.White * 0.15f));
+                    ExtendSpriteBatch.DrawLine(Solids.SpriteBatchManager.SpriteBatch, new Vector2(0, y), new Vector2(game.rightEdge, y), (Color.White * 0.25f));
+                    ExtendSpriteBatch.DrawLine(Solids.SpriteBatchManager.SpriteBatch, new Vector2(0, y + actualChannelHeight), new Vector2(game.rightEdge, y + actualChannelHeight), (Color.White * 0.15f));
 
                     float muteCol = songChannel.IsMuted ? 1f : 0.2f;
 
@@ -154,56 +154,56 @@ namespace selbevex.Screens
                         {
                             if (!songChannel.IsMaster)
                             {
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.MuteRectangle, Color.Black);
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.MuteRectangle, hoveringMute ? Color.Green * 0.7f : Color.White * 0.5f);
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.SoloRectangle, Color.Black);
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.SoloRectangle, hoveringSolo ? Color.Green * 0.7f : Color.White * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.MuteRectangle, Color.Black);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.MuteRectangle, hoveringMute ? Color.Green * 0.7f : Color.White * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.SoloRectangle, Color.Black);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.SoloRectangle, hoveringSolo ? Color.Green * 0.7f : Color.White * 0.5f);
 
                                 if (dragChannel == null)
                                 {
-                                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.GrabBar, hoveringGrab ? Color.White : Color.White * 0.5f);
+                                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.GrabBar, hoveringGrab ? Color.White : Color.White * 0.5f);
                                 }
                             }
                             if (hoveringVolume)
                             {
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.VolumeRectangle, Color.Green * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.VolumeRectangle, Color.Green * 0.5f);
                             }
                             if (!game.MasterSong.UsingProAutomation)
                             {
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.BlueRectangle, Color.Black);
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.BlueRectangle, hoveringBlue ? Color.Green * 0.7f : Color.White * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.BlueRectangle, Color.Black);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.BlueRectangle, hoveringBlue ? Color.Green * 0.7f : Color.White * 0.5f);
 
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.RedRectangle, Color.Black);
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.RedRectangle, hoveringRed ? Color.Green * 0.7f : Color.White * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.RedRectangle, Color.Black);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.RedRectangle, hoveringRed ? Color.Green * 0.7f : Color.White * 0.5f);
                             }
                         }
                     }
 
                     if (!(!InMixerMode && !mouseOverHeaders && !game.MasterSong.UsingProAutomation || (activeHeaderChan != channelCount || dragChannel != null)) || songChannel == dragChannel)
                     {
-                        ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, "mute", headerRects.MuteRectangle.ToVector2() + Offset, (Color.Red * muteCol), Color.Black * 0.25f * muteCol, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
-                        ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, "solo", headerRects.SoloRectangle.ToVector2() + Offset, (Color.Green * soloCol), Color.Black * 0.25f * soloCol, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                        ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, "mute", headerRects.MuteRectangle.ToVector2() + Offset, (Color.Red * muteCol), Color.Black * 0.25f * muteCol, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                        ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, "solo", headerRects.SoloRectangle.ToVector2() + Offset, (Color.Green * soloCol), Color.Black * 0.25f * soloCol, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                         if (mouseOverHeaders)
                         {
-                            SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.CloseRectangle, Color.Black);
-                            SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.CloseRectangle, hoveringClose ? Color.White : (Color.White * 0.5f));
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "...", new Vector2(headerRects.CloseRectangle.X, headerRects.CloseRectangle.Y) + Offset, Color.Black, 0f, Vector2.Zero, limitedVerticalZoom * 0.7f, SpriteEffects.None, 1f);
+                            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.CloseRectangle, Color.Black);
+                            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, headerRects.CloseRectangle, hoveringClose ? Color.White : (Color.White * 0.5f));
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "...", new Vector2(headerRects.CloseRectangle.X, headerRects.CloseRectangle.Y) + Offset, Color.Black, 0f, Vector2.Zero, limitedVerticalZoom * 0.7f, SpriteEffects.None, 1f);
                         }
                         if (game.MasterSong.UsingProAutomation)
                         {
                             var shim = songChannel.Effectors.FirstOrDefault(x => x.EffectorName == songChannel.ActiveEffector);
                             if (shim != null)
                             {
-                                ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].ActiveEffector, headerRects.BlueRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                                ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].ActiveEffector, headerRects.BlueRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                                 string param;
                                 param = game.MasterSong.OrderedChannels[channelCount].Effectors.First(x => x.EffectorName == game.MasterSong.OrderedChannels[channelCount].ActiveEffector).Effector.GetParams()[game.MasterSong.OrderedChannels[channelCount].ActiveLane].Name;
-                                ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, param, headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                                ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, param, headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                             }
                         }
                         else
                         {
-                            ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].RedFilter.ToString(), headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
-                            ExtendSpriteBatch.DrawString(SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].BlueFilter.ToString(), headerRects.BlueRectangle.ToVector2() + Offset, Color.Blue, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].RedFilter.ToString(), headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].BlueFilter.ToString(), headerRects.BlueRectangle.ToVector2() + Offset, Color.Blue, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                         }
                     }
                     if (game.AudioCore != null && Mode == SequencerMode.PlayBack)
@@ -226,11 +226,11 @@ namespace selbevex.Screens
                         int meterOneExampleLevelDecay = (int)(actualChannelHeight * songChannel.LeftPeakDecay);
                         int meterTwoExampleLevelDecay = (int)(actualChannelHeight * songChannel.RightPeakDecay);
 
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)rectangleOffset, chanHeader.Y + (int)actualChannelHeight - meterOneExampleLevel, (int)(rectangleOffset / 2f), meterOneExampleLevel), new Color(songChannel.LeftPeak, (1f - songChannel.LeftPeak), 0));
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)(rectangleOffset / 2f), chanHeader.Y + (int)actualChannelHeight - meterTwoExampleLevel, (int)(rectangleOffset / 2f), meterTwoExampleLevel), new Color(songChannel.RightPeak, (1f - songChannel.RightPeak), 0));
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)rectangleOffset, chanHeader.Y + (int)actualChannelHeight - meterOneExampleLevel, (int)(rectangleOffset / 2f), meterOneExampleLevel), new Color(songChannel.LeftPeak, (1f - songChannel.LeftPeak), 0));
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)(rectangleOffset / 2f), chanHeader.Y + (int)actualChannelHeight - meterTwoExampleLevel, (int)(rectangleOffset / 2f), meterTwoExampleLevel), new Color(songChannel.RightPeak, (1f - songChannel.RightPeak), 0));
 
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - ((int)rectangleOffset), chanHeader.Y + (int)actualChannelHeight - meterOneExampleLevelDecay, (int)(rectangleOffset / 2f), 2), new Color(songChannel.LeftPeakDecay, (1f - songChannel.LeftPeakDecay), 0));
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)(rectangleOffset / 2f), chanHeader.Y + (int)actualChannelHeight - meterTwoExampleLevelDecay, (int)(rectangleOffset / 2f), 2), new Color(songChannel.RightPeakDecay, (1f - songChannel.RightPeakDecay), 0));
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - ((int)rectangleOffset), chanHeader.Y + (int)actualChannelHeight - meterOneExampleLevelDecay, (int)(rectangleOffset / 2f), 2), new Color(songChannel.LeftPeakDecay, (1f - songChannel.LeftPeakDecay), 0));
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(chanHeader.X + chanHeader.Width - (int)(rectangleOffset / 2f), chanHeader.Y + (int)actualChannelHeight - meterTwoExampleLevelDecay, (int)(rectangleOffset / 2f), 2), new Color(songChannel.RightPeakDecay, (1f - songChannel.RightPeakDecay), 0));
                     }
                 }
             }
@@ -238,8 +238,8 @@ namespace selbevex.Screens
 
         private void DrawChannelHeaders(SelbevexCoreGame game, float actualChannelHeight, float channelHeaderActualSize, float channelGap)
         {
-            SpriteBatchManager.RestartBatch();
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, (int)channelHeaderActualSize, game.bottomEdge), Color.Black);        
+            Solids.SpriteBatchManager.RestartBatch();
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, (int)channelHeaderActualSize, game.bottomEdge), Color.Black);        
 
             int channelCount = 0;
             int insertingChannel = 0;
@@ -286,9 +286,9 @@ namespace selbevex.Screens
             Rectangle ChHeader = new Rectangle((int)((channelHeaderActualSize / 2f) - actualChannelHeight / 2), (int)chY, (int)actualChannelHeight, (int)actualChannelHeight);
 
 
-            ExtendSpriteBatch.Draw(SpriteBatchManager.SpriteBatch, game.Assets.AddChannel, ChHeader, Color.White * (addChanelFloatOver ? 1f : 0.5F));
+            ExtendSpriteBatch.Draw(Solids.SpriteBatchManager.SpriteBatch, game.Assets.AddChannel, ChHeader, Color.White * (addChanelFloatOver ? 1f : 0.5F));
 
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)channelHeaderActualSize - 1, (int)headerSize, 2, game.bottomEdge), Color.Black);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)channelHeaderActualSize - 1, (int)headerSize, 2, game.bottomEdge), Color.Black);
 
             RestartBatch(false);
         }
@@ -300,8 +300,8 @@ namespace selbevex.Screens
             }
             else
             {
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 30, game.rightEdge, 30), new Color(new Vector3(0.1f, 0.1f, 0.1f)));
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 30, game.rightEdge, 1), Color.Purple);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 30, game.rightEdge, 30), new Color(new Vector3(0.1f, 0.1f, 0.1f)));
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 30, game.rightEdge, 1), Color.Purple);
                 string statusText = $"BPM:{game.MasterSong.BPM}";
                 if (Mode != SequencerMode.Beat)
                 {
@@ -336,10 +336,10 @@ namespace selbevex.Screens
 
                         var mouseModeRect = new Rectangle(0, game.bottomEdge - 30, 30, 30);
                         var mouseModeColor = Color.Purple;
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, mouseModeRect, mouseModeColor);                        
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, mouseModeRect, mouseModeColor);                        
                     }
                     var mesNow = assets.esfont.MeasureString(RpString);
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, RpString, new Vector2(game.rightEdge - 5 - mesNow.X, game.bottomEdge - 27), Color.White);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, RpString, new Vector2(game.rightEdge - 5 - mesNow.X, game.bottomEdge - 27), Color.White);
                 }
                 if(IsSmartBouncing)
                 {
@@ -362,11 +362,11 @@ namespace selbevex.Screens
 
                     var pulse = now.TotalMilliseconds % game.MasterSong.SongLengthTimeSpan.TotalMilliseconds;
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 29, (int)(game.rightEdge * (pulse / (float)game.MasterSong.SongLengthTimeSpan.TotalMilliseconds)), 29), Color.Green * 0.5f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, game.bottomEdge - 29, (int)(game.rightEdge * (pulse / (float)game.MasterSong.SongLengthTimeSpan.TotalMilliseconds)), 29), Color.Green * 0.5f);
                 }
                 var statusColor = Color.White;
 
-                SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, statusText, new Vector2(5 + (MouseMode ? 30 : 0), game.bottomEdge - 27), statusColor);
+                Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, statusText, new Vector2(5 + (MouseMode ? 30 : 0), game.bottomEdge - 27), statusColor);
             }
         }
     }

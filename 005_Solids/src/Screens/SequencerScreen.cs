@@ -203,19 +203,19 @@ namespace selbevex.Screens
                                     }
 
                                     if (!rtxOnTheBeat)
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect,
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect,
                                             Color.Black * 0.75f);
 
-                                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect, fxc * 0.5f);
-                                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(tRect.X + 1,
+                                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect, fxc * 0.5f);
+                                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(tRect.X + 1,
                                         tRect.Y + 1, tRect.Width - 2, tRect.Height - 2), fxc);
 
-                                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, tRect, fxc * 0.75f);
+                                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, tRect, fxc * 0.75f);
 
                                     // Only display the TLA when the Trigger FX is not InPlace
                                     if (game.TriggerFXManager.EffectsLib[fx.Id].Category != TriggerFX.TriggerFXCategory.InPlace)
                                     {
-                                        SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont,
+                                        Solids.SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont,
                                         game.TriggerFXManager.EffectsLib[fx.Id].TLA, new Vector2(tRect.X + 4, tRect.Y + 5),
                                         fxc,
                                         0.0f, Vector2.Zero, 0.7f, SpriteEffects.None, 1.0f);
@@ -223,7 +223,7 @@ namespace selbevex.Screens
                                     else
                                     {
                                         // in place fx - show the short code of the in place effect instead
-                                        SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont,
+                                        Solids.SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont,
                                        InPlaceEffectManager.EffectsLibrary[fx.Param].GetShortCode(), new Vector2(tRect.X + 4, tRect.Y + 5),
                                        fxc,
                                        0.0f, Vector2.Zero, 0.7f, SpriteEffects.None, 1.0f);
@@ -249,7 +249,7 @@ namespace selbevex.Screens
                                             shortCodeParam = game.TriggerFXManager.EffectsLib[fx.Id].TLALine2;
                                         }
 
-                                        SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont, shortCodeParam,
+                                        Solids.SpriteBatchManager.SpriteBatch.DrawString(game.Assets.esfont, shortCodeParam,
                                         new Vector2(tRect.X + 4, tRect.Y + 20),
                                         fxc,
                                         0.0f, Vector2.Zero, 0.7f, SpriteEffects.None, 1.0f);
@@ -261,7 +261,7 @@ namespace selbevex.Screens
                                         if (TriggerFxYCursor != auxCounter)
                                         {
                                             // Over write with semi black
-                                            SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect, Color.Black * 0.75f);
+                                            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, tRect, Color.Black * 0.75f);
                                         }
                                     }
 
@@ -310,11 +310,11 @@ namespace selbevex.Screens
 
             if (game.MasterSong.LaneHolders != null && CursY < game.MasterSong.LaneHolders.Count && game.MasterSong.LaneHolders[CursY].IsTriggerFxLane)
             {
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.15f);
-                ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, cursorRectangle, Color.Cyan * 0.75f);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.15f);
+                ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, cursorRectangle, Color.Cyan * 0.75f);
 
                 //Draw AdaptativePreview (Inner Rectangle to the main Cursor)
-                ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(cursorRectangle.X + 1,
+                ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(cursorRectangle.X + 1,
                     cursorRectangle.Y + 1, cursorRectangle.Width - 2, cursorRectangle.Height - 2), Color.Cyan * 0.5f); ;
             }
 

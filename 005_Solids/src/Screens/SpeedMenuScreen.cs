@@ -1,4 +1,4 @@
-using static selbevex.AudioEngine.Effects.Effectors.EffectorManager;
+using selbevex.AudioEngine.Effects.Effectors;
 using selbevex.Helpers;
 using selbevex.Screens.Menus;
 using Microsoft.Xna.Framework;
@@ -48,25 +48,25 @@ namespace selbevex.Screens {
 
 			barTop = game.bottomEdge - (int)actualTop - statusBar;
 
-			SpriteBatchManager.StartBatch();
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, game.bottomEdge), Color.Black * (1 - (800.0f / actualTop)));
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, barTop, game.rightEdge, barHeight), Color.White * 0.8f * opacity);
+			Solids.SpriteBatchManager.StartBatch();
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, game.rightEdge, game.bottomEdge), Color.Black * (1 - (800.0f / actualTop)));
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, barTop, game.rightEdge, barHeight), Color.White * 0.8f * opacity);
 
 			int xOffset = 20;
 			int fs = 55;
 			Vector2 pos = new Vector2(xOffset, barTop + xOffset);
 
 			if (!game.MasterSong.UsingProAutomation) {
-				SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "'" + game.MasterSong.Name + "' by " + game.MasterSong.Author, pos, Color.Black * opacity);
+				Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "'" + game.MasterSong.Name + "' by " + game.MasterSong.Author, pos, Color.Black * opacity);
 
-				SpriteBatchManager.SpriteBatch.Draw(assets.XboxButtons.GetTexture(), pos + new Vector2(0, fs * 2), Xbox360Game4.XboxButtons.GetSource(Xbox360Game4.XboxButtons.ButtonTypes.LeftStick), Color.White * opacity, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 1.0f);
+				Solids.SpriteBatchManager.SpriteBatch.Draw(assets.XboxButtons.GetTexture(), pos + new Vector2(0, fs * 2), Xbox360Game4.XboxButtons.GetSource(Xbox360Game4.XboxButtons.ButtonTypes.LeftStick), Color.White * opacity, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 1.0f);
 
-				SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "Zoom: " + ((float)(sequencerScreen.HorizontalZoom * 100)).ToString("0.00") + "% x " + ((float)(sequencerScreen.VerticalZoom * 100)).ToString("0.00") + "%", pos + new Vector2(65, 8) + new Vector2(0, fs * 2), Color.Black * opacity);
+				Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "Zoom: " + ((float)(sequencerScreen.HorizontalZoom * 100)).ToString("0.00") + "% x " + ((float)(sequencerScreen.VerticalZoom * 100)).ToString("0.00") + "%", pos + new Vector2(65, 8) + new Vector2(0, fs * 2), Color.Black * opacity);
 
-				SpriteBatchManager.SpriteBatch.Draw(assets.XboxButtons.GetTexture(), pos + new Vector2(0, fs), Xbox360Game4.XboxButtons.GetSource(Xbox360Game4.XboxButtons.ButtonTypes.RightStick), Color.White * opacity, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 1.0f);
+				Solids.SpriteBatchManager.SpriteBatch.Draw(assets.XboxButtons.GetTexture(), pos + new Vector2(0, fs), Xbox360Game4.XboxButtons.GetSource(Xbox360Game4.XboxButtons.ButtonTypes.RightStick), Color.White * opacity, 0, Vector2.Zero, 0.5f, SpriteEffects.None, 1.0f);
 
 
-				SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "Scroll: " + sequencerScreen.XScrollOffset + "x" + sequencerScreen.YScrollOffset, pos + new Vector2(65, 8) + new Vector2(0, fs), Color.Black * opacity);
+				Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, "Scroll: " + sequencerScreen.XScrollOffset + "x" + sequencerScreen.YScrollOffset, pos + new Vector2(65, 8) + new Vector2(0, fs), Color.Black * opacity);
 			}
 			else {
 				if (channel != null) {
@@ -84,10 +84,10 @@ namespace selbevex.Screens {
 						if (selectedEffector == serializableEffectorShim)
 							alpha = 1.0f;
 						Rectangle titleBox = new Rectangle(xOffset + start, barTop + xOffset, width, 22);
-						SpriteBatchManager.SpriteBatch.Draw(game.pixel, newa, new Color(24, 24, 24, 128) * opacity * alpha);
-						SpriteBatchManager.SpriteBatch.Draw(game.pixel, titleBox, new Color(255, 0, 255, 128) * opacity * alpha);
-						SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, serializableEffectorShim.EffectorName, newa.ToVector2(), Color.Black * opacity * alpha, 0, Vector2.Zero, new Vector2(0.85f, 0.85f), SpriteEffects.None, 1.0f);
-						SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, serializableEffectorShim.EffectorName, newa.ToVector2() + new Vector2(1, 1), Color.White * opacity * alpha, 0, Vector2.Zero, new Vector2(0.85f, 0.85f), SpriteEffects.None, 1.0f);
+						Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, newa, new Color(24, 24, 24, 128) * opacity * alpha);
+						Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, titleBox, new Color(255, 0, 255, 128) * opacity * alpha);
+						Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, serializableEffectorShim.EffectorName, newa.ToVector2(), Color.Black * opacity * alpha, 0, Vector2.Zero, new Vector2(0.85f, 0.85f), SpriteEffects.None, 1.0f);
+						Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, serializableEffectorShim.EffectorName, newa.ToVector2() + new Vector2(1, 1), Color.White * opacity * alpha, 0, Vector2.Zero, new Vector2(0.85f, 0.85f), SpriteEffects.None, 1.0f);
 						int offX = 0;
 						int prm = 0;
 						foreach (var ef in paras) {
@@ -103,10 +103,10 @@ namespace selbevex.Screens {
 								selectedEffector = serializableEffectorShim;
 								selectedParam = prm;
 								modetoggle = true;
-								SpriteBatchManager.SpriteBatch.Draw(game.pixel, toggleb, Color.Black * 0.5f  * opacity);
+								Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, toggleb, Color.Black * 0.5f  * opacity);
 							}
 
-							ExtendSpriteBatch.Draw(SpriteBatchManager.SpriteBatch, toge, toggleb, Color.White * opacity * alpha);
+							ExtendSpriteBatch.Draw(Solids.SpriteBatchManager.SpriteBatch, toge, toggleb, Color.White * opacity * alpha);
 							Rectangle slider = new Rectangle(newa.X + offX + 20, newa.Y + 50, 30, 110);
 							int sizer = (int)(106 * lane.OverrideValue);
 							Rectangle bar = new Rectangle(newa.X + offX + 22, (newa.Y + 52) + (106 - sizer), 26, sizer);
@@ -129,13 +129,13 @@ namespace selbevex.Screens {
 								c = Color.Black;
 							}
 
-							SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, ef.Name, newa.ToVector2() + new Vector2(offX + 20, 50), Color.Black * opacity * alpha, (float)Math.PI / 2, Vector2.Zero, new Vector2(0.75f, 0.75f), SpriteEffects.None, 1.0f);
-							SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, ef.Name, newa.ToVector2() + new Vector2(offX + 19, 51), Color.White * opacity * alpha, (float)Math.PI / 2, Vector2.Zero, new Vector2(0.75f, 0.75f), SpriteEffects.None, 1.0f);
-							SpriteBatchManager.SpriteBatch.Draw(game.pixel, slider, c * opacity * alpha);
-							SpriteBatchManager.SpriteBatch.Draw(game.pixel, bar, Color.White * opacity * alpha);
+							Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, ef.Name, newa.ToVector2() + new Vector2(offX + 20, 50), Color.Black * opacity * alpha, (float)Math.PI / 2, Vector2.Zero, new Vector2(0.75f, 0.75f), SpriteEffects.None, 1.0f);
+							Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, ef.Name, newa.ToVector2() + new Vector2(offX + 19, 51), Color.White * opacity * alpha, (float)Math.PI / 2, Vector2.Zero, new Vector2(0.75f, 0.75f), SpriteEffects.None, 1.0f);
+							Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, slider, c * opacity * alpha);
+							Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, bar, Color.White * opacity * alpha);
 
 							if (selectedEffector == serializableEffectorShim && selectedParam == prm && !modetoggle) {
-								SpriteBatchManager.SpriteBatch.Draw(game.pixel, fakebar, Color.Green * 0.5f  * opacity * alpha);
+								Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, fakebar, Color.Green * 0.5f  * opacity * alpha);
 							}
 
 							offX += 60;
@@ -149,9 +149,9 @@ namespace selbevex.Screens {
 					if (addPanelRect.Contains(mp)) {
 						panelAlpha = 0.9f;
 					}
-					SpriteBatchManager.SpriteBatch.Draw(game.pixel, addPanelRect, panelColor * opacity  * panelAlpha);
+					Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, addPanelRect, panelColor * opacity  * panelAlpha);
 					Rectangle srcez = new Rectangle(addPanelRect.X + (addPanelRect.Width / 2) - 32, addPanelRect.Y + (addPanelRect.Height / 2) - 32, 64, 64);
-					ExtendSpriteBatch.Draw(SpriteBatchManager.SpriteBatch, assets.AddChannel, srcez,  Color.White * opacity * panelAlpha);
+					ExtendSpriteBatch.Draw(Solids.SpriteBatchManager.SpriteBatch, assets.AddChannel, srcez,  Color.White * opacity * panelAlpha);
 				}
 			}
 			if (mouseMode) {
@@ -160,10 +160,10 @@ namespace selbevex.Screens {
 				if (onBack.Contains(mp)) {
 					col = Color.Green;
 				}
-				SpriteBatchManager.SpriteBatch.Draw(game.pixel, onBack, col);
+				Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, onBack, col);
 			}
 
-			SpriteBatchManager.EndBatch();
+			Solids.SpriteBatchManager.EndBatch();
 
 			return false;
 		}

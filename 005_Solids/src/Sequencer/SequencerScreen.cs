@@ -117,11 +117,11 @@ namespace selbevex.Screens
 
                     Vector2 songAndBarPos = new Vector2(chas + currOffs * actualSliceWidth - scrollOffset, 10 + (((SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && MouseMode) && (Mode != SequencerMode.PlayBack)) ? (int)30 : 0));
 
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.textule, songAndBar, songAndBarPos, (x == CursX && Mode != SequencerMode.PlayBack) ? Color.Green : (x % 4 == 0) ? Color.White : Color.White * 0.4f);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, songAndBar, songAndBarPos, (x == CursX && Mode != SequencerMode.PlayBack) ? Color.Green : (x % 4 == 0) ? Color.White : Color.White * 0.4f);
 
                     if (game.UserSettings.SliceMarkers)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)(chas + currOffs * actualSliceWidth - scrollOffset), 40 + (((SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && MouseMode) && (Mode != SequencerMode.PlayBack)) ? (int)30 : 0), 1, game.bottomEdge), Color.White * 0.1f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)(chas + currOffs * actualSliceWidth - scrollOffset), 40 + (((SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && MouseMode) && (Mode != SequencerMode.PlayBack)) ? (int)30 : 0), 1, game.bottomEdge), Color.White * 0.1f);
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace selbevex.Screens
 
                         if (channel?.Color != (null))
                         {
-                            SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, channel.Color * 0.5f);
+                            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, channel.Color * 0.5f);
                         }
                     }
                 }
@@ -223,17 +223,17 @@ namespace selbevex.Screens
                 if (game.MasterSong.LaneHolders[CursY].Channel != null)
                 {
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.25f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.25f);
 
-                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, cursorRectangle, (Color.DarkGray) * 0.5f);
-                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, new Rectangle(cursorRectangle.X + 1, cursorRectangle.Y + 1, cursorRectangle.Width - 2, cursorRectangle.Height - 2), (Color.DarkGray) * 0.5f);
+                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, cursorRectangle, (Color.DarkGray) * 0.5f);
+                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, new Rectangle(cursorRectangle.X + 1, cursorRectangle.Y + 1, cursorRectangle.Width - 2, cursorRectangle.Height - 2), (Color.DarkGray) * 0.5f);
                 }
             }
 
             if (Mode == SequencerMode.AutomationEditor)
             {
-                var oldBlend = SpriteBatchManager.BlendState;
-                SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
+                var oldBlend = Solids.SpriteBatchManager.BlendState;
+                Solids.SpriteBatchManager.BlendState = BlendState.NonPremultiplied;
 
                 if (!MouseMode)
                 {
@@ -241,19 +241,19 @@ namespace selbevex.Screens
                     {
                         Rectangle cursorPosition = GetAutomationCursorRect(AutomationSelectStart.X - XScrollOffset, AutomationSelectStart.Xsub, AutomationSelectStart.Y - YScrollOffset, chas, actualSliceWidth, actualChannelHeight, channelGap);
 
-                        SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition, null, Color.Blue);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition, null, Color.Blue);
 
                         Rectangle cursorPosition2 = GetAutomationCursorRect(AutomationSelectEnd.X - XScrollOffset, AutomationSelectEnd.Xsub, AutomationSelectEnd.Y - YScrollOffset, chas, actualSliceWidth, actualChannelHeight, channelGap);
 
-                        SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition2, null, Color.Red);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition2, null, Color.Red);
                     }
                 }
 
                 Rectangle cursorPosition3 = GetAutomationCursorRect(CursX - XScrollOffset, cursXSubPos, CursY - YScrollOffset, chas, actualSliceWidth, actualChannelHeight, channelGap);
 
-                SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition3, null, Color.Purple);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(assets.AutomationCursor.GetTexture(), cursorPosition3, null, Color.Purple);
 
-                SpriteBatchManager.BlendState = oldBlend;
+                Solids.SpriteBatchManager.BlendState = oldBlend;
 
                 DrawAutomationLines(game, actualChannelHeight, channelGap, xScrollOffsetForDraw, actualSliceWidth, chas, CurrentAutomationEdit);
 
@@ -292,9 +292,9 @@ namespace selbevex.Screens
 
                                     if (!dragAreaMode)
                                     {
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, leftAutomationSliderRect, assets.AutoLineColor[CurrentAutomationEdit] * (hoveringLeftAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, leftAutomationSliderRect, assets.AutoLineColor[CurrentAutomationEdit] * (hoveringLeftAutomation ? 0.95f : 0.5f));
 
-                                        ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, leftAutomationSliderRect, Color.White * (hoveringLeftAutomation ? 0.95f : 0.5f));
+                                        ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, leftAutomationSliderRect, Color.White * (hoveringLeftAutomation ? 0.95f : 0.5f));
 
                                         //This is the inverse of the start value
                                         float heightPer = 1f - GetVirtualizedAutomation(AutomationSelectStart.VirtualizedX, AutomationSelectStartChannel, CurrentAutomationEdit, game.MasterSong).Start;
@@ -304,24 +304,24 @@ namespace selbevex.Screens
                                         //Get Height of box
                                         int height = (int)(leftAutomationSliderRect.Height * autoValue);
 
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(leftAutomationSliderRect.X + 4, leftAutomationSliderRect.Bottom - height, 24, (int)(leftAutomationSliderRect.Height * autoValue)), Color.Purple * (hoveringLeftAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(leftAutomationSliderRect.X + 4, leftAutomationSliderRect.Bottom - height, 24, (int)(leftAutomationSliderRect.Height * autoValue)), Color.Purple * (hoveringLeftAutomation ? 0.95f : 0.5f));
 
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(leftAutomationSliderRect.X, leftAutomationSliderRect.Y + (int)(leftAutomationSliderRect.Height * heightPer), 32, 2), Color.White * (hoveringLeftAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(leftAutomationSliderRect.X, leftAutomationSliderRect.Y + (int)(leftAutomationSliderRect.Height * heightPer), 32, 2), Color.White * (hoveringLeftAutomation ? 0.95f : 0.5f));
 
                                         //---------------------------------------------
                                         //Right Block
                                         //---------------------------------------------
 
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, rightAutomationSliderRect, assets.AutoLineColor[CurrentAutomationEdit] * (hoveringRightAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, rightAutomationSliderRect, assets.AutoLineColor[CurrentAutomationEdit] * (hoveringRightAutomation ? 0.95f : 0.5f));
 
-                                        ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, rightAutomationSliderRect, Color.White * (hoveringRightAutomation ? 0.95f : 0.5f));
+                                        ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, rightAutomationSliderRect, Color.White * (hoveringRightAutomation ? 0.95f : 0.5f));
 
                                         float heightPer2 = 1f - GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX - 1, AutomationSelectStartChannel, CurrentAutomationEdit, game.MasterSong).End;
                                         float autoValue2 = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX - 1, AutomationSelectStartChannel, CurrentAutomationEdit, game.MasterSong).AmpEnd;
 
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(rightAutomationSliderRect.X + 4, rightAutomationSliderRect.Bottom - (int)(rightAutomationSliderRect.Height * autoValue2), 24, (int)(rightAutomationSliderRect.Height * autoValue2)), Color.Purple * (hoveringRightAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(rightAutomationSliderRect.X + 4, rightAutomationSliderRect.Bottom - (int)(rightAutomationSliderRect.Height * autoValue2), 24, (int)(rightAutomationSliderRect.Height * autoValue2)), Color.Purple * (hoveringRightAutomation ? 0.95f : 0.5f));
 
-                                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(rightAutomationSliderRect.X, rightAutomationSliderRect.Y + (int)(rightAutomationSliderRect.Height * heightPer2), 32, 2), Color.White * (hoveringRightAutomation ? 0.95f : 0.5f));
+                                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(rightAutomationSliderRect.X, rightAutomationSliderRect.Y + (int)(rightAutomationSliderRect.Height * heightPer2), 32, 2), Color.White * (hoveringRightAutomation ? 0.95f : 0.5f));
                                     }
 
                                 }
@@ -331,7 +331,7 @@ namespace selbevex.Screens
                     }
                 }
 
-                SpriteBatchManager.RestartBatch();
+                Solids.SpriteBatchManager.RestartBatch();
 
             }
 
@@ -344,7 +344,7 @@ namespace selbevex.Screens
             {
 
                 //Render playback line!
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(currXPositionOnScreen - 1, 0, 3, game.bottomEdge), Color.Red);
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(currXPositionOnScreen - 1, 0, 3, game.bottomEdge), Color.Red);
             }
 
             DrawChannelHeaders(game, actualChannelHeight, chas, channelGap);
@@ -391,17 +391,17 @@ namespace selbevex.Screens
 
                     if (Mode == SequencerMode.AutomationEditor)
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, left, Color.Black * 0.5f);
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, right, Color.Black * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, left, Color.Black * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, right, Color.Black * 0.5f);
 
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, upper, Color.Black * 0.5f);
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, lower, Color.Black * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, upper, Color.Black * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, lower, Color.Black * 0.5f);
 
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, Color.DarkBlue * 0.4f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, Color.DarkBlue * 0.4f);
                     }
                     else
                     {
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, Color.Gray * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, automationRect, Color.Gray * 0.5f);
                     }
                 }
             }

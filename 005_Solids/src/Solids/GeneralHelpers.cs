@@ -26,8 +26,14 @@ namespace selbevex.Helpers
             return DateTime.Now - input > time;
         }
 
-        public static void OpenBrowser(string url)
+        public static void OpenBrowser(this string url)
         {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        }
+
+        public static Microsoft.Xna.Framework.Graphics.Texture2D FromFileName(this string fileName)
+        {
+            return TextureHelpers.FromFileName(PathHelper.FixPath(fileName));
         }
     }
 }

@@ -273,7 +273,7 @@ namespace SolmeTro
         {
             var packName = GetPackFileName(fullPath.FixPath());
             if (packName == null)
-                return Directory.GetDirectories(fullPath).ToList();
+                return Directory.GetDirectories(PathHelper.FixPath(fullPath)).ToList();
             else
             {
                 var packless = GetPacklessFileName(fullPath);
@@ -294,7 +294,7 @@ namespace SolmeTro
             string fp = fullPath.ToLower().Replace("\\", "/");
             var packName = GetPackFileName(fullPath);
             if (packName == null)
-                return Directory.GetFiles(fullPath).ToList();
+                return Directory.GetFiles(PathHelper.FixPath(fullPath)).ToList();
             else
             {
                 var packless = GetPacklessFileName(fullPath);
@@ -308,7 +308,7 @@ namespace SolmeTro
         {
             var packName = GetPackFileName(fullPath);
             if (packName == null)
-                return File.Exists(fullPath);
+                return File.Exists(PathHelper.FixPath(fullPath));
             else
             {
                 var packless = GetPacklessFileName(fullPath);
@@ -334,7 +334,7 @@ namespace SolmeTro
                 var packName = GetPackFileName(fullPath);
                 if (packName == null)
                 {
-                    return File.ReadAllBytes(fullPath);
+                    return File.ReadAllBytes(PathHelper.FixPath(fullPath));
                 }
                 else
                 {

@@ -66,6 +66,9 @@ namespace selbevex
 
         public bool UsingProAutomation { get; set; }
 
+        [JsonIgnore]
+        public Dictionary<string, Guid> GlobalHashes { get; set; } = new Dictionary<string, Guid>();
+
         private IPitchEngine pitchEngine;
 
         [JsonIgnore]

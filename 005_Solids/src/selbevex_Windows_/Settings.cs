@@ -48,6 +48,7 @@ namespace selbevex
         public selbevex.Screens.SequencerScreen.VizDisplayMode VizMode { get; set; }
         public static DateTime? LastYoutubeUpload { get; set; }
         public bool PreloadLoops { get; set; }
+        public bool SmartBounce { get; set; }
         public string AudioDriver { get; set; }
         public int VolumeRampMode = 1;
 

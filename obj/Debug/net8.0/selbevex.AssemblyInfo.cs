@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("selbevex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("3.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("3.0.0+216b5eaa8024b1f2135178343f0dbf80bf97ae52")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("3.0.0+4b194c9ab86992b5eb6ccf976d992b0cc371409a")]
 [assembly: System.Reflection.AssemblyProductAttribute("selbevex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("selbevex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("3.0.0.0")]

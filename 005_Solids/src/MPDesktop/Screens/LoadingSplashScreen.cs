@@ -163,7 +163,7 @@ namespace selbevex.Screens
             {
                 started = DateTime.Now;
             }
-            var w = game.rightEdge;
+            var w = (float)game.rightEdge;
             var h = (0.75f * game.rightEdge);
             if (h > game.bottomEdge)
             {

@@ -117,10 +117,10 @@ namespace selbevex.Screens
                 game.GraphicsDevice.SetRenderTarget((RenderTarget2D)backgroundImageBlurred);
                 game.GraphicsDevice.Clear(Color.Transparent);
 
-                SpriteBatchManager.StartBatch();
-                SpriteBatchManager.SpriteBatch.Draw(dialogParams.BodyImage, new Rectangle(0,0,backgroundImageBlurred.Width,backgroundImageBlurred.Height), Color.White);
+                Solids.SpriteBatchManager.StartBatch();
+                Solids.SpriteBatchManager.SpriteBatch.Draw(dialogParams.BodyImage, new Rectangle(0,0,backgroundImageBlurred.Width,backgroundImageBlurred.Height), Color.White);
 
-                SpriteBatchManager.EndBatch();
+                Solids.SpriteBatchManager.EndBatch();
                 game.GraphicsDevice.SetRenderTarget(null);
             }
             if (bodyTextTexture == null)
@@ -159,24 +159,24 @@ namespace selbevex.Screens
                         }
                         game.GraphicsDevice.Clear(Color.Transparent);
 
-                        SpriteBatchManager.StartBatch();
+                        Solids.SpriteBatchManager.StartBatch();
 
                         if (j==0)
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Gamepad", Vector2.One, Color.Black);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Gamepad", Vector2.One, Color.Black);
                         if (j == 1)
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Keyboard", Vector2.One, Color.Black);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Keyboard", Vector2.One, Color.Black);
                         if(j==2)
-                            SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Mouse", Vector2.One, Color.Black);
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.largeText, "Mouse", Vector2.One, Color.Black);
 
                         for (int i = 1; i < dialogParams.ControlsList.Count; i++)
                         {
                             odd = !odd;
                             if (odd)
-                                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, height * i, 940, height), Color.Black * 0.5f);
+                                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, height * i, 940, height), Color.Black * 0.5f);
 
                             var x = dialogParams.ControlsList[i];
 
-                            SpriteBatchManager.SpriteBatch.DrawString(
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(
                                 assets.esfont, 
                                 x.Action, 
                                 new Vector2(10f, i * height + 4), Color.Black);
@@ -250,13 +250,13 @@ namespace selbevex.Screens
                             }
 
 
-                            SpriteBatchManager.SpriteBatch.DrawString(
+                            Solids.SpriteBatchManager.SpriteBatch.DrawString(
                                 assets.esfont, 
                                 Helpers.DrawingHelper.WordWrap(x.Desc, assets.esfont, 400),
                                 new Vector2(520, i * height + 4), Color.Black);
 
                         }
-                        SpriteBatchManager.EndBatch();
+                        Solids.SpriteBatchManager.EndBatch();
 
                         game.GraphicsDevice.SetRenderTarget(null);
                     }
@@ -274,11 +274,11 @@ namespace selbevex.Screens
                     game.GraphicsDevice.SetRenderTarget(bodyTextTexture);
                     game.GraphicsDevice.Clear(Color.Transparent);
 
-                    SpriteBatchManager.StartBatch();
+                    Solids.SpriteBatchManager.StartBatch();
 
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, wrappedText, Vector2.Zero, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, wrappedText, Vector2.Zero, Color.Black);
 
-                    SpriteBatchManager.EndBatch();
+                    Solids.SpriteBatchManager.EndBatch();
                     game.GraphicsDevice.SetRenderTarget(null);
                 }
             }
@@ -353,8 +353,8 @@ namespace selbevex.Screens
 
             bodyTextWindowHeight = (dialogRectangle.Height - 90 - 45-20);
 
-            SpriteBatchManager.StartBatch();
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0,0,game.rightEdge, game.bottomEdge),Color.Black*0.9f);
+            Solids.SpriteBatchManager.StartBatch();
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0,0,game.rightEdge, game.bottomEdge),Color.Black*0.9f);
 
             if (dialogParams.UseBodyImageAsBackground && dialogParams.BodyImage != null)
             {
@@ -384,14 +384,14 @@ namespace selbevex.Screens
                         ucutY = (int)(ucutX * dialogRatio);
                     }
                 }
-                SpriteBatchManager.SpriteBatch.Draw(backgroundImageBlurred, dialogRectangle,
+                Solids.SpriteBatchManager.SpriteBatch.Draw(backgroundImageBlurred, dialogRectangle,
                     new Rectangle(0,0,ucutX,ucutY), Color.White * 0.9f);
             }
 
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, dialogRectangle, Color.White * 0.8f);
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel,
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, dialogRectangle, Color.White * 0.8f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel,
                 new Rectangle(dialogRectangle.X, dialogRectangle.Y, dialogRectangle.Width, 45), Color.Purple * 0.8f);
-            SpriteBatchManager.SpriteBatch.DrawString(assets.largeText,dialogParams.Title,
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.largeText,dialogParams.Title,
                 new Vector2(dialogRectangle.X + 12, dialogRectangle.Y + 2), Color.White);
 
             if (bodyTextTexture2 == null || ((DateTime.Now.Second / 5) % 3) == 0)
@@ -411,8 +411,8 @@ namespace selbevex.Screens
                 alpha3 = MathHelper.Lerp(alpha3, 0f, 0.1f);
 
 
-            SpriteBatchManager.SamplerState = SamplerState.LinearClamp;
-                SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture,
+            Solids.SpriteBatchManager.SamplerState = SamplerState.LinearClamp;
+                Solids.SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture,
                 new Rectangle(dialogRectangle.X+12,bodyTextHeight+dialogRectangle.Y + 65,
                   bodyTextTexture.Width, bodyTextWindowHeight),
                   new Rectangle(0,bodyTextWindowScrollTop, bodyTextTexture.Width, bodyTextWindowHeight),
@@ -420,12 +420,12 @@ namespace selbevex.Screens
 
             if (bodyTextTexture2 != null)
             {
-                SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture2,
+                Solids.SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture2,
                    new Rectangle(dialogRectangle.X + 12, bodyTextHeight + dialogRectangle.Y + 65,
                      bodyTextTexture.Width, bodyTextWindowHeight),
                      new Rectangle(0, bodyTextWindowScrollTop, bodyTextTexture.Width, bodyTextWindowHeight),
                      Color.White * alpha2);
-                SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture3,
+                Solids.SpriteBatchManager.SpriteBatch.Draw(bodyTextTexture3,
                     new Rectangle(dialogRectangle.X + 12, bodyTextHeight + dialogRectangle.Y + 65,
                       bodyTextTexture.Width, bodyTextWindowHeight),
                       new Rectangle(0, bodyTextWindowScrollTop, bodyTextTexture.Width, bodyTextWindowHeight),
@@ -453,7 +453,7 @@ namespace selbevex.Screens
                 int scrollAreaHeight = bodyTextWindowHeight - scrollHeight;
 
                 int scrollOffset = (int)(scrollAreaHeight * scrollPercentage);
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel,new Rectangle(
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel,new Rectangle(
                     dialogRectangle.X+ dialogRectangle.Width-14,
                     bodyTextHeight + dialogRectangle.Y + 65 + scrollOffset,8,scrollHeight),
 
@@ -463,12 +463,12 @@ namespace selbevex.Screens
             //draw bodyimage after if scrollwidget was being drawn, otherwise it just draws over it.
             if (dialogParams.BodyImage != null )
             {
-                SpriteBatchManager.SpriteBatch.Draw(dialogParams.BodyImage,
+                Solids.SpriteBatchManager.SpriteBatch.Draw(dialogParams.BodyImage,
                 new Rectangle(dialogRectangle.X + (dialogRectangle.Width / 2) - bodyTextWidth / 2, dialogRectangle.Y + 65, bodyTextWidth, bodyTextHeight),
                 Color.White);
             }
 
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(
                 dialogRectangle.X,
                 dialogRectangle.Bottom-90,
                 dialogRectangle.Width,90),Color.Black*0.6f);
@@ -497,8 +497,8 @@ namespace selbevex.Screens
                     dialogRectangle.Right - 10 - (dialogRectangle.Width / 4), dialogRectangle.Bottom-80,
                     dialogRectangle.Width / 4, 70);
 
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel,cancelPosition,Color.Red*n);
-                SpriteBatchManager.SpriteBatch.DrawString(assets.textule, cancelText,
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel,cancelPosition,Color.Red*n);
+                Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, cancelText,
                     new Vector2(cancelPosition.X + cancelPosition.Width/2 - assets.textule.MeasureString(cancelText).X/2
                     , dialogRectangle.Bottom-60),Color.White*n);
 
@@ -513,20 +513,20 @@ namespace selbevex.Screens
                dialogRectangle.Right - 10 - (dialogRectangle.Width / 4) - anotherOffset, dialogRectangle.Bottom - 80,
                dialogRectangle.Width / 4, 70);
 
-            SpriteBatchManager.SpriteBatch.Draw(game.pixel, okayPosition, Color.Green * m);
-            SpriteBatchManager.SpriteBatch.DrawString(assets.textule, okButtonText,
+            Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, okayPosition, Color.Green * m);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.textule, okButtonText,
                     new Vector2(okayPosition.X + okayPosition.Width / 2 - assets.textule.MeasureString(okButtonText).X / 2
                     , dialogRectangle.Bottom - 60), Color.White * m);
             if(!buttonsActive && !mouseActive)
             {
-                SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(
+                Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(
                                            dialogRectangle.X,
                                             dialogRectangle.Bottom - 90,
                                            dialogRectangle.Width, 90), Color.White * 0.5f);
             }
             if(dialogParams.StringOkayAction != null)
             {
-                ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch,
+                ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch,
                         new Rectangle(
                             dialogRectangle.X + 30,
                             (dialogRectangle.Y + dialogRectangle.Height / 2) ,
@@ -534,12 +534,12 @@ namespace selbevex.Screens
 
                 if (!buttonsActive)
                 {
-                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch,
+                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch,
                         new Rectangle(
                             dialogRectangle.X + 30 - 1,
                             (dialogRectangle.Y + dialogRectangle.Height / 2) - 1,
                             dialogRectangle.Width - 60 + 2, 55 + 2), Color.Green);
-                    ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch,
+                    ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch,
                             new Rectangle(
                                 dialogRectangle.X + 30 - 2,
                                 (dialogRectangle.Y + dialogRectangle.Height / 2) - 2,
@@ -549,14 +549,14 @@ namespace selbevex.Screens
                 {
                     if (!string.IsNullOrWhiteSpace(dialogParams.StringPlaceHolder))
                     { 
-                        SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont,
+                        Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont,
                             dialogParams.StringPlaceHolder,
                         new Vector2(dialogRectangle.X + 30,
                             (dialogRectangle.Y + dialogRectangle.Height / 2)) - new Vector2(0, 0)+new Vector2(5,13),Color.Black*0.5f);
                     }
                 }
                 else
-                    SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, textEntry,
+                    Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.TextEntryFont, textEntry,
                         new Vector2(dialogRectangle.X + 30,
                             (dialogRectangle.Y + dialogRectangle.Height / 2)) - new Vector2(0,0)+new Vector2(5, 13) , Color.Black);
 
@@ -567,11 +567,11 @@ namespace selbevex.Screens
                         dialogRectangle.Y + dialogRectangle.Height / 2 +8,
                          1, 40);
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursor, Color.Black);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursor, Color.Black);
                 }
             }
 
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
 
             return false;
         }

@@ -191,13 +191,13 @@ namespace selbevex.Screens
 		{
 			var spriteFont = assets.esfont;
 			mixerWidth = ((int)(SelbevexCoreGame.GameShortCut.rightEdge / 2f - position.X)) + 100;
-			SpriteBatchManager.StartBatch(BlendState.NonPremultiplied, SamplerState.PointWrap);
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)position.X, 0, game.rightEdge - (int)(position.X), game.bottomEdge), null, Color.Black * 0.75f);
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, (int)position.X, (int)position.Y), null, Color.Black * 0.75f);
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)position.X, (int)position.Y, mixerWidth, mixerHeight + 30), null, Color.Black);
+			Solids.SpriteBatchManager.StartBatch(BlendState.NonPremultiplied, SamplerState.PointWrap);
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)position.X, 0, game.rightEdge - (int)(position.X), game.bottomEdge), null, Color.Black * 0.75f);
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0, 0, (int)position.X, (int)position.Y), null, Color.Black * 0.75f);
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle((int)position.X, (int)position.Y, mixerWidth, mixerHeight + 30), null, Color.Black);
 			var tex = game.Assets.RepeatingTexture.GetTexture();
 			if (tex != null)
-				SpriteBatchManager.SpriteBatch.Draw(tex, new Rectangle((int)position.X, (int)position.Y, mixerWidth, mixerHeight + 30), new Rectangle((int)position.X,(int)position.Y,mixerWidth,mixerHeight+30), Color.White * 0.5f);
+				Solids.SpriteBatchManager.SpriteBatch.Draw(tex, new Rectangle((int)position.X, (int)position.Y, mixerWidth, mixerHeight + 30), new Rectangle((int)position.X,(int)position.Y,mixerWidth,mixerHeight+30), Color.White * 0.5f);
 			var vol = (channel.Mixer * 100).ToString("0.00") + "%";
 			 scale = 1;
 			 ct = 0;
@@ -207,9 +207,9 @@ namespace selbevex.Screens
 
 			Rectangle volFull = new Rectangle((int)position.X + padding, (int)position.Y + mixerHeight, (int)((mixerWidth - padding) * channel.Mixer), (30 - padding));
 			Rectangle volEmpty = new Rectangle((int)position.X + padding, (int)position.Y + mixerHeight, (mixerWidth - padding), (30 - padding));
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, volEmpty, Color.Green * 0.2f);
-			SpriteBatchManager.SpriteBatch.Draw(game.pixel, volFull, Color.Green * 0.7f);
-			SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "Right stick: Volume = " + vol, new Vector2(position.X + padding, position.Y + mixerHeight), Color.White);
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, volEmpty, Color.Green * 0.2f);
+			Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, volFull, Color.Green * 0.7f);
+			Solids.SpriteBatchManager.SpriteBatch.DrawString(assets.esfont, "Right stick: Volume = " + vol, new Vector2(position.X + padding, position.Y + mixerHeight), Color.White);
 
 			foreach (var pairs in mixerButtons)
 			{
@@ -228,17 +228,17 @@ namespace selbevex.Screens
 						Vector2 textPos;
 						if (sequencerScreen.MixerRow == ct && sequencerScreen.MixerCol == i)
 						{
-							SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, mButton.HighlightColor);
-							ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, button, Color.DarkGreen);
+							Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, mButton.HighlightColor);
+							ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, button, Color.DarkGreen);
 							Rectangle button2 = new Rectangle(button.X + 1, button.Y + 1, button.Width - 2, button.Height - 2);
-							ExtendSpriteBatch.DrawBox(SpriteBatchManager.SpriteBatch, button2, Color.DarkGreen);
+							ExtendSpriteBatch.DrawBox(Solids.SpriteBatchManager.SpriteBatch, button2, Color.DarkGreen);
 						}
 						else
 						{
 							if (tex != null)
 							{
-								SpriteBatchManager.SpriteBatch.Draw(tex, button, new Rectangle(button.X,button.Y,button.Width,button.Height), Color.White);
-								SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, mButton.HighlightColor * 0.5f);
+								Solids.SpriteBatchManager.SpriteBatch.Draw(tex, button, new Rectangle(button.X,button.Y,button.Width,button.Height), Color.White);
+								Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, mButton.HighlightColor * 0.5f);
 							}
 						}
 						textPos = new Vector2(button.X + button.Width / 2 - measure.X / 2, button.Y + button.Height / 2 - measure.Y / 2);
@@ -248,21 +248,21 @@ namespace selbevex.Screens
 							{
 								if (lx != 0 || ly != 0)
 								{
-									SpriteBatchManager.SpriteBatch.DrawString(spriteFont, mButton.Text, textPos, Color.White * 0.15f, 0, Vector2.Zero, scale, SpriteEffects.None, 1);
+									Solids.SpriteBatchManager.SpriteBatch.DrawString(spriteFont, mButton.Text, textPos, Color.White * 0.15f, 0, Vector2.Zero, scale, SpriteEffects.None, 1);
 								}
 							}
 						}
-						SpriteBatchManager.SpriteBatch.DrawString(spriteFont, mButton.Text, textPos, mButton.TextColor, 0, Vector2.Zero, scale, SpriteEffects.None, 1);
+						Solids.SpriteBatchManager.SpriteBatch.DrawString(spriteFont, mButton.Text, textPos, mButton.TextColor, 0, Vector2.Zero, scale, SpriteEffects.None, 1);
 						if (!mButton.Enabled)
 						{
-							SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, Color.Black * 0.75f);
+							Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, button, Color.Black * 0.75f);
 						}
 					}
 				}
 				ct++;
 			}
 			
-			SpriteBatchManager.EndBatch();
+			Solids.SpriteBatchManager.EndBatch();
 			return killMe;
 		}
 

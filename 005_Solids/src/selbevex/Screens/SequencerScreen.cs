@@ -18,8 +18,8 @@ namespace selbevex.Screens
     {
         public void DrawViz(SelbevexCoreGame game, ColouredLinePointList playbackLines, VizDisplayMode vizDisplay)
         {
-            SpriteBatchManager.EndBatch();
-            var gd = SpriteBatchManager.SpriteBatch.GraphicsDevice;
+            Solids.SpriteBatchManager.EndBatch();
+            var gd = Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice;
             timeStated = game.AudioCore.PlaybackStartedTime;
 
             int rightEdge = game.rightEdge;
@@ -53,9 +53,9 @@ namespace selbevex.Screens
 
             }
 
-            SpriteBatchManager.StartBatch();
-            SpriteBatchManager.SpriteBatch.Draw(vizbg, new Rectangle(0, 0, rightEdge, bottomEdge), Color.White * overideFadeOpacity);
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.StartBatch();
+            Solids.SpriteBatchManager.SpriteBatch.Draw(vizbg, new Rectangle(0, 0, rightEdge, bottomEdge), Color.White * overideFadeOpacity);
+            Solids.SpriteBatchManager.EndBatch();
 
 
             flp = lp > flp ? lp : MathHelper.Lerp(flp, 0, 0.01f);
@@ -63,7 +63,7 @@ namespace selbevex.Screens
             DrawViz2( (VizDisplayMode)zero, DateTimeNow, rightEdge, bottomEdge,  lp);
             DrawViz2( (VizDisplayMode)zero, DateTime.Now, game.rightEdge, game.bottomEdge,  lp);
             
-            SpriteBatchManager.StartBatch();
+            Solids.SpriteBatchManager.StartBatch();
         }
 
         public void PreDrawVis(SelbevexCoreGame game, ColouredLinePointList playbackLines, float lp, VizDisplayMode vizDisplay, DateTime DateTimeNow, int rightEdge, int bottomEdge)
@@ -88,11 +88,11 @@ namespace selbevex.Screens
             vizRTToggle = !vizRTToggle;
 
 
-            SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(vizRTToggle ? previousViz1 : previousViz2);
-            SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
+            Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(vizRTToggle ? previousViz1 : previousViz2);
+            Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
 
-            SpriteBatchManager.StartBatch(BlendState.Opaque, SamplerState.LinearClamp);
-            SpriteBatchManager.SpriteBatch.Draw(
+            Solids.SpriteBatchManager.StartBatch(BlendState.Opaque, SamplerState.LinearClamp);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(
                 vizRTToggle ? previousViz2 : previousViz1,
                 new Vector2(rightEdge / 2f, bottomEdge / 2f),
                 null,
@@ -118,7 +118,7 @@ namespace selbevex.Screens
                 }
 
             }
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
         }
         public void PreDrawVis(SelbevexCoreGame game, ColouredLinePointList playbackLines, float lp, VizDisplayMode vizDisplay, double slicesPlayed, int rightEdge, int bottomEdge)
         {
@@ -147,11 +147,11 @@ namespace selbevex.Screens
             vizRTToggle = !vizRTToggle;
 
 
-            SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(vizRTToggle ? previousViz1 : previousViz2);
-            SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
+            Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(vizRTToggle ? previousViz1 : previousViz2);
+            Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
 
-            SpriteBatchManager.StartBatch(BlendState.Opaque, null);
-            SpriteBatchManager.SpriteBatch.Draw(
+            Solids.SpriteBatchManager.StartBatch(BlendState.Opaque, null);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(
                 vizRTToggle ? previousViz2 : previousViz1,
                 new Vector2(rightEdge / 2f, bottomEdge / 2f),
                 null,
@@ -172,7 +172,7 @@ namespace selbevex.Screens
                 }
 
             }
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
         }
 
 
@@ -318,16 +318,16 @@ namespace selbevex.Screens
             var tt = SelbevexCoreGame.GameShortCut.Assets.uberlargeText;
             var sf = SelbevexCoreGame.GameShortCut.Assets.esfont;
             var chanCol = new Color(lp, 1f - lp, 0);
-            SpriteBatchManager.StartBatch(BlendState.NonPremultiplied, null);
-            SpriteBatchManager.SpriteBatch.Draw(vizRTToggle ? previousViz2 : previousViz1, Vector2.Zero, null, Color.White * 0.7f, 0f, Vector2.Zero, 1f, SpriteEffects.None, 1f);
+            Solids.SpriteBatchManager.StartBatch(BlendState.NonPremultiplied, null);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(vizRTToggle ? previousViz2 : previousViz1, Vector2.Zero, null, Color.White * 0.7f, 0f, Vector2.Zero, 1f, SpriteEffects.None, 1f);
             var t1 = (DateTimeNow - timeStated).TotalMilliseconds % SongLengthTimeSpan.TotalMilliseconds;
             var yyy = DateTimeNow - timeStated;
 
-            SpriteBatchManager.SpriteBatch.Draw(SelbevexCoreGame.GameShortCut.pixel, new Rectangle(0, bottomEdge - 20, (int)(rightEdge * (t1 / (float)SongLengthTimeSpan.TotalMilliseconds)), 20), Color.Black * 0.8f);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(SelbevexCoreGame.GameShortCut.pixel, new Rectangle(0, bottomEdge - 20, (int)(rightEdge * (t1 / (float)SongLengthTimeSpan.TotalMilliseconds)), 20), Color.Black * 0.8f);
             var timing = yyy.ToString(@"mm\:ss") + " / " + SongLengthTimeSpan.ToString(@"mm\:ss");
             var ms = sf.MeasureString(timing);
 
-            SpriteBatchManager.SpriteBatch.DrawString(sf, timing,
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(sf, timing,
                 new Vector2((int)((rightEdge * (t1 / (float)SongLengthTimeSpan.TotalMilliseconds)) - ms.X - 5), bottomEdge - 23), Color.White * 0.5f);
 
 
@@ -340,7 +340,7 @@ namespace selbevex.Screens
             var circPlaybackLinesWaveForms = ToCircular(wfplaybackLines, slicesPlayed, 0.7f);
 
 
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
 
             List<VertexPositionColor> list = new List<VertexPositionColor>();
             for (int i = 0; i < circPlaybackLines.Points.Count - 1; i++)
@@ -356,7 +356,7 @@ namespace selbevex.Screens
 
             if (basicEffect == null)
             {
-                basicEffect = new BasicEffect(SpriteBatchManager.SpriteBatch.GraphicsDevice);
+                basicEffect = new BasicEffect(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice);
                 basicEffect.World = Matrix.CreateOrthographicOffCenter(0, 1, 1, 0, 0, 1);
                 basicEffect.LightingEnabled = false;
                 basicEffect.VertexColorEnabled = true;
@@ -365,7 +365,7 @@ namespace selbevex.Screens
             foreach (EffectPass pass in basicEffect.CurrentTechnique.Passes)
             {
                 pass.Apply();
-                SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives<VertexPositionColor>(PrimitiveType.TriangleList, list.ToArray(), 0, list.Count() / 3);
+                Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives<VertexPositionColor>(PrimitiveType.TriangleList, list.ToArray(), 0, list.Count() / 3);
             }
 
             list = new List<VertexPositionColor>();
@@ -382,10 +382,10 @@ namespace selbevex.Screens
             foreach (EffectPass pass in basicEffect.CurrentTechnique.Passes)
             {
                 pass.Apply();
-                SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives<VertexPositionColor>(PrimitiveType.TriangleList, list.ToArray(), 0, list.Count() / 3);
+                Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives<VertexPositionColor>(PrimitiveType.TriangleList, list.ToArray(), 0, list.Count() / 3);
             }
 
-            SpriteBatchManager.StartBatch(BlendState.AlphaBlend, SamplerState.PointWrap);
+            Solids.SpriteBatchManager.StartBatch(BlendState.AlphaBlend, SamplerState.PointWrap);
 
             int mostL = 100;
             var meaU = tt.MeasureString(SelbevexCoreGame.GameShortCut.MasterSong.Author);
@@ -398,13 +398,13 @@ namespace selbevex.Screens
             }
 
 
-            SpriteBatchManager.SpriteBatch.Draw(SelbevexCoreGame.GameShortCut.pixel, new Rectangle(0, bottomEdge - 170, mostL + 50, 140), Color.Black * 0.8F);
-            SpriteBatchManager.SpriteBatch.DrawString(tt, SelbevexCoreGame.GameShortCut.MasterSong.Author, new Vector2(20, bottomEdge - 160), Color.Purple);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(SelbevexCoreGame.GameShortCut.pixel, new Rectangle(0, bottomEdge - 170, mostL + 50, 140), Color.Black * 0.8F);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(tt, SelbevexCoreGame.GameShortCut.MasterSong.Author, new Vector2(20, bottomEdge - 160), Color.Purple);
 
-            SpriteBatchManager.SpriteBatch.DrawString(tt, SelbevexCoreGame.GameShortCut.MasterSong.Name, new Vector2(20, bottomEdge - 90), Color.White);
-            SpriteBatchManager.SpriteBatch.Draw(tinyLogo, new Vector2(rightEdge - 276, bottomEdge - 110), Color.White);
+            Solids.SpriteBatchManager.SpriteBatch.DrawString(tt, SelbevexCoreGame.GameShortCut.MasterSong.Name, new Vector2(20, bottomEdge - 90), Color.White);
+            Solids.SpriteBatchManager.SpriteBatch.Draw(tinyLogo, new Vector2(rightEdge - 276, bottomEdge - 110), Color.White);
 
-            SpriteBatchManager.EndBatch();
+            Solids.SpriteBatchManager.EndBatch();
         }
 
         public void CloudSaveAs(SelbevexCoreGame game, string path)
@@ -496,7 +496,7 @@ namespace selbevex.Screens
                              (int)(proLanesSelectionWidth * actualSliceWidth / 4),
                              (int)chanHeight);
 
-                        SpriteBatchManager.SpriteBatch.Draw(game.pixel, rec, Color.CornflowerBlue * 0.5f);
+                        Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, rec, Color.CornflowerBlue * 0.5f);
                     }
             }
 
@@ -513,7 +513,7 @@ namespace selbevex.Screens
                         2,
                         (int)chanHeight);
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRec, Color.White);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRec, Color.White);
 
                     // Value marker
                     var cursorCenter = cursorRec.ToVector2() + new Vector2(0, (1 - ySubPos) * chanHeight);
@@ -523,7 +523,7 @@ namespace selbevex.Screens
                         21,
                         2);
 
-                    SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRecS, Color.White);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, cursorRecS, Color.White);
                 }
             }
         }

@@ -198,7 +198,7 @@ namespace selbevex
             {
                 Text = "Loading Loops",
                 MaxValue = loopsToLoad.Count,
-                Texture = GameStack.UX.AlertTypes.disk
+                Texture = AlertTypes.disk
             })
             {
                 var c = 0;
@@ -513,7 +513,7 @@ namespace selbevex
                                 if (SelbevexPackFormatFileSystem.FileExists("c\\artistInfo\\" + aa + ".png"))
                                 {
                                     pm.ArtistImage = Texture2D.FromStream(game.GraphicsDevice,
-                                        File.OpenRead("c\\artistInfo\\" + aa + ".png"));
+                                        File.OpenRead(PathHelper.FixPath("c\\artistInfo\\" + aa + ".png")));
                                     artists.Add(aa, pm.ArtistImage);
                                 }
                                 else
@@ -522,7 +522,7 @@ namespace selbevex
                                     {
                                         pm.ArtistImage =
                                             Texture2D.FromStream(game.GraphicsDevice,
-                                                File.OpenRead(fullPath + "\\artist.png"));
+                                                SelbevexPackFormatFileSystem.GetStream(fullPath + "\\artist.png"));
                                         artists.Add(aa, pm.ArtistImage);
                                     }
                                 }
@@ -538,7 +538,7 @@ namespace selbevex
                                 if (SelbevexPackFormatFileSystem.FileExists("c\\artistInfo\\" + aa + "_mini.png"))
                                 {
                                     pm.ArtistImageMini = Texture2D.FromStream(game.GraphicsDevice,
-                                        File.OpenRead("c\\artistInfo\\" + aa + "_mini.png"));
+                                        File.OpenRead(PathHelper.FixPath("c\\artistInfo\\" + aa + "_mini.png")));
                                     artists.Add(aa + "_mini", pm.ArtistImageMini);
                                 }
                                 else

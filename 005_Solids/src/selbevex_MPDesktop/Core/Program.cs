@@ -9,9 +9,9 @@ namespace Selbevex.MPDesktop
         /// The main entry point for the application.
         /// </summary>
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
-            using (SelbevexCoreGame game = new SelbevexCoreGame())
+            using (SelbevexCoreGame game = new SelbevexCoreGame { AutoLoadFile = args.Length > 0 ? args[0] : null })
             {
                 game.Run();
             }

@@ -125,23 +125,23 @@ namespace selbevex.Helpers
 
                 if (BasicEffect == null)
                 {
-                    BasicEffect = new BasicEffect(SpriteBatchManager.SpriteBatch.GraphicsDevice);
+                    BasicEffect = new BasicEffect(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice);
                     BasicEffect.LightingEnabled = false;
                     BasicEffect.VertexColorEnabled = true;
                     BasicEffect.World = Matrix.CreateOrthographicOffCenter(0, 1, 1, 0, 0, 1);
                 }
 
-                SpriteBatchManager.SpriteBatch.End();
+                Solids.SpriteBatchManager.SpriteBatch.End();
                 foreach (EffectPass pass in BasicEffect.CurrentTechnique.Passes)
                 {
                     pass.Apply();
-                    SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives(
+                    Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives(
                             PrimitiveType.LineStrip,
                             vertexPoints.ToArray(), 0, vertexPoints.Count() - 1
                     );
                 }
 
-                SpriteBatchManager.SpriteBatch.Begin();
+                Solids.SpriteBatchManager.SpriteBatch.Begin();
             }
         }
 

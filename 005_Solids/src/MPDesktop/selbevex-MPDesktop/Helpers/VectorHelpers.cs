@@ -17,8 +17,8 @@ namespace selbevex.Helpers
                 var wave = NGPackStorageEngine.GetWaveForm(GameShortCut.MasterSong, loopModel, wavePosition.Width * 4, wavePosition.Height, true);
                 if (wave != null)
                 {
-                    SpriteBatchManager.SpriteBatch.Draw(wave, new Rectangle(wavePosition.X, wavePosition.Y, wavePosition.Width, wavePosition.Height / 2), new Rectangle(wave.Width / 4 * slice, 0, wave.Width / 4, wave.Height), color);
-                    SpriteBatchManager.SpriteBatch.Draw(wave, new Rectangle(wavePosition.X, wavePosition.Y + wavePosition.Height / 2, wavePosition.Width, wavePosition.Height / 2), new Rectangle(wave.Width / 4 * slice, 0, wave.Width / 4, wave.Height), color, 0.0f, Vector2.Zero, SpriteEffects.FlipVertically, 1.0f);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(wave, new Rectangle(wavePosition.X, wavePosition.Y, wavePosition.Width, wavePosition.Height / 2), new Rectangle(wave.Width / 4 * slice, 0, wave.Width / 4, wave.Height), color);
+                    Solids.SpriteBatchManager.SpriteBatch.Draw(wave, new Rectangle(wavePosition.X, wavePosition.Y + wavePosition.Height / 2, wavePosition.Width, wavePosition.Height / 2), new Rectangle(wave.Width / 4 * slice, 0, wave.Width / 4, wave.Height), color, 0.0f, Vector2.Zero, SpriteEffects.FlipVertically, 1.0f);
                 }
             }
             else
@@ -29,7 +29,7 @@ namespace selbevex.Helpers
                 {
                     if (waveFormBasicEffect == null)
                     {
-                        waveFormBasicEffect = new BasicEffect(SpriteBatchManager.SpriteBatch.GraphicsDevice)
+                        waveFormBasicEffect = new BasicEffect(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice)
                         {
                             LightingEnabled = false,
                             VertexColorEnabled = true
@@ -40,16 +40,16 @@ namespace selbevex.Helpers
                     var xOff = (float)wavePosition.X / (float)wavePosition.Width;
                     var yOff = (float)wavePosition.Y / (float)wavePosition.Height;
                     waveFormBasicEffect.World = Matrix.CreateOrthographicOffCenter(0 - xOff, xScale - xOff, yScale - yOff, 0 - yOff, 0, 1);
-                    SpriteBatchManager.EndBatch();
+                    Solids.SpriteBatchManager.EndBatch();
                     foreach (EffectPass pass in waveFormBasicEffect.CurrentTechnique.Passes)
                     {
                         pass.Apply();
-                        SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives(
+                        Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.DrawUserPrimitives(
                                 PrimitiveType.TriangleStrip,
                                 waveFormVector, 0, waveFormVector.Count() - 2
                         );
                     }
-                    SpriteBatchManager.StartBatch();
+                    Solids.SpriteBatchManager.StartBatch();
                 }
             }
         }

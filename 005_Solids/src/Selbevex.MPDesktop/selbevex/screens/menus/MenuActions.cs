@@ -240,14 +240,34 @@ namespace selbevex.Screens.Menus
 		{
 			HelpScreenText.HelpText htext = new HelpScreenText.HelpText();
 			htext.Title = "ChangeLog for " + SelbevexCoreGame.GameShortCut.UpdateChecker.ActuallyVersionInstalled;
-			try { htext.Body = File.ReadAllText("Content\\changelog.txt"); } catch { htext.Body = "Changelog could not be fetched"; }
+			try { htext.Body = File.ReadAllText(PathHelper.FixPath("Content\\changelog.txt")); } catch { htext.Body = "Changelog could not be fetched"; }
 			htext.Key = "ChangeLog___" + SelbevexCoreGame.GameShortCut.UpdateChecker.ActuallyVersionInstalled;
 			ShowHelp(htext, force);
 		}
 
 		public static async Task<string> FilePicker(string title, string fileType, string fileTypeText, string defaultFileName = "")
 		{
-			return null;
+			var picked = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+			ScreenManager.AddScreen(new FileDialogScreen(SelbevexCoreGame.GameShortCut, new FileDialogScreen.FileDialogParams()
+			{
+				Path = "",
+				Title = title,
+				StarterFileName = defaultFileName,
+				StringPlaceHolder = "Type a name for the " + fileTypeText + " (" + fileType + ")",
+				CanEdit = true,
+				SongOkayAction = (SongData song) => { },
+				FileNameOkayAction = (string name) =>
+				{
+					if (!name.EndsWith(fileType, StringComparison.OrdinalIgnoreCase)) name += fileType;
+					var path = PathHelper.FixPath(Path.Combine(Settings.UserFolder, name));
+					Directory.CreateDirectory(Path.GetDirectoryName(path));
+					picked.TrySetResult(path);
+				},
+				CancelAction = () => { picked.TrySetResult(null); },
+				CancelText = "Cancel",
+				OkayText = "Save"
+			}));
+			return await picked.Task;
 		}
 
 
@@ -434,7 +454,7 @@ namespace selbevex.Screens.Menus
 
 		public static void ShowHelpControlsMenu(SelbevexCoreGame game, Rectangle r, SequencerScreen sequencerScreen)
 		{
-			var fileNames = Directory.GetFiles("Content\\controls");
+			var fileNames = Directory.GetFiles(PathHelper.FixPath("Content\\controls"));
 			var items = new List<ContextMenu.ContextMenuModel.MenuItem>();
 			items.AddRange(new List<ContextMenu.ContextMenuModel.MenuItem>()
 				{
