@@ -235,9 +235,9 @@ namespace selbevex.Screens
           previousViz1 = new RenderTarget2D(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
           previousViz2 = new RenderTarget2D(Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice, game.rightEdge, game.bottomEdge, false, SurfaceFormat.Color, DepthFormat.Depth24, 1, RenderTargetUsage.PreserveContents);
           Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz1);
-          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
           Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.SetRenderTarget(previousViz2);
-          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.TransparentBlack);
+          Solids.SpriteBatchManager.SpriteBatch.GraphicsDevice.Clear(Color.Transparent);
         }
       }
 

@@ -116,7 +116,9 @@ namespace dorvezo {
 
 			Slice,
 			Pitch,
-			Time
+			Time,
+			InPlace,
+			Volume
 
 		}
 
@@ -874,6 +876,43 @@ namespace dorvezo {
 		}
 
 		#endregion time
+
+		#region in place
+
+		public class InPlace : ITriggerFX {
+
+			public bool GetSupportsParams() => true;
+
+			public string GetTLA() => "IPE";
+
+			public string GetTLALine2() => string.Empty;
+
+			public int GetIndex() => 80;
+
+			public Guid GetId() => new Guid("{8FC7E71D-2B30-40E8-8A3A-B20D5045C580}");
+
+			public TriggerFXCategory GetCategory() => TriggerFXCategory.InPlace;
+
+			public short[] Process(short[] sample, short[] org, int slice, int param) {
+
+				int sliceLength = sample.Length / 4;
+
+				int start = sliceLength * slice;
+
+				var effect = selbevex.AudioEngine.Effects.InPlaceEffects.InPlaceEffectManager.EffectsLibrary[param];
+
+				for (int s = start; s < start + sliceLength; s++) {
+
+					effect.Process(ref sample[s]);
+
+				}
+
+				return sample;
+			}
+
+		}
+
+		#endregion in place
 
 		#endregion effects
 

@@ -18,7 +18,7 @@ namespace selbevex
 
         public Boolean RegisterMode = false;
 
-        private String discordToken = "YOUR_DISCORD_BOT_TOKEN";
+        private String discordToken => SelbevexCoreGame.GameShortCut.Settings.DiscordBotToken;
 
         private String url = "https://discordapp.com/api/webhooks/WEBHOOK_ID/WEBHOOK_TOKEN";
 
@@ -31,7 +31,9 @@ namespace selbevex
         {
             //The Config defines the message cache size which enables the bot to remember the most recently sent
             //strings (e.g. in order to delete a message if it's content is deleted), using up lots of RAM if configured to high
-            var _config = new DiscordSocketConfig { MessageCacheSize = 100 };
+            while (SelbevexCoreGame.GameShortCut?.DiscordManager != this) await Task.Delay(100); // the game takes this bot over once its settings are loaded
+            var _config = new DiscordSocketConfig { MessageCacheSize = 100, GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent,
+                GatewayHost = SelbevexCoreGame.GameShortCut.Settings.DiscordGatewayUrl, RestClientProvider = _ => Discord.Net.Rest.DefaultRestClientProvider.Create()(SelbevexCoreGame.GameShortCut.Settings.DiscordApiUrl) };
             
             _client = new DiscordSocketClient(_config);
             await _client.LoginAsync(TokenType.Bot, this.discordToken);
@@ -96,7 +98,7 @@ namespace selbevex
                     {
                         if (parts.Length == 1 && RegisterMode)
                         {
-                            var dm = await message.Author.GetOrCreateDMChannelAsync();
+                            var dm = await message.Author.CreateDMChannelAsync();
                             if (string.IsNullOrWhiteSpace(SelbevexCoreGame.GameShortCut.UserSettings.DiscordUserName))
                             {
                                 if (string.IsNullOrWhiteSpace(RegKey))

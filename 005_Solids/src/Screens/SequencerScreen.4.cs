@@ -517,7 +517,7 @@ namespace selbevex.Screens
         }
         private float headerSize
             => 40
-            + ((SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && MouseMode && Mode != SequencerMode.PositionMode) ? 30 : 0);
+            + ((SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && MouseMode && Mode != SequencerMode.PlayBack) ? 30 : 0);
 
         public int CursY
         {

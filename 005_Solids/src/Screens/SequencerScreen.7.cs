@@ -107,7 +107,20 @@ namespace selbevex.Screens
                 items.Add(new ContextMenu.ContextMenuModel.MenuItem
                 {
                     Text = lp.PrettyNameName.Split('/').First().Trim(),
-                    Action = () => { },
+                    Action = () =>
+                    {
+                        // a channel of the chosen pack, after the last one (as NewTemplateMenu makes them)
+                        game.MasterSong.Channels.Add(new SongData.Channel()
+                        {
+                            BlueFilter = FilterDo.LowPass,
+                            RedFilter = FilterDo.RateCrush,
+                            ChannelFormat = lp.Name,
+                            Position = pos,
+                            Id = Guid.NewGuid()
+                        });
+                        CursX = 0;
+                        CursY = game.MasterSong.GetLanes().Count - 1;
+                    },
                     CloseOnAction = true
                 });
             }

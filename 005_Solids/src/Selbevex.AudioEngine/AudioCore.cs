@@ -364,7 +364,7 @@ namespace selbevex.AudioEngine
 
                 OggVorbisEncoder.ProcessingState state = OggVorbisEncoder.ProcessingState.Create(info);
 
-                float[][] buffer = new float[info.Channels][] { new float[size], new float[size] };
+                float[][] buffer = new float[][] { new float[size], new float[size] };
 
                 byte[] array = new byte[size * 4];
 
@@ -456,7 +456,7 @@ namespace selbevex.AudioEngine
 
                 OggVorbisEncoder.ProcessingState state = OggVorbisEncoder.ProcessingState.Create(info);
 
-                float[][] buffer = new float[info.Channels][] { new float[size], new float[size] };
+                float[][] buffer = new float[][] { new float[size], new float[size] };
 
                 byte[] array = new byte[size * 4];
                 while (!oggStream.Finished)
@@ -701,7 +701,7 @@ namespace selbevex.AudioEngine
                 {
                     using (new BenchMark("GetCachedSliceAsShortArray and apply triggerFX", "VirtualRender"))
                     {
-                        var toUse = NGPackStorageEngine.GetCachedSliceAsShortArray(song, NGPackStorage.GetLoop(MasterSong, channel, curBlock.Pack, curBlock.Loop.Value), curBlock.Slice.Value, channelRequired);
+                        var toUse = NGPackStorageEngine.GetCachedSliceAsShortArray(song, NGPackStorage.GetLoop(MasterSong, channel, curBlock.Pack, curBlock.Loop.Value), curBlock.Slice, channelRequired);
                         if (toUse == null)
                         {
                             toUse = new short[loopSize];
@@ -754,7 +754,7 @@ namespace selbevex.AudioEngine
                 }
                 else
                 {
-                    sample = curBlock == null ? new short[thisLoop.Length] : NGPackStorageEngine.GetCachedSliceAsShortArray(song, NGPackStorage.GetLoop(MasterSong, channel, curBlock.Pack, curBlock.Loop.Value), curBlock.Slice.Value, channelRequired);
+                    sample = curBlock == null ? new short[thisLoop.Length] : NGPackStorageEngine.GetCachedSliceAsShortArray(song, NGPackStorage.GetLoop(MasterSong, channel, curBlock.Pack, curBlock.Loop.Value), curBlock.Slice, channelRequired);
                 }
 
                 var inputBlock = GetAutomatedShortArray(song, xPosition, channel, false, channelRequired, sample,

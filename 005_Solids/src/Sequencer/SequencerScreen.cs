@@ -145,7 +145,7 @@ namespace selbevex.Screens
 
                     if (AutomationSelectStart.Y < game.MasterSong.OrderedChannels.Count)
                     {
-                        var channel = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Identifier == game.MasterSong.OrderedChannels[AutomationSelectStart.Y].ChannelType);
+                        var channel = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[AutomationSelectStart.Y].ChannelFormat?.ToLower());
 
                         if (channel?.Color != (null))
                         {
@@ -267,7 +267,7 @@ namespace selbevex.Screens
 
                         if (AutomationSelectStart.Y < game.MasterSong.OrderedChannels.Count)
                         {
-                            var channel = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Identifier == AutomationSelectStartChannel.ChannelType);
+                            var channel = game.NGPackStorage.ChannelTypes.FirstOrDefault(CheckAutomationEditMode);
 
                             if (channel != null)
                             {

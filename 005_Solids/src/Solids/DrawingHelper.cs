@@ -9,11 +9,11 @@ namespace selbevex.Helpers
     public static class DrawingHelper
     {
 
-        public static Rectangle DrawButtonAndText(bool mouseMode, SelbevexCoreGame game, string text, bool rightAligned, XboxButtons.ButtonTypes xboxButton, string keyboardButton, Vector2 basePosition, int iconSize, SpriteFont font, bool highlight, Color highlightColor, Color? textColor = null, int highLightPadding = 0, Rectangle? bounds = null)
+        public static Rectangle DrawButtonAndText(bool mouseMode, SelbevexCoreGame game, string text, bool rightAligned, XboxButtons.ButtonTypes xboxButton, string keyboardButton, Vector2 basePosition, int iconSize, SpriteFont font, bool highlight, Color highlightColor, Color? textColor = null, int highLightPadding = 0, Rectangle? bounds = null, Color? tint = null)
         {
             if (textColor == null)
             {
-                textColor = Color.White;
+                textColor = tint ?? Color.White;
             }
             var buttonGap = 6;
             var textSize = (int)font.MeasureString(text).X;
@@ -61,7 +61,7 @@ namespace selbevex.Helpers
             var textVec = pointingPos + new Vector2(buttonGap + iconSize, textYCenter);
             Solids.SpriteBatchManager.SpriteBatch.DrawString(font, text, textVec, textColor.Value);
 
-            DrawInputButton(game.Assets, !mouseMode, pointingPos, iconSize, xboxButton, keyboardButton);
+            DrawInputButton(game.Assets, !mouseMode, pointingPos, iconSize, xboxButton, keyboardButton, tint);
             return pointingRect;
         }
 

@@ -34,7 +34,7 @@ namespace selbevex.valleVio
         private bool doingConnectionTest = false;
 
         // ReSharper disable once ConvertToConstant.Global
-        private static string baseUrl = "https://api.selbevex.example/";
+        private string baseUrl => game.Settings.ValleVioBaseUrl;
         public valleVioCore(SelbevexCoreGame game)
         {
             this.game = game;
@@ -135,7 +135,7 @@ namespace selbevex.valleVio
             ConnectionRequestId = acr.RequestId;
 
 
-            var url = $"http://www.selbevex.example/appconnection/{ConnectionRequestId.ToString()}";
+            var url = $"{game.Settings.ValleVioWebUrl}appconnection/{ConnectionRequestId.ToString()}";
             if (PlatformProps.HasBrowser)
             {
 
@@ -148,7 +148,7 @@ namespace selbevex.valleVio
                         Body = "To use selbevex you need a free account\r\non selbevex central ( www.selbevex.example )\r\nScan this code using google assistant or a \r\nQR Scanner app on your phone to \r\nlog in to selbevex central",
                         OkayAction = () =>
                         {
-                            url.OpenBrowser();
+                            GeneralHelpers.OpenBrowser(url);
                         },
                         OkayText = "Use Browser",
                         CancelAction = () => game.Exit(),
@@ -282,7 +282,7 @@ namespace selbevex.valleVio
             var uri = baseUrl + "Cloud/Cloud/GetFile?filename=" + path;
             var client = new WebClient();
             client.Headers.Add("authToken", authKey);
-            try { Directory.CreateDirectory(Settings.UserFolder + "\\" + SelbevexCoreGame.GameShortCut.ValleVio.UserId.ToString() + "_Songs"); } catch { }
+            try { Directory.CreateDirectory(PathHelper.FixPath(Settings.UserFolder + "\\" + SelbevexCoreGame.GameShortCut.ValleVio.UserId.ToString() + "_Songs")); } catch { }
             var filename = PathHelper.FixPath(Settings.UserFolder + "\\" + SelbevexCoreGame.GameShortCut.ValleVio.UserId.ToString() + "_Songs\\" + id.ToString() + ".eez");
             client.DownloadFile(uri, filename);
 
@@ -426,7 +426,7 @@ namespace selbevex.valleVio
             {
                 var fnn = Get(url2, authKey);
                 var fn = targetFolder + "/" + fnn;
-                var url = "http://cdn.selbevex.example/packs/" + fnn;
+                var url = game.Settings.ValleVioCdnUrl + fnn;
                 System.Net.WebClient wc = new WebClient();
                 wc.Headers.Add("authToken", authKey);
                 await DownloadFile(url, fn, x =>

@@ -11,6 +11,12 @@ namespace selbevex
     {
         public string ValleVioUserName;
         public string ValleVioAuthCode;
+        public string ValleVioBaseUrl = "https://api.selbevex.example/";
+        public string ValleVioCdnUrl = "http://cdn.selbevex.example/packs/";
+        public string ValleVioWebUrl = "http://www.selbevex.example/";
+        public string DiscordBotToken = "YOUR_DISCORD_BOT_TOKEN";
+        public string DiscordApiUrl = "https://discord.com/api/v10/";
+        public string DiscordGatewayUrl = "wss://gateway.discord.gg";
 
         [JsonIgnore]
         public static string UserFolder
@@ -25,13 +31,15 @@ namespace selbevex
 
             }
         }
+        private string packStorageLocation;
         [JsonIgnore]
         public string PackStorageLocation
         {
             get
             {
-               return selbevex.Helpers.PathHelper.FixPath(UserFolder + ("/packs").Replace(@"\/", "/").Replace("//", "/"));
+               return packStorageLocation ?? selbevex.Helpers.PathHelper.FixPath(UserFolder + ("/packs").Replace(@"\/", "/").Replace("//", "/"));
             }
+            set => packStorageLocation = value;
         }
 
         public string ECAccessToken { get; set; }

@@ -7,6 +7,7 @@ namespace selbevex.Screens
         AutomationEditor,
         TriggerFxEditor,
         Mixer,
-        ProLanes
+        ProLanes,
+        Beat
     }
 }

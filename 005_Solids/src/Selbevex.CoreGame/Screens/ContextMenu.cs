@@ -162,7 +162,7 @@ namespace selbevex.Screens
             this.assets = assets;
             this.model = menu;
             if (SelbevexCoreGame.GameShortCut.UserSettings.MakeBoops)
-                AudioHelpers.PlaySoundSafe("click", overrideSoundEffect: true, volume: 0.5f);
+                AudioHelpers.PlaySoundSafe("click", stereo: true, volume: 0.5f);
         }
 
         public bool Update(GameTime gameTime, SelbevexCoreGame game)

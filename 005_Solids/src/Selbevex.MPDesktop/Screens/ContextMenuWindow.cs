@@ -320,7 +320,7 @@ namespace selbevex.Screens
                 mousePos = inputState.CurrentState.MouseStatePosition;
             }
             
-            if (killMe && !inputState.IsComboButtonDown(new ComboInput(MouseButtons.LeftMouse, Buttons.A))) return true;
+            if (killMe && !inputState.IsComboButtonDown(new ComboInput(mouseButton: MouseButtons.LeftMouse, key: null, gamePadButton: Buttons.A))) return true;
 
             if (inputState.CursorDown) selectionPosition++;
             if (inputState.CursorUp) selectionPosition--;
@@ -368,8 +368,8 @@ namespace selbevex.Screens
             }
 
 
-            if (inputState.IsComboButtonJustPressed(new ComboInput(MouseButtons.RightMouse, Keys.Escape,
-                Buttons.B)))
+            if (inputState.IsComboButtonJustPressed(new ComboInput(mouseButton: MouseButtons.RightMouse, key: Keys.Escape,
+                gamePadButton: Buttons.B)))
             {
                 if (!model.MacStyle)
                 {  
@@ -379,7 +379,7 @@ namespace selbevex.Screens
                 return true; // quit handling
             }
 
-            if (inputState.IsComboButtonJustPressed(new ComboInput(MouseButtons.LeftMouse, Keys.Enter, Buttons.A)) && !noActive)
+            if (inputState.IsComboButtonJustPressed(new ComboInput(mouseButton: MouseButtons.LeftMouse, key: Keys.Enter, gamePadButton: Buttons.A)) && !noActive)
             {
                 if (inputState.MouseActive && !isInAMenu)
                 {
@@ -426,7 +426,7 @@ namespace selbevex.Screens
                 }
             }
 
-            if (inputState.IsComboButtonJustPressed(new ComboInput(MouseButtons.LeftMouse, Keys.Enter, Buttons.A)) &&
+            if (inputState.IsComboButtonJustPressed(new ComboInput(mouseButton: MouseButtons.LeftMouse, key: Keys.Enter, gamePadButton: Buttons.A)) &&
                 noActive)
             {
                 if (!model.MacStyle)

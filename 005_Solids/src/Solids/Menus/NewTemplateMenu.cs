@@ -55,7 +55,7 @@ namespace selbevex.Screens.Menus
             
             if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
             {
-                ScreenManager.AddScreen(new ContextMenu.ContextMenu(game.Assets, new ContextMenuModel()
+                ScreenManager.AddScreen(new ContextMenu(game.Assets, new ContextMenuModel()
                 {
                     ContextMenuItems = items,
                     Position = ppos.TopRight(),

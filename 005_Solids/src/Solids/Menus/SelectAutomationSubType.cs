@@ -61,7 +61,7 @@ namespace selbevex.Screens.Menus
             });
             if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
             {
-                ScreenManager.AddScreen(new ContextMenu.ContextMenu(game.Assets, new ContextMenuModel()
+                ScreenManager.AddScreen(new ContextMenu(game.Assets, new ContextMenuModel()
                 {
                     ContextMenuItems = items,
                     Position = new Vector2(parentPosition.Right, parentPosition.Y),

@@ -66,6 +66,15 @@ namespace selbevex.Screens
             Solids.SpriteBatchManager.StartBatch();
         }
 
+        // DrawViz at a given time and size, into the render target already set (the form VizVideoGenerator calls for each video frame)
+        public void DrawViz(SelbevexCoreGame game, ColouredLinePointList playbackLines, VizDisplayMode vizDisplay, DateTime DateTimeNow, int rightEdge, int bottomEdge)
+        {
+            Solids.SpriteBatchManager.EndBatch();
+            timeStated = game.AudioCore.PlaybackStartedTime;
+            DrawViz2(vizDisplay, DateTimeNow, rightEdge, bottomEdge, lp);
+            Solids.SpriteBatchManager.StartBatch();
+        }
+
         public void PreDrawVis(SelbevexCoreGame game, ColouredLinePointList playbackLines, float lp, VizDisplayMode vizDisplay, DateTime DateTimeNow, int rightEdge, int bottomEdge)
         {
             // Set zoom level based on defined zoom mode, or mixing of modes

@@ -24,9 +24,9 @@ namespace selbevex.Screens
 
         public bool IsActive { get; set; }
 
-        public PackSyncScreen(SelbevexCoreGame game, bool wait = false)
+        public PackSyncScreen(SelbevexCoreGame game, bool forceOpen = false)
         {
-            this.waitForExit = wait;
+            this.waitForExit = forceOpen;
             spriteBatch = Solids.SpriteBatchManager;
             
             Task.Factory.StartNew(() => Logic(game));

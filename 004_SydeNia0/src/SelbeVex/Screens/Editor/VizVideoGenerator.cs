@@ -76,9 +76,9 @@ namespace selbevex
             seqGameScreen.previousViz1 = new RenderTarget2D(game.GraphicsDevice, width, height, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents);
             seqGameScreen.previousViz2 = new RenderTarget2D(game.GraphicsDevice, width, height, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents);
             game.GraphicsDevice.SetRenderTarget(seqGameScreen.previousViz1);
-            game.GraphicsDevice.Clear(Color.TransparentBlack);
+            game.GraphicsDevice.Clear(Color.Transparent);
             game.GraphicsDevice.SetRenderTarget(seqGameScreen.previousViz2);
-            game.GraphicsDevice.Clear(Color.TransparentBlack);
+            game.GraphicsDevice.Clear(Color.Transparent);
 
             for (int frame = 0; frame < frames; frame++)
             {
@@ -120,7 +120,7 @@ namespace selbevex
 
 
 
-                game.spriteBatch.Begin("RenderVideo");
+                game.spriteBatch.StartBatch();
 
 
 
@@ -130,7 +130,7 @@ namespace selbevex
 
 
 
-                game.spriteBatch.End("RenderVideo");
+                game.spriteBatch.EndBatch();
 
                 game.GraphicsDevice.SetRenderTarget(null);
 

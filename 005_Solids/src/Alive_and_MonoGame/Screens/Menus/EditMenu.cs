@@ -76,7 +76,7 @@ namespace selbevex.Screens.Menus
                     new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = " ", Action = () => { } },//empty for spacing
                     new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = "Select Trick", ActionWithPosition = (Rectangle r) => sequencerScreen.OpenTrickMenu(game, r), GoesToFurtherMenu = true},
                     new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = "Select Trick Speed", ActionWithPosition = (Rectangle r) => sequencerScreen.OpenSetFilterSpeed(game, r), GoesToFurtherMenu = true},
-                    new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = "Nudge Trick Left", ActionWithPosition = (Rectangle r) => sequencerScreen.OpenTrickShiftSpeed(game, r), GoesToFurtherMenu = true},
+                    new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = "Nudge Trick Left", ActionWithPosition = (Rectangle r) => sequencerScreen.OpenTrickShiftSpeed(game, r, true), GoesToFurtherMenu = true},
                     new ContextMenu.ContextMenuModel.MenuItem{ Enabled = selectionarea, Text = "Nudge Trick Right", ActionWithPosition = (Rectangle r) => sequencerScreen.OpenTrickShiftSpeed(game, r, false), GoesToFurtherMenu = true}
 
                 });

@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
-using OggVorbisEncoder.Setup;
 
 namespace selbevex
 {

@@ -81,7 +81,7 @@ namespace selbevex
                 catch {
                     // ignored
                 }
-                string tocPath = Settings.UserFolder + "\\" +SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs\\toc.dat";
+                string tocPath = PathHelper.FixPath(Settings.UserFolder + "\\" +SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs\\toc.dat");
                 if (System.IO.File.Exists(tocPath)) {
                     var tocJson = System.IO.File.ReadAllText(tocPath);
                     LocalSongs = JsonConvert.DeserializeObject<List<SongData>>(tocJson);
@@ -173,7 +173,7 @@ namespace selbevex
                 }
             }
 
-            var tocPath = Settings.UserFolder + "\\" +SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs\\toc.dat";
+            var tocPath = PathHelper.FixPath(Settings.UserFolder + "\\" +SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs\\toc.dat");
             var storeString = JsonConvert.SerializeObject(LocalSongs);
             System.IO.File.WriteAllText(tocPath, storeString);
 

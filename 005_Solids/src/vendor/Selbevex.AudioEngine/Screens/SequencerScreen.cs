@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using selbevex.AudioEngine;
+using selbevex.AudioEngine.Effects.Effectors;
 using MoreLinq;
 using Newtonsoft.Json;
 
@@ -481,6 +482,7 @@ namespace selbevex.Screens
         public void ManageEffectors(SelbevexCoreGame game, SongData.Channel channel, bool simple = false)
         {
             var existingEffectors = channel.Effectors;
+            ContextMenu.ContextMenuModel effectorModel = null; // the window's model; the items change its list
             List<ContextMenu.ContextMenuModel.MenuItem> mktopmenu()
             {
                 var emItems = new List<ContextMenu.ContextMenuModel.MenuItem>();
@@ -488,24 +490,26 @@ namespace selbevex.Screens
                 foreach (var e in channel.Effectors)
                 {
                     string name;
-                    if (e.GetType() == typeof(FilterEffector))
+                    if (e.Effector.GetType() == typeof(Filter))
                     {
-                        FilterEffector fe = (FilterEffector)e;
-                        name = fe.EffectName;
+                        Filter fe = (Filter)e.Effector;
+                        name = fe.GetName();
                     }
                     else
                     {
-                        name = new EffectorLibrary().Things[e.GetType()].Name;
+                        name = EffectorManager.Effectors.First(t => t.Value == e.Effector.GetType()).Key;
                     }
+                    var index = emItems.Count;
                     emItems.Add(new ContextMenu.ContextMenuModel.MenuItem()
                     {
                         Text = name,
                         GoesToFurtherMenu = true,
                         Action = () =>
                         {
+                            selectItem(effectorModel, index);
                         }
                     });
-                    emDict[name] = e;
+                    emDict[name] = e.Effector;
                 }
                 emItems.Add(new ContextMenu.ContextMenuModel.MenuItem()
                 {
@@ -513,39 +517,28 @@ namespace selbevex.Screens
                     GoesToFurtherMenu = true,
                     Action = () =>
                     {
+                        selectItem(effectorModel, channel.Effectors.Count);
                     }
                 });
                 return emItems;
             };
 
-            ContextWindow effectorScreen = null;
-            var menuItems = mktopmenu();
-            effectorScreen = new ContextWindow(game.Assets, new ContextMenu.ContextMenuModel { ContextMenuItems = menuItems }, new List<ContextWindow.GetNewMenuModel>
-            {
-                new ContextWindow.GetNewMenuModel((model, window, a) =>
+            // the item at i of the top menu was chosen: the effectors to add after the last one, or what to do with the effector at i
+            ContextMenu.ContextMenuModel selectItem(ContextMenu.ContextMenuModel model, int i)
                 {
-                    if (a == null || (a.ChildWindows.Count > 0 || a.ItemSelect != 0))
-                    {
-                    }
-                    else
-                    {
-                        model.ContextMenuItems = mktopmenu();
-                        return model;
-                    }
-
-                    var i = a.TopItem + a.ItemSelect;
                     if (i > channel.Effectors.Count - 1 && !simple)
                     {
-                        model.ContextMenuItems = new EffectorLibrary().Things.Select(t => new ContextMenu.ContextMenuModel.MenuItem()
+                        model.ContextMenuItems = EffectorManager.Effectors.Select(t => new ContextMenu.ContextMenuModel.MenuItem()
                         {
 
-                            Text = t.Value.Name,
+                            Text = t.Key,
                             Action = () =>
                             {
 
-                                IEffector en = (IEffector)Activator.CreateInstance(t.Key);
-                                channel.Effectors.Insert(i + 1, en);
-                                a.Model.ContextMenuItems = mktopmenu();
+                                var en = new SongData.SerializableEffectorShim { EffectorName = t.Key };
+                                channel.Effectors.Insert(i, en);
+                                channel.SyncEffectorLanes();
+                                model.ContextMenuItems = mktopmenu();
                             },
                             CloseOnAction = true
                         }).ToList();
@@ -553,16 +546,17 @@ namespace selbevex.Screens
                     }
                     else if (i > channel.Effectors.Count - 1 && simple)
                     {
-                        model.ContextMenuItems = new EffectorLibrary().SimpleList.Select(t =>
+                        model.ContextMenuItems = EffectorManager.Effectors.Select(t =>
                         {
                             var item1 = new ContextMenu.ContextMenuModel.MenuItem()
                             {
-                                Text = t.Value.Name,
+                                Text = t.Key,
                                 Action = () =>
                                 {
-                                    IEffector en = (IEffector)Activator.CreateInstance(t.Key);
-                                    channel.Effectors.Insert(i + 1, en);
-                                    a.Model.ContextMenuItems = mktopmenu();
+                                    var en = new SongData.SerializableEffectorShim { EffectorName = t.Key };
+                                    channel.Effectors.Insert(i, en);
+                                    channel.SyncEffectorLanes();
+                                    model.ContextMenuItems = mktopmenu();
                                 },
                                 CloseOnAction = true
                             };
@@ -573,7 +567,7 @@ namespace selbevex.Screens
                     }
 
                     var thisElement = channel.Effectors[i];
-                    var submenumodel = new ContextMenu.ContextMenuModel();
+                    var submenumodel = model;
 
                     List<ContextMenu.ContextMenuModel.MenuItem> Newsubmenumenu()
                     {
@@ -584,13 +578,14 @@ namespace selbevex.Screens
                                 Text = "New Effector After",
                                 Action = () =>
                                 {
-                                    submenumodel.ContextMenuItems = new EffectorLibrary().Things.Select(t => new ContextMenu.ContextMenuModel.MenuItem()
+                                    submenumodel.ContextMenuItems = EffectorManager.Effectors.Select(t => new ContextMenu.ContextMenuModel.MenuItem()
                                     {
-                                        Text = t.Value.Name,
+                                        Text = t.Key,
                                         Action = () =>
                                         {
-                                            IEffector en = (IEffector)Activator.CreateInstance(t.Key);
+                                            var en = new SongData.SerializableEffectorShim { EffectorName = t.Key };
                                             channel.Effectors.Insert(i + 1, en);
+                                            channel.SyncEffectorLanes();
                                             model.ContextMenuItems = mktopmenu();
                                         },
                                         CloseOnAction = true
@@ -603,7 +598,7 @@ namespace selbevex.Screens
                                 Action = () =>
                                 {
                                     channel.Effectors.RemoveAt(i);
-                                    a.Model.ContextMenuItems = mktopmenu();
+                                    model.ContextMenuItems = mktopmenu();
                                 },
                                 CloseOnAction = true
                             }
@@ -623,7 +618,7 @@ namespace selbevex.Screens
                                         {
                                             if (j > 0)
                                             {
-                                                IEffector efTemp = channel.Effectors[j - 1];
+                                                var efTemp = channel.Effectors[j - 1];
                                                 channel.Effectors[j - 1] = channel.Effectors[j];
                                                 channel.Effectors[j] = efTemp;
                                                 model.ContextMenuItems = mktopmenu();
@@ -647,10 +642,10 @@ namespace selbevex.Screens
                                         {
                                             if (j < channel.Effectors.Count - 1)
                                             {
-                                                IEffector efTemp = channel.Effectors[j + 1];
+                                                var efTemp = channel.Effectors[j + 1];
                                                 channel.Effectors[j + 1] = channel.Effectors[j];
                                                 channel.Effectors[j] = efTemp;
-                                                a.Model.ContextMenuItems = mktopmenu();
+                                                model.ContextMenuItems = mktopmenu();
                                             }
                                             break;
                                         }
@@ -664,12 +659,18 @@ namespace selbevex.Screens
                     };
 
                     submenumodel.ContextMenuItems = Newsubmenumenu();
-                    a.AddWindow(thisElement.GetEffectorWindow(game, a.InputState, submenumodel));
 
 
 
                     return model;
-                })
+                }
+
+            ContextWindow effectorScreen = null;
+            var menuItems = mktopmenu();
+            effectorModel = new ContextMenu.ContextMenuModel { ContextMenuItems = menuItems };
+            effectorScreen = new ContextWindow(game.Assets, effectorModel, new List<ContextWindow.GetNewMenuModel>
+            {
+                new ContextWindow.GetNewMenuModel(() => new ContextMenu.ContextMenuModel { ContextMenuItems = mktopmenu(), TabTitle = "Manage Effectors" })
             }, "Manage Effectors");
 
 

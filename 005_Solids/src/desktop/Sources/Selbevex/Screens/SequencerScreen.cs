@@ -34,10 +34,11 @@ namespace selbevex.Screens
             Echo
         }
 
-        private sealed partial class ds
-        {
-            internal void DrawChannel(SongData.Channel songChannel, int channelCount)
+            // The per-channel row of the grid: the decompiler's display class `ds` made a normal method; DrawSequencer passes its locals
+            private void DrawMasterSongData(int xScrollOffsetForDraw, float actualChannelHeight, int lineHeight, int channelGap, float actualSliceWidth, float channelHeaderActualSize, float chas, int cy, int channelCount, SongData.Channel songChannel)
             {
+                var ago = this;
+                var game = SelbevexCoreGame.GameShortCut;
                 if (channelCount >= ago.YScrollOffset && channelCount < ago.YScrollOffset + ago.NumberOfVisibleChannels)
                 {
                     var channelType = game.NGPackStorage.ChannelTypes.First(x => x.Name == "Master");
@@ -177,14 +178,17 @@ namespace selbevex.Screens
                                 }
                             }
                         }       
+
+                        // TriggerFX over the cells, unless the channel shows them in its own TriggerFX lane (pro automation)
+                        if ((ago.Mode == SequencerMode.TriggerFxEditor || (ago.Mode == SequencerMode.PlayBack && game.UserSettings.ShowTFXDuringPlayback)) && !(game.MasterSong.UsingProAutomation && songChannel.ShowTriggerFx))
+                            ago.DrawTriggerFX(game, chas, actualSliceWidth, ago.CursX - ago.XScrollOffset, cy, actualChannelHeight, xScrollOffsetForDraw, songChannel, channelCount, lineHeight, chas);
                     }
                 }
             }
 
             internal Boolean CheckAutomationEditMode(NGPackStorage.ChannelTypeModel x)
             {
-                return x.Name.ToLower() == ago.AutomationSelectStartChannel?.ChannelFormat?.ToLower();
+                return x.Name.ToLower() == AutomationSelectStartChannel?.ChannelFormat?.ToLower();
             }
-        }
     }
 }

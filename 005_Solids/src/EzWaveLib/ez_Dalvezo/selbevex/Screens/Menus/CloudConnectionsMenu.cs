@@ -1,5 +1,4 @@
 using static selbevex.Screens.ContextMenu;
-using Discord;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,7 @@ namespace selbevex.Screens.Menus
                 Text = "Open selbevex Discord channel",
                 Action = () =>
                 {
-                    Process.Start(discordUrl);
+                    selbevex.Helpers.GeneralHelpers.OpenBrowser(discordUrl);
                 },
                 CloseOnAction = true
             });

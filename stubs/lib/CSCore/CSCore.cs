@@ -1,0 +1,181 @@
+// Stand-in for the CSCore audio library (Windows-only, not served): only the members selbevex calls.
+// LowpassFilter/HighpassFilter hand on to NAudio.Core's BiQuadFilter (cross-platform) and do the real filtering.
+// WaveOut, DirectSoundOut, BufferSource, IWaveSource, WaveFormat and MediaFoundationEncoder are plain stand-ins
+// of Windows sound devices and of the encoder probe: they let the two CSCore drivers and the menu probe run.
+// Sound on this platform plays through MonoGameXAudioAudioDriver (AudioManager.GetDriverInstance).
+using System;
+using System.Collections.Generic;
+using NAudio.Dsp;
+
+namespace CSCore
+{
+    /// <summary>Stand-in for CSCore.WaveFormat: sample rate, bits per sample, channels.</summary>
+    public class WaveFormat
+    {
+        public int SampleRate { get; }
+        public int BitsPerSample { get; }
+        public int Channels { get; }
+        public int BlockAlign => Channels * BitsPerSample / 8;
+        public int BytesPerSecond => SampleRate * BlockAlign;
+
+        public WaveFormat() : this(44100, 16, 2) { }
+
+        public WaveFormat(int sampleRate, int bits, int channels)
+        {
+            SampleRate = sampleRate;
+            BitsPerSample = bits;
+            Channels = channels;
+        }
+    }
+
+    /// <summary>Stand-in for CSCore.IWaveSource: a readable stream of PCM bytes.</summary>
+    public interface IWaveSource : IDisposable
+    {
+        int Read(byte[] buffer, int offset, int count);
+        WaveFormat WaveFormat { get; }
+        long Position { get; set; }
+        long Length { get; }
+        bool CanSeek { get; }
+    }
+
+    /// <summary>Stand-in for CSCore.AudioSubTypes: the media subtype ids the encoder probe asks for.</summary>
+    public static class AudioSubTypes
+    {
+        public static readonly Guid MpegLayer3 = new Guid("00000055-0000-0010-8000-00aa00389b71");
+    }
+}
+
+namespace CSCore.DSP
+{
+    /// <summary>Stand-in for CSCore.DSP.LowpassFilter over NAudio's biquad low-pass.</summary>
+    public class LowpassFilter
+    {
+        private readonly int sampleRate;
+        private double frequency;
+        private double q = 1 / Math.Sqrt(2);
+        private readonly BiQuadFilter filter;
+
+        public LowpassFilter(int sampleRate, double frequency)
+        {
+            this.sampleRate = sampleRate;
+            this.frequency = frequency;
+            filter = BiQuadFilter.LowPassFilter(sampleRate, (float)frequency, (float)q);
+        }
+
+        public double Frequency
+        {
+            get => frequency;
+            set { frequency = value; filter.SetLowPassFilter(sampleRate, (float)frequency, (float)q); }
+        }
+
+        public double Q
+        {
+            get => q;
+            set { q = value; filter.SetLowPassFilter(sampleRate, (float)frequency, (float)q); }
+        }
+
+        public float Process(float input) => filter.Transform(input);
+    }
+
+    /// <summary>Stand-in for CSCore.DSP.HighpassFilter over NAudio's biquad high-pass.</summary>
+    public class HighpassFilter
+    {
+        private readonly int sampleRate;
+        private double frequency;
+        private double q = 1 / Math.Sqrt(2);
+        private readonly BiQuadFilter filter;
+
+        public HighpassFilter(int sampleRate, double frequency)
+        {
+            this.sampleRate = sampleRate;
+            this.frequency = frequency;
+            filter = BiQuadFilter.HighPassFilter(sampleRate, (float)frequency, (float)q);
+        }
+
+        public double Frequency
+        {
+            get => frequency;
+            set { frequency = value; filter.SetHighPassFilter(sampleRate, (float)frequency, (float)q); }
+        }
+
+        public double Q
+        {
+            get => q;
+            set { q = value; filter.SetHighPassFilter(sampleRate, (float)frequency, (float)q); }
+        }
+
+        public float Process(float input) => filter.Transform(input);
+    }
+}
+
+namespace CSCore.Streams
+{
+    /// <summary>Stand-in for CSCore.Streams.BufferSource: passes reads on to its source.</summary>
+    public class BufferSource : IWaveSource
+    {
+        private readonly IWaveSource source;
+        public int BufferSize { get; }
+
+        public BufferSource(IWaveSource source, int bufferSize)
+        {
+            this.source = source;
+            BufferSize = bufferSize;
+        }
+
+        public int Read(byte[] buffer, int offset, int count) => source.Read(buffer, offset, count);
+        public WaveFormat WaveFormat => source.WaveFormat;
+        public long Position { get => source.Position; set => source.Position = value; }
+        public long Length => source.Length;
+        public bool CanSeek => source.CanSeek;
+        public void Dispose() { }
+    }
+}
+
+namespace CSCore.SoundOut
+{
+    public enum PlaybackState
+    {
+        Stopped,
+        Playing,
+        Paused
+    }
+
+    /// <summary>Stand-in for a Windows sound device: keeps its state, plays nothing.</summary>
+    public abstract class StandInSoundOut : IDisposable
+    {
+        protected IWaveSource Source;
+        public PlaybackState PlaybackState { get; private set; } = PlaybackState.Stopped;
+
+        public void Initialize(IWaveSource source) => Source = source;
+        public void Play() => PlaybackState = PlaybackState.Playing;
+        public void Pause() => PlaybackState = PlaybackState.Paused;
+        public void Stop() => PlaybackState = PlaybackState.Stopped;
+        public void Dispose()
+        {
+            PlaybackState = PlaybackState.Stopped;
+            Source = null;
+        }
+    }
+
+    /// <summary>Stand-in for CSCore.SoundOut.WaveOut (Windows waveOut device).</summary>
+    public class WaveOut : StandInSoundOut
+    {
+        public int Latency { get; }
+        public WaveOut() : this(100) { }
+        public WaveOut(int latency) { Latency = latency; }
+    }
+
+    /// <summary>Stand-in for CSCore.SoundOut.DirectSoundOut (Windows DirectSound device).</summary>
+    public class DirectSoundOut : StandInSoundOut
+    {
+    }
+}
+
+namespace CSCore.MediaFoundation
+{
+    /// <summary>Stand-in for the Windows Media Foundation encoder probe: no encoders on this platform.</summary>
+    public static class MediaFoundationEncoder
+    {
+        public static List<object> GetEncoderMediaTypes(Guid subType) => new List<object>();
+    }
+}
