@@ -383,6 +383,7 @@ namespace selbevex
         {
             await Task.Delay(TimeSpan.FromMilliseconds(100));
             DoLoadSettings();
+            DiscordManager = Solids.DiscordManager;
 
             await Task.Delay(TimeSpan.FromSeconds(2));
             Library.RefreshLocal();
@@ -390,7 +391,14 @@ namespace selbevex
             await Task.Delay(TimeSpan.FromSeconds(2));
             if (!ValleVio.Authenticated)
             {
-                ValleVio.Login(() => LoggedIn(this), Assets);
+                try
+                {
+                    ValleVio.Login(() => LoggedIn(this), Assets);
+                }
+                catch (Exception e)
+                {
+                    Debug.WriteLine(e.Message); // the valleVio client has shown its "Cant Create CNX" alert
+                }
             }
         }
 

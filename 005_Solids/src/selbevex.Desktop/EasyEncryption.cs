@@ -56,7 +56,7 @@ namespace SysaZoShared
 
         private static byte[] DeriveKey(string key, byte[] salt)
         {
-            return Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(key ?? ""), salt, Iterations, HashAlgorithmName.SHA256, 32);
+            return Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(key), salt, Iterations, HashAlgorithmName.SHA256, 32);
         }
     }
 }
