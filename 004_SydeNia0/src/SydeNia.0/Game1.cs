@@ -201,6 +201,7 @@ namespace selbevex
 
         public bool? Licensed = false;
         public UpdateChecker UpdateChecker;
+        private readonly GameSynchronizationContext gameThreadContext = new GameSynchronizationContext();
         public UserSettings UserSettings = new UserSettings();
         public Content content;
         public string RenderFile;
@@ -224,6 +225,7 @@ namespace selbevex
 
         public SelbevexCoreGame()
         {
+            SynchronizationContext.SetSynchronizationContext(gameThreadContext);
             ProgressManager.game = this;
             UpdateChecker = new UpdateChecker(this);
             GameShortCut = this;
@@ -576,6 +578,7 @@ namespace selbevex
 
         protected override void Update(GameTime gameTime)
         {
+            gameThreadContext.RunPosted();
             ValleVio.Update();
 
             ScreenManager.Update(gameTime, this);
