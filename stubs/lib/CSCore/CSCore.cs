@@ -47,64 +47,57 @@ namespace CSCore
 
 namespace CSCore.DSP
 {
-    /// <summary>Stand-in for CSCore.DSP.LowpassFilter over NAudio's biquad low-pass.</summary>
-    public class LowpassFilter
+    /// <summary>What the two filters share: a biquad whose frequency and Q can be changed while it runs.</summary>
+    public abstract class BiquadFilterStandIn
     {
         private readonly int sampleRate;
         private double frequency;
         private double q = 1 / Math.Sqrt(2);
         private readonly BiQuadFilter filter;
 
-        public LowpassFilter(int sampleRate, double frequency)
+        protected BiquadFilterStandIn(int sampleRate, double frequency)
         {
             this.sampleRate = sampleRate;
             this.frequency = frequency;
-            filter = BiQuadFilter.LowPassFilter(sampleRate, (float)frequency, (float)q);
+            filter = BiQuadFilter.AllPassFilter(sampleRate, (float)frequency, (float)q);
+            Set(filter, sampleRate, (float)frequency, (float)q);
         }
+
+        protected abstract void Set(BiQuadFilter filter, int sampleRate, float frequency, float q);
 
         public double Frequency
         {
             get => frequency;
-            set { frequency = value; filter.SetLowPassFilter(sampleRate, (float)frequency, (float)q); }
+            set { frequency = value; Set(filter, sampleRate, (float)frequency, (float)q); }
         }
 
         public double Q
         {
             get => q;
-            set { q = value; filter.SetLowPassFilter(sampleRate, (float)frequency, (float)q); }
+            set { q = value; Set(filter, sampleRate, (float)frequency, (float)q); }
         }
 
         public float Process(float input) => filter.Transform(input);
     }
 
-    /// <summary>Stand-in for CSCore.DSP.HighpassFilter over NAudio's biquad high-pass.</summary>
-    public class HighpassFilter
+    /// <summary>Stand-in for CSCore.DSP.LowpassFilter over NAudio's biquad low-pass.</summary>
+    public class LowpassFilter : BiquadFilterStandIn
     {
-        private readonly int sampleRate;
-        private double frequency;
-        private double q = 1 / Math.Sqrt(2);
-        private readonly BiQuadFilter filter;
-
-        public HighpassFilter(int sampleRate, double frequency)
+        public LowpassFilter(int sampleRate, double frequency) : base(sampleRate, frequency)
         {
-            this.sampleRate = sampleRate;
-            this.frequency = frequency;
-            filter = BiQuadFilter.HighPassFilter(sampleRate, (float)frequency, (float)q);
         }
 
-        public double Frequency
+        protected override void Set(BiQuadFilter filter, int sampleRate, float frequency, float q) => filter.SetLowPassFilter(sampleRate, frequency, q);
+    }
+
+    /// <summary>Stand-in for CSCore.DSP.HighpassFilter over NAudio's biquad high-pass.</summary>
+    public class HighpassFilter : BiquadFilterStandIn
+    {
+        public HighpassFilter(int sampleRate, double frequency) : base(sampleRate, frequency)
         {
-            get => frequency;
-            set { frequency = value; filter.SetHighPassFilter(sampleRate, (float)frequency, (float)q); }
         }
 
-        public double Q
-        {
-            get => q;
-            set { q = value; filter.SetHighPassFilter(sampleRate, (float)frequency, (float)q); }
-        }
-
-        public float Process(float input) => filter.Transform(input);
+        protected override void Set(BiQuadFilter filter, int sampleRate, float frequency, float q) => filter.SetHighPassFilter(sampleRate, frequency, q);
     }
 }
 
