@@ -88,7 +88,7 @@ namespace selbevex.Screens
         UndoPointer++;
         if (UndoPointer < UndoBuffer.Count)
         {
-          for (int i = UndoBuffer.Count - 1; i > UndoPointer; i--)
+          for (int i = UndoBuffer.Count - 1; i >= Math.Max(UndoPointer, 1); i--)
           {
             UndoBuffer.RemoveAt(i);
           }
@@ -307,7 +307,7 @@ namespace selbevex.Screens
           if (!game.AudioCore.AudioDriver.IsPlaying())
           {
             game.StopSong();
-            Mode = SequencerMode.LoopEditor;
+            Mode = RequestedMode = SequencerMode.LoopEditor;
           }
         }
       }

@@ -28,12 +28,16 @@ public sealed class StandIn : IDisposable
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{program}\" --urls http://127.0.0.1:{port} \"{dataFolder}\"")
         {
             RedirectStandardOutput = true,
+            RedirectStandardError = true,
             UseShellExecute = false,
         });
         string line;
         while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("ready on"))
         {
         }
+        // keep reading what it logs, so that a full pipe never stops it
+        Task.Run(() => process.StandardOutput.ReadToEnd());
+        Task.Run(() => process.StandardError.ReadToEnd());
         Http = new HttpClient { BaseAddress = new Uri(Url) };
     }
 

@@ -230,6 +230,8 @@ namespace selbevex
             UpdateChecker = new UpdateChecker(this);
             GameShortCut = this;
             this.graphics = new GraphicsDeviceManager(this);
+            graphics.PreferredBackBufferWidth = actualRightEdge;
+            graphics.PreferredBackBufferHeight = actualBottomEdge;
 
             Graphics.DisplayMode mode = Graphics.GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
 
@@ -244,9 +246,12 @@ namespace selbevex
                 rightEdge = Window.ClientBounds.Width;
                 bottomEdge = Window.ClientBounds.Height;
 
-                graphics.PreferredBackBufferWidth = rightEdge;
-                graphics.PreferredBackBufferHeight = bottomEdge;
-                graphics.ApplyChanges();
+                if (graphics.PreferredBackBufferWidth != rightEdge || graphics.PreferredBackBufferHeight != bottomEdge) // DesktopGL raises this again from ApplyChanges while full screen toggles
+                {
+                    graphics.PreferredBackBufferWidth = rightEdge;
+                    graphics.PreferredBackBufferHeight = bottomEdge;
+                    graphics.ApplyChanges();
+                }
                 Settings.WindowWidth = Window.ClientBounds.Width;
                 Settings.WindowHeight = Window.ClientBounds.Height;
                 DoSaveSettings();

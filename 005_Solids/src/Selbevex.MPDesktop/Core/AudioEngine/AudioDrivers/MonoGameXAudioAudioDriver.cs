@@ -11,7 +11,7 @@ namespace selbevex.AudioEngine.AudioDrivers
         private DynamicSoundEffectInstance dse = null;
 
 
-        public bool IsPlaying() => dse != null && dse.State == SoundState.Playing;
+        public bool IsPlaying() => dse != null && dse.State == SoundState.Playing && dse.PendingBufferCount > 0;
 
         public void Initialize(int frequency, int channels, Action bufferRequiredCallback)
         {
