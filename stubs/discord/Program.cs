@@ -25,18 +25,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-string dataFolder = null;
 var hostArgs = new List<string>();
-for (int i = 0; i < args.Length; i++)
-{
-    if (args[i] == "--data" && i + 1 < args.Length) { dataFolder = args[++i]; }
-    else if (args[i].StartsWith("--"))
-    {
-        hostArgs.Add(args[i]);
-        if (!args[i].Contains('=') && i + 1 < args.Length) hostArgs.Add(args[++i]);
-    }
-    else dataFolder = args[i];
-}
+var dataFolder = StandInArguments.Parse(args, hostArgs);
 if (dataFolder != null) { dataFolder = Path.GetFullPath(dataFolder); Directory.CreateDirectory(dataFolder); }
 
 var d = new Discord(dataFolder);

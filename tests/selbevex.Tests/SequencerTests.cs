@@ -153,6 +153,8 @@ public class SequencerTests : IDisposable
         Blocks(1, "A0");
         MoveTo(0, 1);
         Tap(Keys.F2);
+        for (int i = 0; i < 4; i++)
+            Tap(Keys.Left); // first quarter of the first block, wherever the cursor stood in it
         Tap(Keys.Right); // second quarter of the block
         Frame(Keys.P); // hold P, then Up twice
         Frame(Keys.P, Keys.Up);

@@ -30,12 +30,18 @@ public class ValleVioTests
             var host = GameHost.Instance;
             if (host.Run(g => g.ValleVio.Authenticated))
                 return host.Run(g => g.ValleVio.UserName);
-            if (!host.FramesUntil(g => g.ValleVio.ConnectionRequest != null, 10))
+            if (!host.FramesUntil(g => g.ValleVio.ConnectionRequest != null, 15))
                 host.Run(g => MenuActions.LogInToValleVio(g, () => new SequencerScreen(g.Assets).LoggedIn(g)));
-            var request = host.Run(g => g.ValleVio.ConnectionRequestId);
-            host.ValleVio.Http.GetAsync($"appconnection/{request}?user={UserName}").Result.EnsureSuccessStatusCode();
-            if (!host.FramesUntil(g => g.ValleVio.Authenticated, 30))
-                throw new TimeoutException("valleVio sign-in did not complete");
+            // approve the request the game is polling for (the start's own one may replace the menu's)
+            var end = DateTime.Now.AddSeconds(60);
+            while (!host.Run(g => g.ValleVio.Authenticated))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("valleVio sign-in did not complete");
+                var request = host.Run(g => g.ValleVio.ConnectionRequestId);
+                host.ValleVio.Http.GetAsync($"appconnection/{request}?user={UserName}").Result.EnsureSuccessStatusCode();
+                host.FramesUntil(g => g.ValleVio.Authenticated || g.ValleVio.ConnectionRequestId != request, 10);
+            }
             return host.Run(g => g.ValleVio.UserName);
         }
     }

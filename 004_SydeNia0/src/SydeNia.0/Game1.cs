@@ -230,8 +230,6 @@ namespace selbevex
             UpdateChecker = new UpdateChecker(this);
             GameShortCut = this;
             this.graphics = new GraphicsDeviceManager(this);
-            graphics.PreferredBackBufferWidth = actualRightEdge;
-            graphics.PreferredBackBufferHeight = actualBottomEdge;
 
             Graphics.DisplayMode mode = Graphics.GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
 

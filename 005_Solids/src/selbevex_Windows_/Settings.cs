@@ -49,8 +49,8 @@ namespace selbevex
         public int CurrentAutoLine = 0;
 
         public bool FullScreen { get; set; }
-        public int WindowWidth { get; set; }
-        public int WindowHeight { get; set; }
+        public int WindowWidth { get; set; } = 1366;
+        public int WindowHeight { get; set; } = 768;
         public bool PrettyLines { get; set; }
         public bool FatLines { get; set; }
         public selbevex.Screens.SequencerScreen.VizDisplayMode VizMode { get; set; }
