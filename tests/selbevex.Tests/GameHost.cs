@@ -32,7 +32,12 @@ public sealed class GameHost
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         ValleVio = StandIn.ValleVio(Path.Combine(DataHome, "valleVio"));
         Discord = StandIn.Discord(Path.Combine(DataHome, "discord"));
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { ValleVio.Dispose(); Discord.Dispose(); };
+        AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+        {
+            ValleVio.Dispose();
+            Discord.Dispose();
+            try { Directory.Delete(DataHome, true); } catch (IOException) { }
+        };
 
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         File.WriteAllText("alsoft.conf", "[wave]\nfile=" + Path.Combine(DataHome, "mix.wav") + "\n");

@@ -10,13 +10,15 @@ public sealed class StandIn : IDisposable
 {
     private readonly Process process;
 
+    private readonly string output;
+
     public string Url { get; }
 
     public HttpClient Http { get; }
 
     private StandIn(string project, string dll, string dataFolder)
     {
-        var output = Path.Combine(Path.GetTempPath(), $"selbevex-standin-{project}-{Environment.ProcessId}");
+        output = Path.Combine(Path.GetTempPath(), $"selbevex-standin-{project}-{Environment.ProcessId}");
         Run("dotnet", $"build \"{Path.Combine(RepoRoot, "stubs", project)}\" --artifacts-path \"{output}\" -v q -nologo");
         var program = Directory.GetFiles(output, dll, SearchOption.AllDirectories).First(f => f.Contains("bin"));
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -59,5 +61,6 @@ public sealed class StandIn : IDisposable
     public void Dispose()
     {
         try { process.Kill(true); } catch (InvalidOperationException) { }
+        try { Directory.Delete(output, true); } catch (IOException) { }
     }
 }
