@@ -148,7 +148,7 @@ namespace selbevex.valleVio
                         Body = "To use selbevex you need a free account\r\non selbevex central ( www.selbevex.example )\r\nScan this code using google assistant or a \r\nQR Scanner app on your phone to \r\nlog in to selbevex central",
                         OkayAction = () =>
                         {
-                            GeneralHelpers.OpenBrowser(url);
+                            url.OpenBrowser();
                         },
                         OkayText = "Use Browser",
                         CancelAction = () => game.Exit(),
