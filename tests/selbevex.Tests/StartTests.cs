@@ -12,7 +12,8 @@ public class StartTests
 
         host.Frames(5);
 
-        Assert.NotNull(host.Run(g => ScreenManager.GetScreenOfType<LoadingSplashScreen>()));
+        // the splash stays until a sign-in has licensed the game (ValleVioTests: it then hands over to Pack Sync)
+        Assert.True(host.Run(g => ScreenManager.GetScreenOfType<LoadingSplashScreen>() != null || g.Licensed == true));
         Assert.True(host.Run(g => g.Window.ClientBounds.Width) > 0);
         Assert.NotNull(host.Run(g => g.NGPackStorage));
     }

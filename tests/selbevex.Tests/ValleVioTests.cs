@@ -118,6 +118,9 @@ public class ValleVioTests
         Assert.False(string.IsNullOrEmpty(token));
         Assert.Equal(token, saved);
         Assert.Equal(token, JObject.Parse(File.ReadAllText("eee2_v1M.Settings"))["ECAccessToken"]?.ToString());
+        // with no restart, the splash goes on: it leaves only when it hands over to Pack Sync
+        Assert.True(GameHost.Instance.Run(g => g.Licensed == true));
+        Assert.True(GameHost.Instance.FramesUntil(g => ScreenManager.GetScreenOfType<LoadingSplashScreen>() == null, 30));
     }
 
     [Fact]

@@ -419,6 +419,7 @@ namespace selbevex
 
             if (game.ValleVio.IsMyLicenseOk())
             {
+                game.Licensed = true;
                 Messaging.NewMessage("Valid license found",
                     $"Full functionality unlocked",
                     AlertTypes.happyface,
