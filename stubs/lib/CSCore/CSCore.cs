@@ -1,10 +1,9 @@
 // Stand-in for the CSCore audio library (Windows-only, not served): only the members selbevex calls.
 // LowpassFilter/HighpassFilter hand on to NAudio.Core's BiQuadFilter (cross-platform) and do the real filtering.
-// WaveOut, DirectSoundOut, BufferSource, IWaveSource, WaveFormat and MediaFoundationEncoder are plain stand-ins
-// of Windows sound devices and of the encoder probe: they let the two CSCore drivers and the menu probe run.
+// WaveOut, DirectSoundOut, BufferSource, IWaveSource and WaveFormat are plain stand-ins
+// of Windows sound devices: they let the two CSCore drivers run.
 // Sound on this platform plays through MonoGameXAudioAudioDriver (AudioManager.GetDriverInstance).
 using System;
-using System.Collections.Generic;
 using NAudio.Dsp;
 
 namespace CSCore
@@ -36,12 +35,6 @@ namespace CSCore
         long Position { get; set; }
         long Length { get; }
         bool CanSeek { get; }
-    }
-
-    /// <summary>Stand-in for CSCore.AudioSubTypes: the media subtype ids the encoder probe asks for.</summary>
-    public static class AudioSubTypes
-    {
-        public static readonly Guid MpegLayer3 = new Guid("00000055-0000-0010-8000-00aa00389b71");
     }
 }
 
@@ -161,14 +154,5 @@ namespace CSCore.SoundOut
     /// <summary>Stand-in for CSCore.SoundOut.DirectSoundOut (Windows DirectSound device).</summary>
     public class DirectSoundOut : StandInSoundOut
     {
-    }
-}
-
-namespace CSCore.MediaFoundation
-{
-    /// <summary>Stand-in for the Windows Media Foundation encoder probe: no encoders on this platform.</summary>
-    public static class MediaFoundationEncoder
-    {
-        public static List<object> GetEncoderMediaTypes(Guid subType) => new List<object>();
     }
 }
