@@ -306,7 +306,7 @@ namespace selbevex.Screens
 
             if (inputState.IsComboButtonJustPressed(new ComboInput() { GamePadButton = Buttons.Y, Key = Keys.P }) || (inputState.IsMouseButtonJustPressed(MouseButtons.LeftMouse) && inArtistInfoRect))
             {
-                MenuActions.ShowUser(null, game);
+                MenuActions.ShowUser(selectedProduct.CreatedByUser, game);
             }
 
             return false;

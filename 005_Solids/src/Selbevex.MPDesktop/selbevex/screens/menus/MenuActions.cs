@@ -46,6 +46,7 @@ namespace selbevex.Screens.Menus
 
 		public static void ShowUser(global::valleVio.DataModels.User user, SelbevexCoreGame game)
 		{
+			("http://www.musicsite.example/profile/" + user.Id.ToString()).OpenBrowser();
 		}
 
 		public static void ShowControlsGuide(string file, string force = "")
@@ -175,7 +176,7 @@ namespace selbevex.Screens.Menus
 
 			if (!offerPurchase)
 			{
-				description += "\r\n\r\nPrimary License:\r\n" + product.PrimaryLicense.Name + " : E" + product.PrimaryLicense.Cost.ToString("x.xx") + "\r\n";
+				description += "\r\n\r\nPrimary License:\r\n" + product.PrimaryLicense.Name + " : E" + product.PrimaryLicense.Cost.ToString("0.00") + "\r\n";
 			}
 
 			var dialogParams = new DialogScreen.DialogParams
