@@ -356,7 +356,7 @@ class Store
             var name = b.Substring(0, b.LastIndexOf("__", StringComparison.Ordinal)).Replace("_", " ");
             list.Add(new NGProductExtended
             {
-                Id = id.Value, Name = name, ProductType = LoopPack, SalesPitch = name, SalesPitchExtended = name, IsInLauncher = true, UsageLicense = 1,
+                Id = id.Value, Name = name, FourLetterCode = Code(f), ProductType = LoopPack, SalesPitch = name, SalesPitchExtended = name, IsInLauncher = true, UsageLicense = 1,
                 CreatedOn = File.GetLastWriteTime(f), Supports = new List<int> { LoopPack }, Images = new List<string>(),
                 CreatedByUser = new User { Id = Guid.Empty, Name = "selbevex" },
                 PrimaryLicense = new NGLicense { Id = Guid.Empty, Name = "Standard", FourLetterCode = "STND", AppearsInStore = true }
@@ -367,6 +367,18 @@ class Store
             if (x.Images != null) x.Images = x.Images.Select(i => Uri.IsWellFormedUriString(i, UriKind.Absolute) ? i : root + i.TrimStart('/')).ToList();
         }
         return list;
+    }
+
+    // the product's code, as SongData.LoadSong reads it from a channel format: the prefix (before '_') of the
+    // pack's channel-type folders, the top folder of its table of contents' first entry ([Int64 length][JSON entries])
+    static string Code(string toc)
+    {
+        using var s = File.OpenRead(toc);
+        var head = new byte[8];
+        s.ReadExactly(head);
+        var entries = new byte[BitConverter.ToInt64(head)];
+        s.ReadExactly(entries);
+        return JsonNode.Parse(entries)[0]["FullPath"].GetValue<string>().Replace('\\', '/').TrimStart('/').Split('/')[0].Split('_')[0];
     }
 
     // a song file is the JSON of SongData, or that JSON gzipped by Funzip (one char per byte)

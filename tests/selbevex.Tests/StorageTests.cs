@@ -269,6 +269,20 @@ public class StorageTests : IDisposable
     }
 
     [Fact]
+    public void ASongUsingAPackNotOwnedShowsTheMissingProductDialogNamingIt()
+    {
+        InstallAndSync();
+        var path = Path.Combine(host.DataHome, "missing.eee");
+        written.Add(path);
+        File.WriteAllText(path, "{\"Name\":\"Missing\",\"Channels\":[{\"ChannelFormat\":\"03_lead\"}]}");
+
+        var dialog = host.Run(g => { SongData.LoadSong(path, g); return Opened<DialogScreen>(); });
+
+        var title = ((DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Title;
+        Assert.Equal("Missing product: Not Owned", title);
+    }
+
+    [Fact]
     public void MovingRenamingAndDeletingALibrarySongRewriteItsFileAndTheToc()
     {
         var song = MakeSong(InstallAndSync());
