@@ -98,8 +98,9 @@ public class DiscordTests
         Assert.StartsWith(song, (string)Assert.Single(replies)["content"]);
     }
 
-    [Fact]
-    public void ShareOggPostsTheCurrentSongRenderedAsOgg()
+    /// <summary>As the registered user, posts the command with a 4-bar song of a granted pack open; returns the file
+    /// the bot's reply carries, which must end with the extension.</summary>
+    private static byte[] ShareTheSong(string command, string extension)
     {
         var host = GameHost.Instance;
         WaitForBot();
@@ -126,20 +127,13 @@ public class DiscordTests
             });
             var before = BotMessages(SongSharing).Count;
 
-            Post(SongSharing, "dave", "0001", "!shareogg");
+            Post(SongSharing, "dave", "0001", command);
 
             var reply = WaitForBotMessages(SongSharing, before, 120).Skip(before).Single();
             Assert.Equal("Shared Song by dave [00:08]", (string)reply["content"]);
             var attachment = reply["attachments"].Single();
-            Assert.EndsWith(".ogg", (string)attachment["filename"]);
-            var ogg = host.Discord.Http.GetByteArrayAsync((string)attachment["url"]).Result;
-            // 4 bars at 120 BPM of the pack's tone plus the renderer's 4 s tail
-            using var vorbis = new NVorbis.VorbisReader(new MemoryStream(ogg), true);
-            Assert.Equal(4 * 88200 + 176400, vorbis.TotalSamples);
-            var samples = new float[vorbis.TotalSamples * 2];
-            vorbis.ReadSamples(samples, 0, samples.Length);
-            double Rms(int from, int to) => Math.Sqrt(samples.Skip(from * 2).Take((to - from) * 2).Average(x => (double)x * x));
-            Assert.True(Rms(0, 4 * 88200) > 0.1, "the song's audio is missing");
+            Assert.EndsWith(extension, (string)attachment["filename"]);
+            return host.Discord.Http.GetByteArrayAsync((string)attachment["url"]).Result;
         }
         finally
         {
@@ -150,5 +144,32 @@ public class DiscordTests
                 (g.NGPackStorage.ChannelTypes, g.NGPackStorage.InstalledPacks, g.NGPackStorage.LicensedPacks) = (types, installed, licensed);
             });
         }
+    }
+
+    private static double Rms(float[] samples, int from, int to) =>
+        Math.Sqrt(samples.Skip(from * 2).Take((to - from) * 2).Average(x => (double)x * x));
+
+    [Fact]
+    public void ShareOggPostsTheCurrentSongRenderedAsOgg()
+    {
+        var ogg = ShareTheSong("!shareogg", ".ogg");
+        // 4 bars at 120 BPM of the pack's tone plus the renderer's 4 s tail
+        using var vorbis = new NVorbis.VorbisReader(new MemoryStream(ogg), true);
+        Assert.Equal(4 * 88200 + 176400, vorbis.TotalSamples);
+        var samples = new float[vorbis.TotalSamples * 2];
+        vorbis.ReadSamples(samples, 0, samples.Length);
+        Assert.True(Rms(samples, 0, 4 * 88200) > 0.1, "the song's audio is missing");
+    }
+
+    [Fact]
+    public void ShareMp3PostsTheCurrentSongRenderedAsMp3()
+    {
+        var mp3 = ShareTheSong("!sharemp3", ".mp3");
+        // the same 4 bars plus tail: LAME's Info tag tells the decoder the encoder's delay and padding
+        using var mpeg = new NLayer.MpegFile(new MemoryStream(mp3));
+        var samples = new float[4 * 1024 * 1024];
+        Assert.Equal(2 * (4 * 88200 + 176400), mpeg.ReadSamples(samples, 0, samples.Length));
+        Assert.True(Rms(samples, 0, 4 * 88200) > 0.1, "the song's audio is missing");
+        Assert.True(GameHost.Instance.FramesUntil(_ => !Directory.EnumerateFiles(".").Any(f => f.EndsWith(".mp3") || f.EndsWith(".pcm")), 15), "the .pcm or .mp3 stayed behind");
     }
 }

@@ -325,6 +325,16 @@ namespace selbevex.AudioEngine
 
         public void ConvertPCMToMP3(string wav, string mp3)
         {
+            using (FileStream fs = new FileStream(wav, FileMode.Open, FileAccess.Read))
+            using (var encoder = new Mp3Lame.LameEncoder(mp3, 44100, 2))
+            {
+                byte[] array = new byte[4096];
+                int n;
+                while ((n = fs.Read(array, 0, array.Length)) > 0)
+                {
+                    encoder.Write(array, n);
+                }
+            }
         }
 
         public Stream ConvertPCMToOGG(byte[] bytesIn)
