@@ -16,6 +16,8 @@ public sealed class GameHost
 
     public static GameHost Instance => instance.Value;
 
+    public static bool Started => instance.IsValueCreated;
+
     public SelbevexCoreGame Game { get; private set; }
 
     public StandIn ValleVio { get; }
@@ -32,12 +34,6 @@ public sealed class GameHost
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         ValleVio = StandIn.ValleVio(Path.Combine(DataHome, "valleVio"));
         Discord = StandIn.Discord(Path.Combine(DataHome, "discord"));
-        AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-        {
-            ValleVio.Dispose();
-            Discord.Dispose();
-            try { Directory.Delete(DataHome, true); } catch (IOException) { }
-        };
 
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         File.WriteAllText("alsoft.conf", "[wave]\nfile=" + Path.Combine(DataHome, "mix.wav") + "\n");
@@ -104,8 +100,20 @@ public sealed class GameHost
     }
 }
 
-/// <summary>Tests that use the game run one after another.</summary>
+/// <summary>Tests that use the game run one after another; when they have all run, the stand-ins are stopped.</summary>
 [CollectionDefinition("game")]
-public class GameCollection
+public class GameCollection : ICollectionFixture<GameCollection.End>
 {
+    public sealed class End : IDisposable
+    {
+        // (a ProcessExit handler is cut short when the test runner ends the test process)
+        public void Dispose()
+        {
+            if (!GameHost.Started)
+                return;
+            GameHost.Instance.ValleVio.Dispose();
+            GameHost.Instance.Discord.Dispose();
+            try { Directory.Delete(GameHost.Instance.DataHome, true); } catch (IOException) { }
+        }
+    }
 }
