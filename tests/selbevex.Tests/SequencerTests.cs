@@ -98,6 +98,24 @@ public class SequencerTests : IDisposable
     }
 
     [Fact]
+    public void AfterMoveUpTheLoopBrowserInsertsIntoTheChannelTheLaneNames()
+    {
+        MoveTo(0, 2);
+        Do(screen.MoveChannelUp); // Mixer, "Move Up": the bass channel above the breaks channel
+        Tap(Keys.L);
+        host.Frames(1);
+        var browser = host.Run(g => ScreenManager.GetScreenOfType<InsertLoopScreen>());
+        Frame(browser);
+        Frame(browser, Keys.Enter);
+
+        Assert.Equal(new[] { "tseq2_bass", "tseq2_bass" }, host.Run(g => new[]
+        {
+            g.MasterSong.LaneHolders[1].Channel.ChannelFormat,
+            g.MasterSong.Channels.Single(c => c.Blocks.Values.Any(b => b?.Loop != null)).ChannelFormat
+        }));
+    }
+
+    [Fact]
     public void AddChannelMenuAddsAChannelOfTheChosenPack()
     {
         // "+" under the headers: the channel type, then the pack of that type

@@ -38,7 +38,7 @@ namespace selbevex.Screens
 
         public ColouredLinePointList wfplaybackLines;
         private DateTime timeStated;
-        private TimeSpan SongLengthTimeSpan;
+        private TimeSpan SongLengthTimeSpan => SelbevexCoreGame.GameShortCut.MasterSong.SongLengthTimeSpan;
         private float[] databit;
         private float channelHeaderActualSize;
         private float actualChannelHeight;

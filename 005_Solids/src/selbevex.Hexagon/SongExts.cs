@@ -9,7 +9,7 @@ namespace selbevex
         {
             var all = new List<DummyChannelHolder>();
 
-            foreach (var chan in song.Channels)
+            foreach (var chan in song.Channels.OrderBy(x => x.Position))
             {
                 all.Add(new DummyChannelHolder
                 {
