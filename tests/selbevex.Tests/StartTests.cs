@@ -1,3 +1,6 @@
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using selbevex.Screens;
 
 namespace selbevex.Tests;
@@ -16,5 +19,35 @@ public class StartTests
         Assert.True(host.Run(g => ScreenManager.GetScreenOfType<LoadingSplashScreen>() != null || g.Licensed == true));
         Assert.True(host.Run(g => g.Window.ClientBounds.Width) > 0);
         Assert.NotNull(host.Run(g => g.NGPackStorage));
+    }
+
+    [Fact]
+    public void UpdateCheckTellsOfAnotherVersionOfTheProgramFileOnly()
+    {
+        var host = GameHost.Instance;
+        var program = typeof(UpdateChecker).Assembly.Location;
+        string[] Told() => host.Run(g =>
+        {
+            g.UpdateChecker.CheckRun();  // as Update does every 60 s
+            return ProgressManager.Progresses.Where(p => p.Text == "A new version is installed").Select(p => p.SubText).ToArray();
+        });
+        // the program file of another build, as an installer leaves it: version 9 (its assembly row's major number)
+        var other = File.ReadAllBytes(program);
+        using (var pe = new PEReader(new MemoryStream(other)))
+            other[pe.PEHeaders.MetadataStartOffset + pe.GetMetadataReader().GetTableMetadataOffset(TableIndex.Assembly) + 4] = 9;
+
+        // earlier alerts gone first: while one without a subtext is on screen, no new one shows
+        Assert.True(host.FramesUntil(g => ProgressManager.Progresses.Count == 0));
+        Assert.Empty(Told());
+        File.Move(program, program + ".running");  // the running program keeps its file
+        try
+        {
+            File.WriteAllBytes(program, other);
+            Assert.Equal(new[] { "Restart selbevex to use version 9.0.0.0" }, Told());
+        }
+        finally
+        {
+            File.Move(program + ".running", program, true);
+        }
     }
 }
