@@ -247,6 +247,49 @@ public class SequencerTests : IDisposable
         Assert.Equal("A0 A1 A2", Row(1));
     }
 
+    [Fact]
+    public void ChannelOptionsRemoveOnlyOnOkayAndRenameFallsBackToTheFormatName()
+    {
+        var bass = host.Run(g => g.MasterSong.LaneHolders[2].Channel);
+        void Option(int item, params Keys[] dialogKeys) // the header's "..." button, an item, then keys in its dialog
+        {
+            host.Run(g => screen.OpenAdvancedChannelOptions(g, bass, input));
+            Choose(item);
+            foreach (var key in dialogKeys)
+                Typist.Press(key);
+        }
+
+        Option(1, Enumerable.Repeat(Keys.Back, bass.Name.Length).ToArray()); // Rename Channel: the box starts with the name
+        Typist.Type("Deep");
+        Typist.Press(Keys.Enter);
+        Assert.Equal("Deep", bass.Name);
+        Option(1, Keys.Back, Keys.Back, Keys.Back, Keys.Back, Keys.Enter);
+        Assert.Equal("Tseq Test / bass", bass.Name);
+
+        Option(0, Keys.Enter); // Remove Channel asks; Cancel is selected
+        Assert.Contains(bass, host.Run(g => g.MasterSong.Channels));
+        Option(0, Keys.Left, Keys.Enter);
+        Assert.DoesNotContain(bass, host.Run(g => g.MasterSong.Channels));
+    }
+
+    [Fact]
+    public void SpeedMenuZoomKeyResetsTheZoomAndModeKeysSwitchTheEditor()
+    {
+        foreach (var (key, mode) in new[] { (Keys.F3, SequencerMode.AutomationEditor), (Keys.F2, SequencerMode.TriggerFxEditor), (Keys.F1, SequencerMode.LoopEditor) })
+        {
+            host.Run(g => screen.HorizontalZoom = screen.VerticalZoom = 0.5f); // as Ctrl/Alt + wheel leave it
+            Tap(Keys.Tab);
+            host.Frames(1);
+            var speed = host.Run(g => ScreenManager.GetScreenOfType<SpeedMenuScreen>());
+            Frame(speed, Keys.NumPad0);
+            Assert.Equal((1.5f, 1.5f), (screen.HorizontalZoom, screen.VerticalZoom));
+            Frame(speed, key);
+            Frame();
+            Assert.Equal(mode, screen.Mode);
+            Assert.True(host.FramesUntil(g => ScreenManager.GetScreenOfType<SpeedMenuScreen>() == null, 5));
+        }
+    }
+
     // an edit method called as the Edit menu calls it, then the next frame
     private void Do(Action<SelbevexCoreGame> edit)
     {
