@@ -292,4 +292,100 @@ public class MenuTests : IDisposable
         Typist.Press(Keys.Enter);
         Assert.DoesNotContain(dialog, host.Run(g => Screens()));
     }
+
+    [Fact]
+    public void SongPropertiesListTheCountsEachPackWithItsUsageLicenceAndTheLowest()
+    {
+        var user = ValleVioTests.EnsureSignedIn();
+        var (beats, bass) = (ValleVioTests.PublishPack("Props_Beats"), ValleVioTests.PublishPack("Props_Bass", "02_bass"));
+        var catalogue = Path.Combine(host.DataHome, "valleVio", "products.json");  // the shop's usage licences: 4 ContentCreator, 2 Charity
+        File.WriteAllText(catalogue, JsonConvert.SerializeObject(new[] { new { Id = beats, ProductType = 1, UsageLicense = 4 }, new { Id = bass, ProductType = 1, UsageLicense = 2 } }));
+        try
+        {
+            ValleVioTests.Grant(user, beats);
+            ValleVioTests.Grant(user, bass);
+            ValleVioTests.RunPackSync();
+            host.Run(g =>
+            {
+                g.NGPackStorage.ReSync(g);
+                foreach (var type in new[] { "01_breaks", "02_bass" })
+                    g.MasterSong.Channels.Add(new SongData.Channel { ChannelFormat = type, Position = g.MasterSong.Channels.Count, Blocks = { [0] = new SongData.BlockData() } });
+            });
+
+            Typist.Press(Keys.Escape);
+            Choose("Song Options");
+            Choose("Song Properties");
+            var body = ((DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", Private).GetValue(Top<DialogScreen>())).Body;
+
+            Assert.Contains("Channels: 3\r\nSlices: 2\r\n", body);
+            Assert.Contains("     Props Beats (ContentCreator license)\r\n", body);
+            Assert.Contains("     Props Bass (Charity license)\r\n", body);
+            Assert.EndsWith("Resultant License: Charity license\r\n" + valleVio.valleVioCore.UsageLicenses[2], body);
+            Typist.Press(Keys.Enter);
+        }
+        finally
+        {
+            File.Delete(catalogue);
+            ValleVioTests.Unpublish(beats);
+            ValleVioTests.Unpublish(bass);
+            host.Run(g => g.NGPackStorage.ReSync(g));
+        }
+    }
+
+    [Fact]
+    public void YouTubeExportSendsTheSavedSongToTheUsersUploadsThenWaitsTwentyMinutes()
+    {
+        ValleVioTests.EnsureSignedIn();
+        var path = Path.Combine(host.DataHome, "tube.eee");
+        var (song, userId) = host.Run(g =>
+        {
+            g.MasterSong = Song("Tube");
+            g.MasterSong.FileSystemPath = path;
+            g.MasterSong.Channels.Add(new SongData.Channel { Position = 1, ChannelFormat = "01_breaks", Name = "Breaks", Blocks = { [0] = new SongData.BlockData { Pack = Guid.NewGuid(), Loop = Guid.NewGuid() } } });
+            return (g.MasterSong, g.ValleVio.UserId);
+        });
+        File.WriteAllText(path, JsonConvert.SerializeObject(song));
+        try
+        {
+            Typist.Press(Keys.Escape);
+            Choose("Song Options");
+            Choose("Export");
+            Choose("Export to SelbevexUploads YouTube");
+            Typist.Press(Keys.Left);  // from Cancel to Okay
+            Typist.Press(Keys.Enter);
+
+            var kept = Directory.GetFiles(Path.Combine(host.DataHome, "valleVio", "users", userId.ToString(), "youtube"), $"*_{song.UID}.eez");
+            Assert.Equal(File.ReadAllText(path), File.ReadAllText(Assert.Single(kept)));
+            Choose("Export");
+            Assert.False(Select("Export to SelbevexUploads YouTube").Enabled);
+        }
+        finally
+        {
+            Settings.LastYoutubeUpload = null;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void LogOutClearsTheTokenFromBothSettingsFilesSoTheNextLoadIsSignedOut()
+    {
+        ValleVioTests.EnsureSignedIn();
+        var token = host.Run(g => g.Settings.ECAccessToken);
+        try
+        {
+            Typist.Press(Keys.Escape);
+            Choose("Cloud Connections");
+            Choose("Log out of selbevex central");
+
+            Assert.All(new[] { "eee2_v1M.Settings", "eee2_v1M.UserSettings" }, f => Assert.Null((string)JObject.Parse(File.ReadAllText(f))["ECAccessToken"]));
+            host.Run(g => g.DoLoadSettings());  // as the next start loads them: no token, so the start asks for the sign-in
+            Assert.False(host.Run(g => g.ValleVio.Authenticated));
+        }
+        finally
+        {
+            // the saved token back: the settings load signs in with it, as at a start after a sign-in
+            host.Run(g => { g.Settings.ECAccessToken = token; g.DoSaveSettings(); g.DoLoadSettings(); });
+        }
+        Assert.True(host.Run(g => g.ValleVio.Authenticated && g.Licensed == true));
+    }
 }

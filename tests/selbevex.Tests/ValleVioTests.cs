@@ -46,15 +46,15 @@ public class ValleVioTests
         }
     }
 
-    /// <summary>Puts a one-loop breaks pack on the stand-in (as the shop's pack files) and returns its product id.</summary>
-    internal static Guid PublishPack(string name)
+    /// <summary>Puts a one-loop pack (breaks unless another type folder is named) on the stand-in (as the shop's pack files) and returns its product id.</summary>
+    internal static Guid PublishPack(string name, string typeFolder = "01_breaks")
     {
         var id = Guid.NewGuid();
         var folder = Path.Combine(GameHost.Instance.DataHome, "valleVio", "packs");
         Directory.CreateDirectory(folder);
         TestPack.Write(Path.Combine(folder, $"{name}__{id}.toc"), new Dictionary<string, byte[]>
         {
-            ["/01_breaks/000_Test-Beats~Tonline/01_Beat.wav"] = TestPack.Wav(TestPack.Tone(44100, 440, 8000)),
+            [$"/{typeFolder}/000_Test-Beats~Tonline/01_Beat.wav"] = TestPack.Wav(TestPack.Tone(44100, 440, 8000)),
         });
         return id;
     }
