@@ -357,4 +357,47 @@ public class StorageTests : IDisposable
             Assert.Equal((true, "/songs/last.eez"), (g.UserSettings.SwapWASD, g.UserSettings.RememberFileName));
         });
     }
+
+    [Fact]
+    public void AtStartTheSequencerReopensTheRememberedSongOrTheSongGivenAsFirstArgument()
+    {
+        var paths = new[] { "argument", "remembered" }.Select(n => Path.Combine(host.DataHome, n + ".eee")).ToList();
+        written.AddRange(paths);
+        var seen = host.Run(g =>
+        {
+            g.NGPackStorage.ReSync(g); // as Pack Sync does before it opens the sequencer
+            var before = g.UserSettings.SeenHelps;
+            // the change log and welcome would pop up on the sequencer's 50th frame
+            g.UserSettings.SeenHelps = new List<string>(before ?? new List<string>()) { "WELCOME", "ChangeLog___" + g.UpdateChecker.ActuallyVersionInstalled };
+            foreach (var path in paths) // saving a song remembers it: the last one saved
+            {
+                var song = new SongData(true) { Name = Path.GetFileNameWithoutExtension(path), FileSystemPath = path };
+                songsMade.Add(song.UID);
+                SongData.SaveSong(path, song);
+            }
+            return before;
+        });
+        try
+        {
+            foreach (var (argument, opened) in new[] { (null, "remembered"), (paths[0], "argument") })
+            {
+                // Program passes its first argument as AutoLoadFile; Pack Sync then opens the sequencer
+                host.Run(g =>
+                {
+                    (g.AutoLoadFile, g.MasterSong) = (argument, new SongData(true));
+                    ScreenManager.AddScreen(new SequencerScreen(g.Assets));
+                });
+                Assert.True(host.FramesUntil(g => g.MasterSong.Name == opened), opened);
+            }
+        }
+        finally
+        {
+            host.Run(g =>
+            {
+                (g.AutoLoadFile, g.UserSettings.SeenHelps) = (null, seen);
+                ScreenManager.RemoveScreenScreensOfType<SequencerScreen>();
+            });
+            host.Frames(1);
+        }
+    }
 }
