@@ -1,29 +1,24 @@
 using System;
-using System.Diagnostics;
 
 namespace selbevex
 {
     /// <summary>
-    /// Times the block it wraps and writes the time to the debug log:
-    /// using (new BenchMark("label", "group")) { ... }
+    /// Marks the block it wraps with a label and a group: using (new BenchMark("label", "group")) { ... }
+    /// Its callers wrap per-sample work in it, so a use costs no more than the object: it formats, times and writes nothing.
     /// </summary>
     public class BenchMark : IDisposable
     {
         private readonly string label;
         private readonly string group;
-        private readonly Stopwatch stopwatch;
 
         public BenchMark(string label, string group)
         {
             this.label = label;
             this.group = group;
-            stopwatch = Stopwatch.StartNew();
         }
 
         public void Dispose()
         {
-            stopwatch.Stop();
-            Debug.WriteLine($"[BenchMark] {group}: {label} took {stopwatch.Elapsed.TotalMilliseconds:0.###}ms");
         }
     }
 }
