@@ -159,6 +159,37 @@ public class AudioTests
     }
 
     [Fact]
+    public void AnAmplifierTurnedDownOnAChannelRendersThatChannelLower()
+    {
+        var host = GameHost.Instance;
+        var song = WithLicensedPack(host, out var a, out _);
+        try
+        {
+            var pcm = host.Run(g =>
+            {
+                // ProLanes on, an Amplifier on A with its Volume slider (the lane's override) at 0.1
+                song.UsingProAutomation = true;
+                a.Effectors.Add(new SongData.SerializableEffectorShim { EffectorName = "Amplifier" });
+                a.SyncEffectorLanes();
+                a.AutomationLanes.Single(l => l.Effector == "Amplifier" && l.EffectorParam == 0).OverrideValue = 0.1f;
+                return new AudioCore(g, 0, true).RenderSongToPCM();
+            });
+            var rendered = new short[2 * Bar];                     // bar 0, where A and B both play
+            Buffer.BlockCopy(pcm, 0, rendered, 0, rendered.Length * 2);
+            for (int side = 0; side < 2; side++)
+            {
+                var (gainA, gainB, residual) = Fit(rendered, side, Stretched(LoopA, 1, side), Stretched(LoopB, 0, side));
+                Assert.True(residual < 0.02, $"side {side}: the render is not the loops (residual {residual:0.000})");
+                Assert.InRange(gainA / gainB, 0.09, 0.11);
+            }
+        }
+        finally
+        {
+            Uninstall(host);
+        }
+    }
+
+    [Fact]
     public void WavAndWavPackLoopsDecodeToTheSameSamples()
     {
         var samples = TestPack.Tone(10000, 441, 12000);
