@@ -67,6 +67,10 @@ public class MenuTests : IDisposable
     private static List<IScreen> Screens() =>
         ((List<IScreen>)typeof(ScreenManager).GetField("screens", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).ToList();
 
+    /// <summary>What a dialog shows (its title, body, controls list).</summary>
+    internal static DialogScreen.DialogParams Shown(DialogScreen dialog) =>
+        (DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", Private).GetValue(dialog);
+
     private T Top<T>() where T : class => host.Run(g => Screens().LastOrDefault(s => s is IInputableScreen) as T);
 
     private List<MenuItem> TopMenuItems() => host.Run(g =>
@@ -283,7 +287,7 @@ public class MenuTests : IDisposable
         Choose("Help");
         Choose("Controls (Current Screen)");
         var dialog = Top<DialogScreen>();
-        var controls = ((DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", Private).GetValue(dialog)).ControlsList;
+        var controls = Shown(dialog).ControlsList;
 
         host.Frames(2);  // draws every row, with its pad button looked up by name
 
@@ -315,7 +319,7 @@ public class MenuTests : IDisposable
             Typist.Press(Keys.Escape);
             Choose("Song Options");
             Choose("Song Properties");
-            var body = ((DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", Private).GetValue(Top<DialogScreen>())).Body;
+            var body = Shown(Top<DialogScreen>()).Body;
 
             Assert.Contains("Channels: 3\r\nSlices: 2\r\n", body);
             Assert.Contains("     Props Beats (ContentCreator license)\r\n", body);

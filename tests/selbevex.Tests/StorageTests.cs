@@ -278,7 +278,7 @@ public class StorageTests : IDisposable
 
         var dialog = host.Run(g => { SongData.LoadSong(path, g); return Opened<DialogScreen>(); });
 
-        var title = ((DialogScreen.DialogParams)typeof(DialogScreen).GetField("dialogParams", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Title;
+        var title = MenuTests.Shown(dialog).Title;
         Assert.Equal("Missing product: Not Owned", title);
     }
 
