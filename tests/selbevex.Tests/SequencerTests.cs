@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using selbevex.Screens;
@@ -113,6 +114,38 @@ public class SequencerTests : IDisposable
             g.MasterSong.LaneHolders[1].Channel.ChannelFormat,
             g.MasterSong.Channels.Single(c => c.Blocks.Values.Any(b => b?.Loop != null)).ChannelFormat
         }));
+    }
+
+    [Fact]
+    public void MoveUpInTheMasterLanesMixerLeavesTheOrder()
+    {
+        Frame(Keys.M); // the cursor starts on the Master lane; holding M opens its mixer
+        var mixer = host.Run(g => ((System.Collections.IEnumerable)typeof(ScreenManager).GetField("addscreens", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).OfType<MixerScreen>().Single());
+        Frame(mixer, Keys.M);
+        Frame(mixer, Keys.M, Keys.Up); // from the first row up to the last: Move Up, Move Down
+        Frame(mixer, Keys.M);
+        Frame(mixer, Keys.M, Keys.Enter);
+
+        Assert.Equal(new[] { "master", "tseq1_breaks", "tseq2_bass" }, host.Run(g => g.MasterSong.OrderedChannels.Select(c => c.ChannelFormat)));
+    }
+
+    [Fact]
+    public void WithATriggerFxLaneShownDeleteAndMoveUpActOnTheChannelTheLaneNames()
+    {
+        host.Run(g =>
+        {
+            g.MasterSong.UsingProAutomation = true;
+            g.MasterSong.OrderedChannels[1].ShowTriggerFx = true; // lanes: master, breaks, breaks TFX, bass
+        });
+        Frame();
+        Blocks(1, "A0 A1");
+        Blocks(3, "B0 B1");
+        MoveTo(1, 3);
+        Do(screen.ClearCurrentBlock); // what holding Delete does
+
+        Assert.Equal(("A0 A1", "B0"), (Row(1), Row(3)));
+        Do(screen.MoveChannelUp); // Mixer, "Move Up"
+        Assert.Equal(new[] { "master", "tseq2_bass", "tseq1_breaks" }, host.Run(g => g.MasterSong.OrderedChannels.Select(c => c.ChannelFormat)));
     }
 
     [Fact]

@@ -260,7 +260,7 @@ namespace selbevex.Screens
 
         public void ClearCurrentBlock(SelbevexCoreGame game)
         {
-            game.MasterSong.SafeSetBlock(CursX, CursY, null);
+            game.MasterSong.SafeSetBlock(CursX, currentChannel, null);
             ScreenManager.RemoveAllMenus();
             StoreUndo(game);
         }
@@ -270,7 +270,7 @@ namespace selbevex.Screens
             SongData.BlockData blockData = game.MasterSong.SafeGetBlock(CursX, currentChannel);
             blockData.Loop = null;
             blockData.Pack = null;
-            game.MasterSong.SafeSetBlock(CursX, CursY, blockData);
+            game.MasterSong.SafeSetBlock(CursX, currentChannel, blockData);
             ScreenManager.RemoveAllMenus();
 
             StoreUndo(game);

@@ -160,6 +160,7 @@ namespace selbevex.Screens
 					Text = "Move Up",
 					TextColor = (channel.Position >= 0 ? Color.White : Color.Gray),
 					HighlightColor =(channel.Position >= 0 ? Color.DarkGray * 0.8f : Color.Black * 0.6f),
+					Enabled = channel.Position >= 0,
 					ClickAction = () => {sequencerScreen.MoveChannelUp(game);killMe = true;}
 				},
 				Right = new MixerButton()
@@ -167,6 +168,7 @@ namespace selbevex.Screens
 					Text = "Move Down",
 					TextColor = (channel.Position < game.MasterSong.Channels.Count ? Color.White : Color.Gray),
 					HighlightColor =(channel.Position < game.MasterSong.Channels.Count ?Color.DarkGray * 0.8f : Color.Black * 0.6f),
+					Enabled = channel.Position < game.MasterSong.Channels.Count,
 					ClickAction = () => {sequencerScreen.MoveChannelDown(game);killMe = true;}
 				}
 			});

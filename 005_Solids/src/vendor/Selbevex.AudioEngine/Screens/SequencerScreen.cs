@@ -216,14 +216,15 @@ namespace selbevex.Screens
         public void MoveChannelDown(SelbevexCoreGame game)
         {
             var orderedChannels = game.MasterSong.OrderedChannels;
-            if (CursY + 1 < orderedChannels.Count)
+            int y = orderedChannels.IndexOf(currentChannel);
+            if (y + 1 < orderedChannels.Count)
             {
-                int pos1 = orderedChannels[CursY].Position;
-                int pos2 = orderedChannels[CursY + 1].Position;
-                if (CursY + 1 < (channelLanes(game.MasterSong)))
+                int pos1 = orderedChannels[y].Position;
+                int pos2 = orderedChannels[y + 1].Position;
+                if (y + 1 < (channelLanes(game.MasterSong)))
                 {
-                    orderedChannels[CursY].Position = pos2;
-                    orderedChannels[CursY + 1].Position = pos1;
+                    orderedChannels[y].Position = pos2;
+                    orderedChannels[y + 1].Position = pos1;
                     CursY++;
                 }
             }
@@ -231,12 +232,13 @@ namespace selbevex.Screens
         public void MoveChannelUp(SelbevexCoreGame game)
         {
             var orderedChannels = game.MasterSong.OrderedChannels;
-            int pos1 = orderedChannels[CursY - 1].Position;
-            int pos2 = orderedChannels[CursY].Position;
-            if (!orderedChannels[CursY - 1].IsMaster)
+            int y = orderedChannels.IndexOf(currentChannel);
+            int pos1 = orderedChannels[y - 1].Position;
+            int pos2 = orderedChannels[y].Position;
+            if (!orderedChannels[y - 1].IsMaster)
             {
-                orderedChannels[CursY - 1].Position = pos2;
-                orderedChannels[CursY].Position = pos1;
+                orderedChannels[y - 1].Position = pos2;
+                orderedChannels[y].Position = pos1;
                 CursY--;
             }
         }
