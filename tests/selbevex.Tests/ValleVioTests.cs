@@ -42,6 +42,8 @@ public class ValleVioTests
                 host.ValleVio.Http.GetAsync($"appconnection/{request}?user={UserName}").Result.EnsureSuccessStatusCode();
                 host.FramesUntil(g => g.ValleVio.Authenticated || g.ValleVio.ConnectionRequestId != request, 10);
             }
+            // the splash syncs the library of this user before it hands over: other tests change the user after
+            host.FramesUntil(g => ScreenManager.GetScreenOfType<LoadingSplashScreen>() == null, 60);
             return host.Run(g => g.ValleVio.UserName);
         }
     }
