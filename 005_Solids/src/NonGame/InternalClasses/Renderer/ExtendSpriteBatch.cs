@@ -93,11 +93,11 @@ namespace selbevex
             if (pixel != null)
             {
                 spriteBatch.Draw(pixel,
-                    new Rectangle((int)(start.X - (width / 2f)), (int)(start.Y - (width / 2f)), (int)(distance + (width / 2f)), width),
+                    new Rectangle((int)start.X, (int)start.Y, distance, width),
                     null,
                     color,
                     rotation,
-                    new Vector2(0, 0),
+                    new Vector2(0, pixel.Height / 2f),
                     SpriteEffects.None,
                     0);
             }
