@@ -330,7 +330,7 @@ namespace selbevex.Screens
         [ContextActionAttribute(MenuName = "Effectors ->", Name = "Effectors", Order = 401)]
         public void LaneEffectors(object params_)
         {
-            var channel = (game.MasterSong.OrderedChannels[CursY == 0 ? 0 : game.MasterSong.Channels.Count - 1]);
+            var channel = (game.MasterSong.OrderedChannels[CursY]);
             if (channel.Effectors == null)
             {
                 channel.Effectors = new ObservableCollection<SongData.SerializableEffectorShim>();
