@@ -66,7 +66,11 @@ namespace selbevex
                 {
                     for (int x = 0; x < newWindow + newWindowHalf; x++)
                     {
+                        if (!((i + x) < Out_AddData.Length)) continue;
+                        if (!((srcIndex + x) < slice.Length)) continue;
                         Out_AddData[(i + x)] = slice[srcIndex + x]; //erste Daten um Ausgabearray 
+                        if (Out_AddData[(i + x)] > MaxAmp) MaxAmp = Out_AddData[(i + x)];
+                        if (-Out_AddData[(i + x)] > MaxAmp) MaxAmp = -Out_AddData[(i + x)]; //positiveAmp
                     }
                 }
                 else
