@@ -182,7 +182,8 @@ namespace dorvezo.Helpers.CSharpWavPack
                         }
                     }
 
-                    Buffer.BlockCopy(section, current + Window - mixin, Shard, 0, mixin * 2);
+                    if (current + Window <= section.Length)
+                        Buffer.BlockCopy(section, (current + Window - mixin) * 2, Shard, 0, mixin * 2);
                 }
 
                 return section;
