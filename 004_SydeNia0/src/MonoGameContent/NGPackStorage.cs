@@ -803,7 +803,7 @@ namespace dorvezo
                                  else if (SelbevexPackFormatFileSystem.FileExists(fullPath + @"\artist.png"))
                                  {
                                     pm.ArtistImage = Texture2D.FromStream(game.GraphicsDevice,
-                                       File.OpenRead(fullPath + @"\artist.png"));
+                                       SelbevexPackFormatFileSystem.GetStream(fullPath + @"\artist.png"));
                                     stuff.Add(authorName, pm.ArtistImage);
                                  }
                               }
@@ -886,8 +886,9 @@ namespace dorvezo
                                  string loopFileName = fileBaseName.Split('~').First();
 
                                  int fileID = i;
-                                 if (int.TryParse(fileBaseName.Split('_').First(), out fileID))
+                                 if (int.TryParse(fileBaseName.Split('_').First(), out int parsedID))
                                  {
+                                    fileID = parsedID;
                                     loopFileName = loopFileName.Substring(loopFileName.IndexOf('_') + 1);
                                  }
 
