@@ -281,7 +281,10 @@ namespace dorvezo.Screens
                             }
                                 break;
                         case Keys.Enter:
-                            ClickOkay();
+                            if (!buttonsActive && !closeMe)
+                            {
+                                ClickOkay();
+                            }
                             break;
                         default:
                             System.Diagnostics.Debug.WriteLine(k);
