@@ -77,7 +77,7 @@ namespace dorvezo.Screens
 
         public bool IsMouseButtonUp(MouseButtons button)
         {
-            if (Game1.GameShortCut.IsActive)
+            if (!Game1.GameShortCut.IsActive)
             {
                 return true;
             }
