@@ -324,7 +324,7 @@ namespace selbevex.Screens
                     larbit = true;
                 }
 
-                if (larbit)
+                if (larbit && GetVirtualizedAutomation(AutomationSelectStart.VirtualizedX, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong) != null && GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX - 1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong) != null)
                 {
                     var startMix = GetVirtualizedAutomation(AutomationSelectStart.VirtualizedX, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong).Start;
                     var endMix = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX - 1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong).End;
@@ -380,7 +380,7 @@ namespace selbevex.Screens
             var cx = virtualisedX % 4;
             if (system.Automation.Length == 0)
             {
-                system.Automation = new SongData.AutomationDataClass[4];
+                system.Automation = new SongData.AutomationSystem(automation).Automation;
             }
             if (cx > system.Automation.Length - 1)
             {
@@ -584,6 +584,7 @@ namespace selbevex.Screens
             for (int i = AutomationSelectStart.VirtualizedX; i < AutomationSelectEnd.VirtualizedX; i++)
             {
                 var block = game.MasterSong.SafeGetBlockVirtualizedX(i, AutomationSelectStart.Y);
+                if (block == null) continue;
                 block.AutomationSystem[CurrentAutomationEdit].Automation[i % 4].TrickSystem.Type = (short)trick;
                 block.IsDirty = true;
 
@@ -690,6 +691,7 @@ namespace selbevex.Screens
 
         public void CopyAutomationArea(SelbevexCoreGame game)
         {
+            if (AutomationSelectStart == null || AutomationSelectEnd == null) return;
             var trackLength = AutomationSelectEnd.VirtualizedX - AutomationSelectStart.VirtualizedX;
 
             AutomationCopyBuffer = new SongData.AutomationDataClass[trackLength];
