@@ -200,7 +200,7 @@ namespace dorvezo.Screens
 
             }
 
-            if (game.MasterSong.Channels.Count > 0 && game.MasterSong.OrderedChannels[CursY].IsMaster == false)
+            if (CursY > -1 && game.MasterSong.Channels.Count > 0 && game.MasterSong.OrderedChannels[CursY].IsMaster == false)
                 menuItems.Add(new ContextMenu.ContextMenuModel.MenuItem()
                 {
                     Text = "Remove Channel",
@@ -468,7 +468,7 @@ namespace dorvezo.Screens
             ClearArea(game);
             for (int l = (int)SelectStart.Y; l <= SelectEnd.Y; l++)
             {
-                for (int i = (int)SelectEnd.X+1; i < game.MasterSong.SongLength - sizeX; i++)
+                for (int i = (int)SelectEnd.X+1; i < game.MasterSong.SongLength; i++)
                 {
                     game.MasterSong.MoveBlock(i, l, i-sizeX, l);
                 }
@@ -549,9 +549,12 @@ namespace dorvezo.Screens
         void ClearCurrentSlice(Game1 game)
         {
             var c = game.MasterSong.SafeGetBlock(CursX, CursY);
-            c.Loop = null;
-            c.Pack = null;
-            game.MasterSong.SafeSetBlock(CursX, CursY, c);
+            if (c != null)
+            {
+                c.Loop = null;
+                c.Pack = null;
+                game.MasterSong.SafeSetBlock(CursX, CursY, c);
+            }
             ScreenManager.RemoveAllMenus();
         }
 
@@ -575,12 +578,12 @@ namespace dorvezo.Screens
                 game.MasterSong.DoSongEnd();
                 var sizeX = (int)(SelectEnd.X - SelectStart.X) + 1;
 
-                ClearArea(game);
                 for (var l = (int)SelectStart.Y; l <= SelectEnd.Y; l++)
                 {
                     for (var i = game.MasterSong.SongLength; i >= (int) SelectStart.X; i--)
                         game.MasterSong.MoveBlock(i, l, i + sizeX, l);
                 }
+                ClearArea(game);
            songUtilities.PasteOverwrite(ref game.MasterSong, CopyBuffer, (int) SelectStart.X, (int) CopyBuffer.Source.Y);
 
             }
