@@ -107,9 +107,16 @@ namespace selbevex.Screens
 
         public async Task SyncLib(SelbevexCoreGame game)
         {
-            await Task.Delay(5000);
-            await game.Library.FullSync(game.ValleVio.AccessToken, game, true);
-            libSynced = true;
+            try
+            {
+                await Task.Delay(5000);
+                await game.Library.FullSync(game.ValleVio.AccessToken, game, true);
+                libSynced = true;
+            }
+            catch (Exception)
+            {
+                syncinglib = false;
+            }
         }
 
 
