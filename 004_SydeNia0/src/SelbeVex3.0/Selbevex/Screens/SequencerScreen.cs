@@ -136,7 +136,7 @@ namespace dorvezo.Screens
                 {
                     if ((DateTime.Now - aButtonLastPressed).TotalMilliseconds < 200)
                     {
-                        if (!game.MasterSong.OrderedChannels[CursY].IsMaster)
+                        if (CursY >= 0 && !game.MasterSong.OrderedChannels[CursY].IsMaster)
                         {
                             
                             aButtonLastPressed = DateTime.MinValue;
