@@ -161,11 +161,12 @@ namespace dorvezo
 							break;
 						}
 
-						if (!string.IsNullOrWhiteSpace(RegKey))
+						if (RegisterMode && !string.IsNullOrWhiteSpace(RegKey))
 						{
 							if (RegKey.ToLower() == parts.Last().ToLower())
 							{
 								RegisterMode = false;
+								RegKey = null;
 								selbevex.Game1.GameShortCut.Settings.DiscordUserName = message.Author.Username;
 								selbevex.Game1.GameShortCut.Settings.DiscordDiscriminator = message.Author.Discriminator;
 								selbevex.Game1.GameShortCut.DoSaveSettingsNew();
