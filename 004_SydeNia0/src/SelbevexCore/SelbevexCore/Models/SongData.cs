@@ -428,7 +428,7 @@ namespace selbevex
                     {
                         rightBuildTarget = (int)Math.Ceiling(firstPointToRight.Segment);
                     }
-                    if (firstPointToLeft != null && firstPointToRight != null)
+                    if (firstPointToLeft != null)
                     {
                         for (int i = (int)Math.Floor(firstPointToLeft.Segment); i <= rightBuildTarget; i++)
                         {
@@ -674,7 +674,7 @@ namespace selbevex
 
                     for (int i = 0; i < 4; i++)
                     {
-                        AutomationSystem[j].Automation[i].TrickSystem = new TrickSystem(o.AutomationSystem[j].Automation[i].TrickSystem);
+                        if (o.AutomationSystem[j].Automation[i] != null) AutomationSystem[j].Automation[i].TrickSystem = new TrickSystem(o.AutomationSystem[j].Automation[i].TrickSystem);
 
                         AutomationSystem[j].Automation[i] = new AutomationDataClass();
                         if (o.AutomationSystem[j].Automation[i] != null)
@@ -909,7 +909,10 @@ namespace selbevex
             song.LastModified = DateTime.Now;
             string json = JsonConvert.SerializeObject(song);
             File.WriteAllText(fileName, json);
-            SelbevexCoreGame.GameShortCut.ValleVio.UploadSong(song.FileSystemPath, SelbevexCoreGame.GameShortCut.ValleVio.AccessToken);
+            if (SelbevexCoreGame.GameShortCut.ValleVio.Authenticated)
+            {
+                SelbevexCoreGame.GameShortCut.ValleVio.UploadSong(fileName, SelbevexCoreGame.GameShortCut.ValleVio.AccessToken);
+            }
             if (SelbevexCoreGame.GameShortCut.UserSettings.RememberSong)
             {
                 SelbevexCoreGame.GameShortCut.UserSettings.RememberFileName = fileName;
@@ -931,6 +934,7 @@ namespace selbevex
         public void MoveBlock(int x, int y, int dx, int dy)
         {
 
+            if (!OrderedChannels[y].Blocks.ContainsKey(x) || (x == dx && y == dy)) return;
             if (OrderedChannels[dy].Blocks.ContainsKey(dx))
             {
                 OrderedChannels[dy].Blocks.Remove(dx);
