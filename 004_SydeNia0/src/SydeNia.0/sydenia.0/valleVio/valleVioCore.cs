@@ -624,7 +624,7 @@ namespace dorvezo.valleVio
             }
             objJsonResultModel.Results = objJson;
             objJsonResultModel.ErrorMessage = strErrorMessage;
-            if (string.IsNullOrWhiteSpace(objJson)) { return default(ReturnType); }
+            if (string.IsNullOrWhiteSpace(objJson) && string.IsNullOrWhiteSpace(strErrorMessage)) { return default(ReturnType); }
             if (string.IsNullOrWhiteSpace(strErrorMessage))
             {
                 return (ReturnType)JsonConvert.DeserializeObject(objJsonResultModel.Results, typeof(ReturnType));
