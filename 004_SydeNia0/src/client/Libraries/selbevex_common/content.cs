@@ -22,7 +22,7 @@ namespace selbevex
 
         public static void init()
         {
-            runUpdate();
+            new Thread(runUpdate).Start();
         }
 
         static void textureSideLoad(textureStor.unit ts)
