@@ -311,7 +311,7 @@ namespace dorvezo
 
             public ProgressInstance()
             {
-                bool allDifferent = Progresses.All(x => (x.Text != Text && x.SubText != SubText) || MaxValue == 0);
+                bool allDifferent = Text == null || Progresses.All(x => (x.Text != Text && x.SubText != SubText) || MaxValue == 0);
 
                 if (allDifferent)
                 {
