@@ -345,9 +345,9 @@ namespace dorvezo {
 
 				int start = sliceLen * slice;
 
-				Buffer.BlockCopy(org, (start * 2) + (2 * div), sample, 2 * start, (sliceLen / 4) * 2);
-				Buffer.BlockCopy(org, (start * 2) + div, sample, 2 * (start + div), (sliceLen / 4) * 2);
-				Buffer.BlockCopy(org, (start * 2) + (3 * div), sample, 2 * (start + (2 * div)), (sliceLen / 4) * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * (2 * div)), sample, 2 * start, (sliceLen / 4) * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * div), sample, 2 * (start + div), (sliceLen / 4) * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * (3 * div)), sample, 2 * (start + (2 * div)), (sliceLen / 4) * 2);
 				Buffer.BlockCopy(org, (start * 2), sample, 2 * (start + (3 * div)), (sliceLen / 4) * 2);
 
 				return sample;
@@ -379,10 +379,10 @@ namespace dorvezo {
 
 				div = div - (div % 4);
 
-				Buffer.BlockCopy(org, (start * 2) + (3 * div), sample, 2 * start, div * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * (3 * div)), sample, 2 * start, div * 2);
 				Buffer.BlockCopy(org, (start * 2), sample, 2 * (start + div), div * 2);
-				Buffer.BlockCopy(org, (start * 2) + div, sample, 2 * (start + (2 * div)), div * 2);
-				Buffer.BlockCopy(org, (start * 2) + (2 * div), sample, 2 * (start + (3 * div)), div * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * div), sample, 2 * (start + (2 * div)), div * 2);
+				Buffer.BlockCopy(org, (start * 2) + (2 * (2 * div)), sample, 2 * (start + (3 * div)), div * 2);
 
 				return sample;
 			}
@@ -611,7 +611,7 @@ namespace dorvezo {
 
 				Buffer.BlockCopy(sample, start * 2, origSample, 0, sliceLength * 2);
 
-				Array.Reverse(origSample);
+				Array.Reverse(origSample, 0, sliceLength);
 
 				float foo = 0;
 
@@ -677,8 +677,8 @@ namespace dorvezo {
 
 					wiki += spin;
 
-					if (wiki < allLength) {
-						sample[s] = origSample[(int)wiki];
+					if (start + wiki < allLength) {
+						sample[s] = origSample[start + (int)wiki];
 					}
 
 					else {
