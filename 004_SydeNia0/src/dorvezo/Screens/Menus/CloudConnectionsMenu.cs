@@ -61,7 +61,7 @@ namespace dorvezo.Screens.Menus
                                                     {
                                                         Text = "Log in to selbevex central",
                                                         SubText = "Unlock the full potential of selbevex",
-                                                        Action = () => MenuActions.LogInToValleVio(game, () => sequencerScreen.LoggedIn(game)),
+                                                        Action = () => MenuActions.LogInToValleVio(game, () => sequencerScreen?.LoggedIn(game)),
                                                         CloseOnAction = true
                                                     }
                                           
