@@ -57,7 +57,7 @@ namespace dorvezo.Screens.Menus
                                                  new ContextMenu.ContextMenuModel.MenuItem()
                                                 {
                                                     Text = "Copy Song",
-                                                    Action = () => SongData.LoadSong(song.FileSystemPath,game),
+                                                    Action = () => CopySong(song.FileSystemPath, game, path, spriteBatch),
                                                     CloseOnAction = true
                                                 },
 
@@ -72,9 +72,22 @@ namespace dorvezo.Screens.Menus
         private static void RenameSong(string songFileSystemPath, Game1 game, ExtendedSpriteBatch spriteBatch, string demos)
         {
             var song = SongData.GetSong(songFileSystemPath);
-            File.Delete(songFileSystemPath);
-            CloudSaveAs( song,  game,  demos,  spriteBatch);
-            game.Library.RefreshLocal().GetAwaiter().GetResult();
+            ScreenManager.AddScreen(new DialogScreen(spriteBatch, game, new DialogScreen.DialogParams()
+            {
+                Title = "Chose song name",
+                Body = "Enter a name for your song",
+                StringOkayAction = (name) =>
+                {
+                    song.UID = Guid.NewGuid();
+                    song.Name = name;
+                    Game1.GameShortCut.Library.SaveLocal(song, true);
+                    File.Delete(songFileSystemPath);
+                    Game1.GameShortCut.Library.RefreshLocal().GetAwaiter().GetResult();
+                },
+                CancelAction = () => System.Diagnostics.Debug.WriteLine("Cancelled"),
+                StringPlaceHolder = "Type song name...",
+                StringStarter = song.Name,
+            }));
         }
 
         private static void CopySong(string songFileSystemPath, Game1 game, string path, ExtendedSpriteBatch spriteBatch)
