@@ -229,14 +229,14 @@ namespace dorvezo.Screens
                 (
                     spriteBatch.spriteBatch.GraphicsDevice,
                     game.rightEdge, game.bottomEdge, false,
-                    SurfaceFormat.Dxt5SRgb, DepthFormat.Depth16, 1,
+                    SurfaceFormat.Color, DepthFormat.Depth16, 1,
                     RenderTargetUsage.PreserveContents
                 );
                 previousViz2 = new RenderTarget2D
                 (
                     spriteBatch.spriteBatch.GraphicsDevice,
                     game.rightEdge, game.bottomEdge, false,
-                    SurfaceFormat.Dxt5SRgb, DepthFormat.Depth16, 1,
+                    SurfaceFormat.Color, DepthFormat.Depth16, 1,
                     RenderTargetUsage.PreserveContents
                 );
 
