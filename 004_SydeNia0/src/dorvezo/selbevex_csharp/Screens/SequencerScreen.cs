@@ -363,7 +363,7 @@ namespace dorvezo.Screens
 
 			if (auto.Automation.Length == 0)
 			{
-				auto.Automation = new selbevex.SongData.AutomationDataClass[4];
+				auto.Automation = new selbevex.SongData.AutomationSystem(automation).Automation;
 			}
 			if (subx > auto.Automation.Length - 1)
 			{
@@ -667,7 +667,14 @@ namespace dorvezo.Screens
 
 				var auto = block.AutomationSystem[CurrentAutomationEdit].Automation[x % 4];
 
-				AutomationCopyBuffer[dataPos] = auto;
+				AutomationCopyBuffer[dataPos] = new AutomationDataClass(0f, 0f)
+				{
+					Start = auto.Start,
+					End = auto.End,
+					AmpStart = auto.AmpStart,
+					AmpEnd = auto.AmpEnd,
+					TrickSystem = new TrickSystem(auto.TrickSystem)
+				};
 				dataPos++;
 			}
 		}
