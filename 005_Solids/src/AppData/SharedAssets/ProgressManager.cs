@@ -246,7 +246,7 @@ namespace selbevex
             }
             public ProgressInstance()
             {
-                if (Progresses.All(x =>
+                if (Text == null || Progresses.All(x =>
                 x.Text != Text &&
                 x.SubText != SubText ||
                 MaxValue == 0))
