@@ -28,9 +28,11 @@ namespace selbevex
 			}
 
 			DateTime LastChecked = DateTime.Now;
-			if (WrappedCache.ContainsKey(loopModel.BetterId))
+			WrappedCacheItem itemInCache;
+			bool isCached;
+			lock (WrappedCache) isCached = WrappedCache.TryGetValue(loopModel.BetterId, out itemInCache);
+			if (isCached)
 			{
-				WrappedCacheItem itemInCache = WrappedCache[loopModel.BetterId];
 				if (itemInCache.IsDisposed
 				 || itemInCache.LoopGuid != loopModel.BetterId
 				 || itemInCache.TimeStretch != song.TimeStretch
@@ -39,7 +41,7 @@ namespace selbevex
 				 || itemInCache.Normalize != song.Normalize)
 				{
 					itemInCache.Dispose();
-					WrappedCache.Remove(loopModel.BetterId);
+					lock (WrappedCache) WrappedCache.Remove(loopModel.BetterId);
 					if (loadIfMissing)
 					{
 						WrappedDecodeFile(song, loopModel);
@@ -54,14 +56,13 @@ namespace selbevex
 				}
 			}
 
-			if (WrappedCache.ContainsKey(loopModel.BetterId))
+			WrappedCacheItem returnHere;
+			bool isFound;
+			lock (WrappedCache) isFound = WrappedCache.TryGetValue(loopModel.BetterId, out returnHere);
+			if (isFound)
 			{
-				WrappedCacheItem returnHere;
-				if (WrappedCache.TryGetValue(loopModel.BetterId, out returnHere))
-				{
-					if (returnHere != null)
-						returnHere.LastAccessed = LastChecked;
-				}
+				if (returnHere != null)
+					returnHere.LastAccessed = LastChecked;
 				return returnHere;
 			}
 
@@ -70,11 +71,13 @@ namespace selbevex
 
 		public static void ClearAllWaveformImages(this SongData song)
 		{
+			lock (WrappedCache)
 			foreach (var ci in WrappedCache.Values)
 			{
 				if (!ci.IsDisposed && ci.WaveFormSource != null)
 				{
-					ci.Dispose();
+					ci.WaveFormSource.Dispose();
+					ci.WaveFormSource = null;
 				}
 			}
 		}
@@ -176,6 +179,7 @@ namespace selbevex
 				if (!AmBGLoading && ((DateTime.Now - LastBgLoad).TotalMilliseconds > loadingDelay || item != null))
 				{
 					LastBgLoad = DateTime.Now;
+					AmBGLoading = true;
 					Task.Factory.StartNew(() =>
 					{
 						if (item == null)
@@ -323,8 +327,8 @@ namespace selbevex
 			{
 				for (int i = 0; i < (length / 2); i++)
 				{
-					shortsLeft[i] = (short)(shortsLeft[i] * loopModel.VolumeBoost);
-					shortsRight[i] = (short)(shortsRight[i] * loopModel.VolumeBoost);
+					shortsLeft[i] = (short)MathHelper.Clamp(shortsLeft[i] * loopModel.VolumeBoost, short.MinValue, short.MaxValue);
+					shortsRight[i] = (short)MathHelper.Clamp(shortsRight[i] * loopModel.VolumeBoost, short.MinValue, short.MaxValue);
 				}
 			}
 
@@ -398,6 +402,7 @@ namespace selbevex
 
 			try
 			{
+				lock (WrappedCache)
 				if (!WrappedCache.ContainsKey(key))
 				{
 					WrappedCache.Add(key, result);
@@ -680,7 +685,7 @@ namespace selbevex
 					int s0 = (int)(((float)cleanSpan.Length / (float)width) * x);
 					int s1 = (int)(((float)cleanSpan.Length / (float)width) * (x + 1));
 					int slice = s1 - s0;
-					int sliceAvg = (int)cleanSpan.Slice(s0, slice).ToArray().Average(s => Math.Abs(s));
+					int sliceAvg = (int)cleanSpan.Slice(s0, slice).ToArray().Average(s => Math.Abs((int)s));
 					float yPix = ((float)sliceAvg / loopMax) * yeah * 2;
 					if (yPix < 1) yPix = 1;
 					float fancy = (yPix / yeah / 4) + 0.75f;
