@@ -86,7 +86,7 @@ namespace selbevex
                 {
                     string c = col;
                     if (c.StartsWith("C\\")) c = c.Substring(2);
-                    if (c.StartsWith(Path))
+                    if (Path == "" || c.StartsWith(Path + "\\"))
                     {
                         if (Path != "")
                         {
@@ -106,7 +106,7 @@ namespace selbevex
                 {
                     string c = coll;
                     if (c.EndsWith("\\")) c = c.Substring(0, c.Length - 1);
-                    if (c.StartsWith(Path) || Path == "")
+                    if (Path == "" || c.StartsWith(Path + "\\"))
                     {
                         string subFolder = c;
                         if (c.Length > Path.Length + 1) subFolder = c.Substring(Path.Length + 1);
@@ -114,6 +114,7 @@ namespace selbevex
 
 
                         if (subFolder.EndsWith("\\")) subFolder = subFolder.Substring(0, subFolder.Length - 1);
+                        if (subFolder.Contains("\\")) subFolder = subFolder.Substring(0, subFolder.IndexOf('\\'));
 
                         if (subFolder != "")
                         {
