@@ -70,7 +70,7 @@ namespace selbevex
             switch (command)
             {
                 case "!debugwhois":
-                    await message.Channel.SendMessageAsync(SelbevexCoreGame.GameShortCut.ValleVio.UserName + "[" + SelbevexCoreGame.GameShortCut.UpdateChecker.ActuallyVersionInstalled + "] - RM:" + RegisterMode.ToString() + " - " + RegKey);
+                    await message.Channel.SendMessageAsync(SelbevexCoreGame.GameShortCut.ValleVio.UserName + "[" + SelbevexCoreGame.GameShortCut.UpdateChecker.ActuallyVersionInstalled + "] - RM:" + RegisterMode.ToString());
                     break;
 
 
@@ -113,7 +113,7 @@ namespace selbevex
                         }
                         else
                         {
-                            if (!string.IsNullOrWhiteSpace(RegKey))
+                            if (RegisterMode && !string.IsNullOrWhiteSpace(RegKey))
                             {
                                 if (RegKey.ToLower() == parts.Last().ToLower())
                                 {
@@ -121,6 +121,7 @@ namespace selbevex
                                     try
                                     {
                                         RegisterMode = false;
+                                        RegKey = null;
                                         SelbevexCoreGame.GameShortCut.UserSettings.DiscordUserName = message.Author.Username;
                                         SelbevexCoreGame.GameShortCut.UserSettings.DiscordDiscriminator = message.Author.Discriminator;
 
@@ -194,7 +195,14 @@ namespace selbevex
                 SelbevexCoreGame.GameShortCut.MasterSong.DoSongEnd();
                 var seconds = (float)((SelbevexCoreGame.GameShortCut.MasterSong.SongLength) * 4) / SelbevexCoreGame.GameShortCut.MasterSong.BPM;
                 msg += " [" + TimeSpan.FromMinutes(seconds).ToString(@"mm\:ss") + "]";
-                var res = await channel.SendFileAsync(SelbevexCoreGame.GameShortCut.MasterSong.FileSystemPath ?? (Guid.NewGuid().ToString() + ".eez"), msg, false, null, null, false);
+                try
+                {
+                    var res = await channel.SendFileAsync(SelbevexCoreGame.GameShortCut.MasterSong.FileSystemPath ?? (Guid.NewGuid().ToString() + ".eez"), msg, false, null, null, false);
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex);
+                }
             }
         }
 
@@ -225,7 +233,15 @@ namespace selbevex
 
             SelbevexCoreGame.GameShortCut.AudioCore.ConvertPCMToMP3(guid + ".pcm", guid + ".mp3");
 
-            var res2 = await channel.SendFileAsync(guid + ".mp3", msg, false, null, null, false);
+            IUserMessage res2 = null;
+            try
+            {
+                res2 = await channel.SendFileAsync(guid + ".mp3", msg, false, null, null, false);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+            }
             await Task.Delay(TimeSpan.FromSeconds(10));
             try
             {
@@ -271,7 +287,15 @@ namespace selbevex
 
             SelbevexCoreGame.GameShortCut.AudioCore.ConvertPCMToOGG(guid + ".pcm", guid + ".ogg");
 
-            var res2 = await channel.SendFileAsync(guid + ".ogg", msg, false, null, null, false);
+            IUserMessage res2 = null;
+            try
+            {
+                res2 = await channel.SendFileAsync(guid + ".ogg", msg, false, null, null, false);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+            }
             await Task.Delay(TimeSpan.FromSeconds(10));
             try
             {
