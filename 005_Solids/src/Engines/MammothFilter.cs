@@ -36,6 +36,7 @@ namespace selbevex
         public void SetFilter(FilterType filterType)
         {
             this._filterType = filterType;
+            pc = double.MinValue;
         }
 
         public void setParams(double _param_cutoff, double _param_resonance)
@@ -159,7 +160,7 @@ namespace selbevex
             lx2 = lx1;
             lx1 = outM;
             outM = temp_y;
-            return (short)outM;
+            return (short)System.Math.Max((int)short.MinValue, System.Math.Min((int)short.MaxValue, outM));
         }
     }
 }
