@@ -110,7 +110,7 @@ namespace selbevex.Screens.Menus
                     SubText="Unlock the full potential of selbevex",
                     Action = () =>
                     {
-                        MenuActions.LogInToValleVio(game, ()=>sequencerScreen.LoggedIn(game));
+                        MenuActions.LogInToValleVio(game, ()=>sequencerScreen?.LoggedIn(game));
                     },
                     CloseOnAction = true
                 }
@@ -118,7 +118,7 @@ namespace selbevex.Screens.Menus
 
             #endregion
 
-            if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
+            if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen != null && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
             {
                 var centerX = sequencerScreen.SelectedMacMenuPos.X;
                 var bottomOfMenuY = sequencerScreen.SelectedMacMenuPos.Y + sequencerScreen.SelectedMacMenuPos.Height;
