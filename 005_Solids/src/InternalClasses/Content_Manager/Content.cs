@@ -127,6 +127,8 @@ namespace selbevex
                 System.Diagnostics.Debug.WriteLine("update failed");
             }
 
+            try
+            {
             var songlist1 = new List<KeyValuePair<System.Guid, NGPackStorageEngine.WrappedCacheItem>>();
             var songlist = new List<Guid>();
             foreach (var c in SelbevexCoreGame.GameShortCut.MasterSong.Channels)
@@ -151,7 +153,9 @@ namespace selbevex
                     }
                 }
             }
-            foreach (var wc in NGPackStorageEngine.WrappedCache.ToList())
+            List<KeyValuePair<Guid, NGPackStorageEngine.WrappedCacheItem>> cached;
+            lock (NGPackStorageEngine.WrappedCache) cached = NGPackStorageEngine.WrappedCache.ToList();
+            foreach (var wc in cached)
             {
                 DateTime TNOW = DateTime.Now;
                 if ((TNOW - wc.Value.LastAccessed).TotalSeconds > 3)
@@ -167,7 +171,12 @@ namespace selbevex
             foreach (var ch in songlist1)
             {
                 ch.Value.Dispose();
-                NGPackStorageEngine.WrappedCache.Remove(ch.Key);
+                lock (NGPackStorageEngine.WrappedCache) NGPackStorageEngine.WrappedCache.Remove(ch.Key);
+            }
+            }
+            catch
+            {
+                System.Diagnostics.Debug.WriteLine("cleanup failed");
             }
         }
     }
