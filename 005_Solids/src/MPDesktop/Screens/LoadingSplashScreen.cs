@@ -75,7 +75,10 @@ namespace selbevex.Screens
                     {
                         using (var fl = File.OpenRead(path))
                         {
-                            animatedFrame = Texture2D.FromStream(SpriteBatchManager.SpriteBatch.GraphicsDevice, fl);
+                            var loadedFrame = Texture2D.FromStream(SpriteBatchManager.SpriteBatch.GraphicsDevice, fl);
+                            if (animatedFrame != null)
+                                animatedFrame.Dispose();
+                            animatedFrame = loadedFrame;
                         }
 
                     }
@@ -128,9 +131,16 @@ namespace selbevex.Screens
 
         public async Task SyncLib(SelbevexCoreGame game)
         {
-            await Task.Delay(5000);
-            await game.Library.FullSync(game.ValleVio.AccessToken,game, true);
-            libSynced = true;
+            try
+            {
+                await Task.Delay(5000);
+                await game.Library.FullSync(game.ValleVio.AccessToken,game, true);
+                libSynced = true;
+            }
+            catch (Exception)
+            {
+                syncinglib = false;
+            }
         }
 
         bool authenticating = false;
