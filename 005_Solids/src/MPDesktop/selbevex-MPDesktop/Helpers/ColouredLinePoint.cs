@@ -27,6 +27,12 @@ namespace selbevex.Helpers
                     Math.Abs(Points[i-1].Position.Y - v.Position.Y) > 0
                 ))).ToList();
 
+                if (pointsNoDupes.Count < 2)
+                {
+                    Points = pointsNoDupes;
+                    break;
+                }
+
                 var linePoints = new List<ColouredLinePoint>();
                 linePoints.Add(pointsNoDupes[0]);
                 for (var i = 1; i < pointsNoDupes.Count - 2; i++)
