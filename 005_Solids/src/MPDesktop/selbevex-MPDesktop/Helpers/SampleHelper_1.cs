@@ -13,7 +13,7 @@ namespace selbevex.Helpers
         public static void WriteWave(string path, short[] sample)
         {
             var waveHeader = GenerateWavHeader(false, 2, 16, 44100, sample.Length);
-            using (var stream = File.OpenWrite(path))
+            using (var stream = File.Create(path))
             {
                 stream.Write(waveHeader, 0, waveHeader.Length);
                 byte[] bytearray = new byte[sample.Length * 2];
@@ -96,26 +96,26 @@ namespace selbevex.Helpers
             float[] output = new float[sample.Length];
             for(int i = 0; i < sample.Length; i ++)
             {
-                output[i] = float.MaxValue * (sample[i] / 32767.0f);
+                output[i] = sample[i] / 32768.0f;
             }
             return output;
         }
         public static float ToFloat(this short sample)
         {
-            return float.MaxValue * (sample / 32767.0f);
+            return sample / 32768.0f;
         }
         public static short[] ToShortArray(this float[] sample)
         {
             short[] output = new short[sample.Length];
             for(int i = 0; i < sample.Length; i ++)
             {
-                output[i] = (short)(32767.0f * (sample[i] / float.MaxValue));
+                output[i] = (short)Math.Max(-32768.0f, Math.Min(32767.0f, 32768.0f * sample[i]));
             }
             return output;
         }
         public static short ToShort(this float sample)
         {
-            return (short)(32767.0f * (sample / float.MaxValue));
+            return (short)Math.Max(-32768.0f, Math.Min(32767.0f, 32768.0f * sample));
         }
 
     }
