@@ -95,8 +95,8 @@ namespace selbevex.Helpers
                     var pointA = linePoints[i-1];
                     var pointB = linePoints[i];
                     var pointC = linePoints[i+1];
-                    double AB = AngleTo(pointA, pointB);
-                    double BC = AngleTo(pointA, pointC);
+                    double AB = MathHelper.ToDegrees((float)Math.Atan2(pointB.Y - pointA.Y, pointB.X - pointA.X));
+                    double BC = MathHelper.ToDegrees((float)Math.Atan2(pointC.Y - pointB.Y, pointC.X - pointB.X));
                     var diff = AB - BC;
                     var absDiff = Math.Abs(diff);
 
