@@ -113,7 +113,7 @@ namespace EZStorage
 
 			var returnRoot = new XElement("Files");
 			var pattern = directoryPath;
-			if (pattern.Length == 0)
+			if (!pattern.EndsWith("\\"))
 				pattern += "\\";
 			if (pattern == "\\") pattern = "";
 			pattern += "*.EZ5";
@@ -357,8 +357,8 @@ namespace EZStorage
                             Debug.WriteLine("XML Error, Dummy created");
                             StorageFile.DeleteFile(filesPath);
 				            Debug.WriteLine("rb2");
-				            RebuildDirectory(path,false);
-				            UpdateFileList(path,Deets);
+				            RebuildDirectory(isOldSong ? "OldSongs" : path,false);
+				            UpdateFileList(isOldSong ? "OldSongs\\" + path : path,Deets);
                             return;
                         }
                     
@@ -483,7 +483,7 @@ namespace EZStorage
             fileName = fileName.Replace("OldSongs\\", "");
 		    if (fileName.StartsWith("\\"))
 		    {
-		        fileName = fileName.Replace("\\", "");
+		        fileName = fileName.Substring(1);
 		    }
 
 			
