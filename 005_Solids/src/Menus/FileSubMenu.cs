@@ -78,8 +78,25 @@ namespace selbevex.Screens.Menus
         private static void RenameSong(string songFileSystemPath, SelbevexCoreGame game, string demos, Action onComplete)
         {
             var song = SongData.GetSong(songFileSystemPath);
-            File.Delete(songFileSystemPath);
-            CloudSaveAs(song, game, demos);
+            ScreenManager.AddScreen(new DialogScreen(game, new DialogScreen.DialogParams
+            {
+                Title = "Chose song name",
+                Body = "Enter a name for your song",
+                StringOkayAction = (name) =>
+                {
+                    song.UID = Guid.NewGuid();
+                    song.Name = name;
+                    SelbevexCoreGame.GameShortCut.Library.SaveLocal(song, true);
+                    File.Delete(songFileSystemPath);
+                    SelbevexCoreGame.GameShortCut.Library.RefreshLocal().GetAwaiter().GetResult();
+                },
+                CancelAction = () =>
+                {
+                    Debug.WriteLine("Cancelled");
+                },
+                StringPlaceHolder = "Type song name...",
+                StringStarter = song.Name
+            }));
             onComplete();
         }
 
