@@ -78,9 +78,10 @@ namespace selbevex
         if (i1 == 0)
         {
           //insert as is
-          for (int i3 = 0; i3 < Wsize + MixSize; i3++)
+          for (int i3 = 0; i3 < Wsize + MixSize && i1 + i3 < MixedData.Length && pos + i3 < slice.Length; i3++)
           {
             MixedData[i1 + i3] = slice[pos + i3];
+            normalize = Math.Max (normalize, Math.Abs (MixedData[i1 + i3]));
           }
         }
         else
