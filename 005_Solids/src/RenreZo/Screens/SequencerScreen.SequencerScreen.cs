@@ -565,7 +565,7 @@ namespace selbevex.Screens
 
          if (automationSys.Automation.Length == 0)
          {
-            automationSys.Automation = new SongData.AutomationDataClass[4];
+            automationSys.Automation = new SongData.AutomationSystem(automation).Automation;
          }
 
          if (xblockId > automationSys.Automation.Length - 1)
@@ -877,6 +877,8 @@ namespace selbevex.Screens
 
       public void CopyAutomationArea(SelbevexCoreGame game)
       {
+         if (AutomationSelectStart == null || AutomationSelectEnd == null)
+            return;
          int copyFrom = AutomationSelectEnd.VirtualizedX - AutomationSelectStart.VirtualizedX;
          AutomationCopyBuffer = new SongData.AutomationDataClass[copyFrom];
 
@@ -889,7 +891,12 @@ namespace selbevex.Screens
             SongData.AutomationDataClass automationData =
                block.AutomationSystem[CurrentAutomationEdit].Automation[i % 4];
 
-            AutomationCopyBuffer[newIndex] = automationData;
+            AutomationCopyBuffer[newIndex] = new SongData.AutomationDataClass(automationData.Start, automationData.End)
+            {
+               AmpStart = automationData.AmpStart,
+               AmpEnd = automationData.AmpEnd,
+               TrickSystem = new SongData.TrickSystem(automationData.TrickSystem)
+            };
             newIndex++;
          }
       }

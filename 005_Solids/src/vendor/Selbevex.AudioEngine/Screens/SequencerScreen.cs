@@ -12,6 +12,7 @@ namespace selbevex.Screens
     {
         public void ClearAutomationArea(SelbevexCoreGame game)
         {
+            if (AutomationSelectStart == null || AutomationSelectEnd == null) return;
             var modifiedItems = 0;
             for (var x = AutomationSelectStart.VirtualizedX; x < AutomationSelectEnd.VirtualizedX; x++)
             {
