@@ -430,7 +430,7 @@ namespace selbevex.Screens
                 }
             }
 
-            if (inputState.IsComboButtonJustPressed(new ComboInput { GamePadButton = GPButton.Y, MouseButton = MButton.RightMouse, Key = KButton.Enter}))
+            if (inputState.IsComboButtonJustPressed(new ComboInput { GamePadButton = GPButton.Y, MouseButton = MButton.RightMouse }))
             {
                 if (isInAMenu && currentlySelectedSong != null)
                 {
