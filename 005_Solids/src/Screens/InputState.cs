@@ -116,7 +116,7 @@ namespace selbevex.Screens
         }
         public bool IsMouseButtonUp(MouseButtons button)
         {
-            if (SelbevexCoreGame.GameShortCut.IsActive)
+            if (!SelbevexCoreGame.GameShortCut.IsActive)
             {
 
                 return true;
