@@ -140,7 +140,7 @@ namespace selbevex.Screens.Menus
         {
 
             var options = Items(game, sequencerScreen);
-            if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
+            if (SelbevexCoreGame.GameShortCut.UserSettings.MacMenus && sequencerScreen != null && sequencerScreen.MouseMode && sequencerScreen.SelectedMacMenu != null)
             {
                 ScreenManager.AddScreen(new ContextWindow(game.Assets, new ContextMenu.ContextMenuModel
                 {
