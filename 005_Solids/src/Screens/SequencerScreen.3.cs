@@ -194,16 +194,16 @@ namespace selbevex.Screens
                             var shim = songChannel.Effectors.FirstOrDefault(x => x.EffectorName == songChannel.ActiveEffector);
                             if (shim != null)
                             {
-                                ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].ActiveEffector, headerRects.BlueRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                                ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, songChannel.ActiveEffector, headerRects.BlueRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                                 string param;
-                                param = game.MasterSong.OrderedChannels[channelCount].Effectors.First(x => x.EffectorName == game.MasterSong.OrderedChannels[channelCount].ActiveEffector).Effector.GetParams()[game.MasterSong.OrderedChannels[channelCount].ActiveLane].Name;
+                                param = shim.Effector.GetParams()[songChannel.ActiveLane].Name;
                                 ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, param, headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                             }
                         }
                         else
                         {
-                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].RedFilter.ToString(), headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
-                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, game.MasterSong.OrderedChannels[channelCount].BlueFilter.ToString(), headerRects.BlueRectangle.ToVector2() + Offset, Color.Blue, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, songChannel.RedFilter.ToString(), headerRects.RedRectangle.ToVector2() + Offset, Color.Red, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
+                            ExtendSpriteBatch.DrawString(Solids.SpriteBatchManager.SpriteBatch, assets.esfont, songChannel.BlueFilter.ToString(), headerRects.BlueRectangle.ToVector2() + Offset, Color.Blue, Color.Black * 0.25f, 0f, Vector2.Zero, new Vector2(0.6f * limitedVerticalZoom, 0.6f * limitedVerticalZoom), SpriteEffects.None, 1);
                         }
                     }
                     if (game.AudioCore != null && Mode == SequencerMode.PlayBack)
@@ -356,7 +356,7 @@ namespace selbevex.Screens
                         }
                     }
 
-                    var now = DateTime.Now - game.AudioCore.PlaybackStartedTime;
+                    var now = game.AudioCore != null ? DateTime.Now - game.AudioCore.PlaybackStartedTime : TimeSpan.Zero;
                     string posStr = $"{(now.ToString("mm\\:ss") + " / " + game.MasterSong.SongLengthTimeSpan.ToString("mm\\:ss"))}";
                     statusText = statusText + " - " + posStr;
 
