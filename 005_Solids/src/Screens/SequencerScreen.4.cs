@@ -298,7 +298,7 @@ namespace selbevex.Screens
                 vnA -= new Vector2(channelHeaderActualSize, headerSize);
                 if (vnA.X >= 0 && vnA.Y >= 0)
                 {
-                    float relativeLane = (vnA.Y - YScrollOffset) / (actualChannelHeight + channelGap);
+                    float relativeLane = vnA.Y / (actualChannelHeight + channelGap) + YScrollOffset;
                     if (!mcBoth)
                     {
                         CursY = (int)relativeLane;

@@ -57,7 +57,7 @@ namespace selbevex.Screens
                             }
                         }
                         actualChannelHeight = channelHeight * VerticalZoom;
-                        var ncursy = (relativePos.Y - YScrollOffset) / (actualChannelHeight + channelGap);
+                        var ncursy = relativePos.Y / (actualChannelHeight + channelGap) + YScrollOffset;
                         if (game.MasterSong.LaneHolders == null)
                         { ncursy = 0; }
                         else if (ncursy >= game.MasterSong.LaneHolders.Count)
@@ -535,6 +535,9 @@ namespace selbevex.Screens
             if (YScrollOffset < 0) YScrollOffset = 0;
 
             UpdateInputYCursorPos(game, inputState);
+
+            if (CursY < 0) CursY = 0;
+            if (CursY > channelLanes(game.MasterSong)) CursY = channelLanes(game.MasterSong);
         }
 
 
@@ -602,6 +605,8 @@ namespace selbevex.Screens
             {
                 lane = channelLanes(game.MasterSong) - 1;
             }
+
+            if (lane < 0) lane = 0;
 
             var actualChannelHeight = channelHeight * VerticalZoom;
             limitedVerticalZoom = Math.Min(1.5f, VerticalZoom);
