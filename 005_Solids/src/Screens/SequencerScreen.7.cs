@@ -268,6 +268,8 @@ namespace selbevex.Screens
         public void ClearCurrentSlice(SelbevexCoreGame game)
         {
             SongData.BlockData blockData = game.MasterSong.SafeGetBlock(CursX, currentChannel);
+            if (blockData == null)
+                return;
             blockData.Loop = null;
             blockData.Pack = null;
             game.MasterSong.SafeSetBlock(CursX, currentChannel, blockData);
@@ -821,6 +823,8 @@ namespace selbevex.Screens
         private void RemoveFXAtCurrentPosition(SelbevexCoreGame game)
         {
             SongData.BlockData blockData = game.MasterSong.SafeGetBlock(CursX, currentChannelForceChannel);
+            if (blockData == null)
+                return;
             blockData.IsDirty = true;
             SongData.SliceModel sliceModel = blockData.SliceModel[cursXSubPos];
             if (TriggerFxYCursor < sliceModel.TriggerFx.Count)
