@@ -122,7 +122,7 @@ namespace selbevex.Screens
 
             if (songChannel.ChannelFormat != null)
                 thisType = game.NGPackStorage.ChannelTypes.FirstOrDefault(x =>
-                    x.Name.ToLower() == songChannel.ChannelFormat.ToLower());
+                    x.Name.ToLower() == songChannel.ChannelFormat.ToLower()) ?? thisType;
 
             var yPos = headerSize + (actualChannelHeight * (channelCount - YScrollOffset)) +
                        (channelGap * (channelCount - YScrollOffset));
@@ -133,7 +133,10 @@ namespace selbevex.Screens
             for (int i = xScrollOffsetForDraw; i < xScrollOffsetForDraw + numberOfVisibleColumns + 2; i++)
             {
                 if (i < 0)
+                {
+                    fxCounter++;
                     continue;
+                }
 
                 var row = i;
                 if (Mode == SequencerMode.PlayBack)
