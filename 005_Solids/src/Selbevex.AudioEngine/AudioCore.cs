@@ -662,7 +662,7 @@ namespace selbevex.AudioEngine
                 Right = this.VirtualRender(song, t, position, required, NGLoopModel.ChannelRequired.Right)
             }).ToList();
 
-            var sample = NewMixDown(renders);
+            var sample = NewMixDown(renders) ?? new short[required * 2];
 
             return sample;
         }
