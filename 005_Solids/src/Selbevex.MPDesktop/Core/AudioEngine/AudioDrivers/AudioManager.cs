@@ -115,6 +115,7 @@ namespace selbevex.AudioEngine.AudioDrivers
                 {
                     aborting = true;
                     System.Diagnostics.Debug.WriteLine("audio finished");
+                    finishedPlayBack?.Invoke();
                 }
             }
             if (buffers.Count < 2)
