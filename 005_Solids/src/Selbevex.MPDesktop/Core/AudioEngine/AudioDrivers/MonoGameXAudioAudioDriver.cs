@@ -27,7 +27,7 @@ namespace selbevex.AudioEngine.AudioDrivers
 
         public void Play()
         {
-            dse.Play();
+            dse?.Play();
         }
 
         public void Stop()
@@ -36,6 +36,7 @@ namespace selbevex.AudioEngine.AudioDrivers
             {
                 dse.Stop();
                 dse.Dispose();
+                dse = null;
             }
         }
 
@@ -82,7 +83,7 @@ namespace selbevex.AudioEngine.AudioDrivers
                 destination[i + 3] = right[position + 1];
                 position += 2;
             }
-            dse.SubmitBuffer(destination);
+            dse?.SubmitBuffer(destination);
         }
 
         public void Dispose()
