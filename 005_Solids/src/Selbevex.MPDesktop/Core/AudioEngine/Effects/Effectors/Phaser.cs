@@ -36,7 +36,7 @@ namespace selbevex.AudioEngine.Effects.Effectors
 
         public Phaser()
         {
-
+            UpdateParams();
         }
         private void UpdateParams()
         {
@@ -84,7 +84,7 @@ namespace selbevex.AudioEngine.Effects.Effectors
             m_Wp *= m_SweepFac;
             if (m_Wp > m_MaxWp) m_SweepFac = 1 / m_Rate;
             else if (m_Wp < m_MinWp) m_SweepFac = m_Rate;
-            var s = (short)(fwd * 32767);
+            var s = (short)(Math.Max(-1f, Math.Min(1f, fwd)) * 32767);
             return s;
         }
     }
