@@ -469,7 +469,7 @@ namespace selbevex.Screens
         {
             var ix = 0;
             var i = 0;
-            for (int y = CursY; y < CursY + TriggerFxCopyBuffer.GetLength(1); y++)
+            for (int y = CursY; y < CursY + TriggerFxCopyBuffer.GetLength(1) && y < game.MasterSong.LaneHolders.Count(); y++)
             {
                 i = 0;
                 for (int x = CursX * 4 + cursXSubPos; x < CursX * 4 + cursXSubPos + TriggerFxCopyBuffer.GetLength(0); x++)
