@@ -25,7 +25,7 @@ namespace SolmeTro
             TocPath = path;
             var fixedPath = PathHelper.FixPath(path);
             TocPath = fixedPath;
-            using (FileStream fileStream = new FileStream(PathHelper.FixPath(fixedPath), FileMode.Open))
+            using (FileStream fileStream = new FileStream(PathHelper.FixPath(fixedPath), FileMode.Open, FileAccess.Read))
             {
                 //read the first 8 bytes
                 byte[] headerLengthBytes = new byte[8];
@@ -145,7 +145,7 @@ namespace SolmeTro
                 {
                     fs = new FileStream(TocPath, FileMode.Open, FileAccess.Read);
                 }
-                catch
+                catch (IOException ex) when (!(ex is FileNotFoundException) && !(ex is DirectoryNotFoundException))
                 {
                     System.Threading.Thread.Sleep(0);
                     System.Threading.Thread.Sleep(20);
@@ -300,7 +300,7 @@ namespace SolmeTro
                 var packless = GetPacklessFileName(fullPath);
                 fp = packless.ToLower().Replace("\\", "/") + "/";
                 var pack = GetPack(packName);
-                return pack.TocEntries.Where(x => x.FullPath.ToLower().StartsWith(fp) && !(x.FullPath.Substring(fp.Length).Contains("/"))).Select(y => y.FullPath).ToList();
+                return pack.TocEntries.Where(x => x.FullPath.ToLower().Replace("\\", "/").StartsWith(fp) && !(x.FullPath.Replace("\\", "/").Substring(fp.Length).Contains("/"))).Select(y => y.FullPath).ToList();
             }
 
         }
