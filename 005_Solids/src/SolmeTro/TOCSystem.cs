@@ -62,7 +62,7 @@ namespace TOCSystem
         {
             WORMDirectoryEntry entry = WORMToc[fileName];
             var bytes = new byte[entry.Length];
-            var datFile = TocName.Replace(".TOC", ".dat");
+            var datFile = TocName.Replace(".TOC", ".DAT");
 
             using (Stream answerFile = TitleContainer.OpenStream(datFile))
             {
