@@ -112,11 +112,15 @@ namespace selbevex.Screens
 
         void StopAudition()
         {
-            if (auditionSoundEffectInstance != null && auditionSoundEffectInstance.State != SoundState.Stopped)
+            if (auditionSoundEffectInstance != null)
             {
-                auditionSoundEffectInstance.Stop();
+                if (auditionSoundEffectInstance.State != SoundState.Stopped)
+                {
+                    auditionSoundEffectInstance.Stop();
+                }
                 auditionSoundEffectInstance.Dispose();
                 auditionSoundEffect.Dispose();
+                auditionSoundEffectInstance = null;
             }
         }
         public void DrawStatusBar(SelbevexCoreGame game)
@@ -301,12 +305,18 @@ namespace selbevex.Screens
 
             if (inputState.IsComboButtonJustPressed(new ComboInput { GamePadButton = Buttons.X, Key = Keys.I }) || (inputState.IsMouseButtonJustPressed(MouseButtons.LeftMouse) && inPackInfoRect))
             {
-                MenuActions.ShowProduct(selectedProduct, false, game);
+                if (selectedProduct != null)
+                {
+                    MenuActions.ShowProduct(selectedProduct, false, game);
+                }
             }
 
             if (inputState.IsComboButtonJustPressed(new ComboInput() { GamePadButton = Buttons.Y, Key = Keys.P }) || (inputState.IsMouseButtonJustPressed(MouseButtons.LeftMouse) && inArtistInfoRect))
             {
-                MenuActions.ShowUser(selectedProduct.CreatedByUser, game);
+                if (selectedProduct != null)
+                {
+                    MenuActions.ShowUser(selectedProduct.CreatedByUser, game);
+                }
             }
 
             return false;
