@@ -27,7 +27,7 @@ namespace selbevex
 
         public SongData.BlockData BlockCopy(SongData.BlockData InputBlock)
         {
-            return InputBlock;
+            return new SongData.BlockData(InputBlock);
         }
 
         #endregion
@@ -128,7 +128,7 @@ namespace selbevex
             int XMax = System.Math.Min(inputsong.SongLength, System.Math.Max(CopyStart, CopyEnd));
 
 
-            int SizeX = CopyEnd - CopyStart;
+            int SizeX = System.Math.Abs(CopyEnd - CopyStart);
             int SizeY = YMax - YMin;
             CopyBufferModel CopyData = new CopyBufferModel { Source = new Vector2(CopyStart, YMin), CopyData = new SongData.BlockData[SizeX + 1, SizeY + 1] };
 
@@ -142,7 +142,7 @@ namespace selbevex
                 {
                     ycounter++;
 
-                    SongData.Channel ChannelToProceses = inputsong.LaneHolders[ypos].Channel;
+                    SongData.Channel ChannelToProceses = inputsong.OrderedChannels[ypos];
                     CopyData.CopyData[xcounter, ycounter] = new SongData.BlockData(inputsong.SafeGetBlock(xpos, ChannelToProceses));// Copy of block
                    
                 }
@@ -172,7 +172,7 @@ namespace selbevex
 
             int sizeY = copybuffer.CopyData.GetLength(1);
 
-            for (int ycount = 0; ycount < sizeY; ycount++)
+            for (int ycount = 0; ycount < sizeY && ypos + ycount < inputsong.Channels.Count(); ycount++)
             {
                 var local = inputsong.Channels[ypos + ycount];
                 if (local.ChannelFormat == inputsong.Channels[(int)copybuffer.Source.Y + ycount].ChannelFormat)
