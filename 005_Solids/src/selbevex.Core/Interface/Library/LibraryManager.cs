@@ -63,7 +63,7 @@ namespace selbevex
                 }
             }
             if (ct >= -1) ForceLocalRefresh();
-            Task.Factory.StartNew(RefreshLocal, TaskCreationOptions.LongRunning);
+            await RefreshLocal();
         }
 
         private bool refreshingLocal = false;
@@ -76,6 +76,7 @@ namespace selbevex
             if (!refreshingLocal) {
                 refreshingLocal = true;
                 try {
+                try {
                     System.IO.Directory.CreateDirectory(PathHelper.FixPath(Settings.UserFolder + "\\" +SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs"));
                 }
                 catch {
@@ -87,7 +88,10 @@ namespace selbevex
                     LocalSongs = JsonConvert.DeserializeObject<List<SongData>>(tocJson);
                 }
                 else ForceLocalRefresh();
-                refreshingLocal = false;
+                }
+                finally {
+                    refreshingLocal = false;
+                }
             }
         }
 
