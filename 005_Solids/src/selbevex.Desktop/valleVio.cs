@@ -77,10 +77,9 @@ namespace selbevex.valleVio
                                 {
                                     System.Diagnostics.Debug.WriteLine("all done!");
                                     Online = true;
-                                    onSuccessCallBack?.Invoke();
+                                    DoneLogin();
                                 });
                                 System.Diagnostics.Debug.WriteLine("woot!");
-                                DoneLogin();
 
                             }
                             catch (Exception e)
@@ -177,7 +176,7 @@ namespace selbevex.valleVio
         {
             Screens.ScreenManager.RemoveScreenScreensOfType<Screens.DialogScreen>();
             ConnectionRequest = null;
-            onSuccessCallBack.Invoke();
+            onSuccessCallBack?.Invoke();
         }
         #region License
 
