@@ -67,7 +67,7 @@ namespace selbevex.Screens
         {
             assets = game.Assets;
             this.dialogParams = dialogParams;
-            textEntry = dialogParams.StringStarter;
+            textEntry = dialogParams.StringStarter ?? "";
             if(!string.IsNullOrWhiteSpace(textEntry))
             {
                 cursorPos = textEntry.Length;
@@ -351,7 +351,7 @@ namespace selbevex.Screens
             if (dialogRectangle.Y < 40 || dialogRectangle.Bottom > game.bottomEdge-40)
                 dialogRectangle = new Rectangle(dialogRectangle.X, 40, 940, game.bottomEdge-80);
 
-            bodyTextWindowHeight = (dialogRectangle.Height - 90 - 45-20);
+            bodyTextWindowHeight = (dialogRectangle.Height - 90 - 45-20 - bodyTextHeight);
 
             Solids.SpriteBatchManager.StartBatch();
             Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, new Rectangle(0,0,game.rightEdge, game.bottomEdge),Color.Black*0.9f);
@@ -385,7 +385,7 @@ namespace selbevex.Screens
                     }
                 }
                 Solids.SpriteBatchManager.SpriteBatch.Draw(backgroundImageBlurred, dialogRectangle,
-                    new Rectangle(0,0,ucutX,ucutY), Color.White * 0.9f);
+                    new Rectangle(0,0,ucutX * backgroundImageBlurred.Width / dialogParams.BodyImage.Width,ucutY * backgroundImageBlurred.Height / dialogParams.BodyImage.Height), Color.White * 0.9f);
             }
 
             Solids.SpriteBatchManager.SpriteBatch.Draw(game.pixel, dialogRectangle, Color.White * 0.8f);
@@ -458,6 +458,11 @@ namespace selbevex.Screens
                     bodyTextHeight + dialogRectangle.Y + 65 + scrollOffset,8,scrollHeight),
 
                     Color.Black*0.3f);
+            }
+
+            else
+            {
+                bodyTextWindowScrollTop = 0;
             }
 
             //draw bodyimage after if scrollwidget was being drawn, otherwise it just draws over it.
