@@ -500,7 +500,7 @@ namespace selbevex.Screens
                     if (game.MasterSong.LaneHolders[(int)proLanesSelectionChannelNumber].Lane != null)
                     {
                         var rec = new Rectangle(
-                             (int)(proLanesSelectionLeft * actualSliceWidth / 4) + (int)canHeaderActualSize,
+                             (int)((proLanesSelectionLeft - xScrollOffset * 4) * actualSliceWidth / 4) + (int)canHeaderActualSize,
                              (int)((proLanesSelectionChannelNumber - yScrollOffset) * (chanHeight + channelGap) + headerSize),
                              (int)(proLanesSelectionWidth * actualSliceWidth / 4),
                              (int)chanHeight);
