@@ -284,7 +284,7 @@ namespace selbevex
                         var format = SelbevexCoreGame.GameShortCut.NGPackStorage.ChannelTypes.First(x => x.Name == "Master");
                         if (ChannelFormat != null)
                         {
-                            format = SelbevexCoreGame.GameShortCut.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == ChannelFormat.ToLower());
+                            format = SelbevexCoreGame.GameShortCut.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == ChannelFormat.ToLower()) ?? format;
                         }
                         name = format.PrettyNameName;
                     }
@@ -737,7 +737,7 @@ namespace selbevex
                 {
                     c.CleanDuplicateLanes();
 
-                    c.ChannelFormat = c.ChannelFormat.Split('/').Last();
+                    c.ChannelFormat = c.ChannelFormat?.Split('/').Last();
                     Debug.WriteLine(c.ChannelFormat);
                     if (c.ChannelFormat != null && c.ChannelFormat.ToLower() != "master")
                     {
@@ -845,7 +845,7 @@ namespace selbevex
             var json = JsonConvert.SerializeObject(song);
            
             System.IO.File.WriteAllText(fileName, json);
-            SelbevexCoreGame.GameShortCut.ValleVio.UploadSong(song.FileSystemPath, SelbevexCoreGame.GameShortCut.ValleVio.AccessToken);
+            SelbevexCoreGame.GameShortCut.ValleVio.UploadSong(fileName, SelbevexCoreGame.GameShortCut.ValleVio.AccessToken);
 
             if (SelbevexCoreGame.GameShortCut.UserSettings.RememberSong)
             {
@@ -858,14 +858,14 @@ namespace selbevex
 
         public void MoveBlock(int x, int y, int dx, int dy)
         {
+            if(!OrderedChannels[y].Blocks.ContainsKey(x) || (x == dx && y == dy))
+            {
+                return;
+            }
+
             if (OrderedChannels[dy].Blocks.ContainsKey(dx))
             {
                 OrderedChannels[dy].Blocks.Remove(dx);
-            }
-
-            if(!OrderedChannels[y].Blocks.ContainsKey(x))
-            {
-                return;
             }
 
             var block=OrderedChannels[y].Blocks[x];
@@ -1239,7 +1239,8 @@ namespace selbevex
 
                     for (int j = 0; j < 4; j++)
                     {
-                        this.AutomationSystem[i].Automation[j].TrickSystem = new TrickSystem(o.AutomationSystem[i].Automation[j].TrickSystem);
+                        if (o.AutomationSystem[i].Automation[j] != null)
+                            this.AutomationSystem[i].Automation[j].TrickSystem = new TrickSystem(o.AutomationSystem[i].Automation[j].TrickSystem);
                         this.AutomationSystem[i].Automation[j] = new AutomationDataClass();
 
                         if (o.AutomationSystem[i].Automation[j] != null)
