@@ -168,7 +168,7 @@ namespace selbevex
 
         public async void LoadUnloadedLoops(SelbevexCoreGame game)
         {
-            NGPackStorageEngine.WrappedCache.Clear();
+            lock (NGPackStorageEngine.WrappedCache) NGPackStorageEngine.WrappedCache.Clear();
 
             List<NGLoopModel> loopsToLoad = new List<NGLoopModel>();
             foreach (var masterSongChannel in game.MasterSong.Channels.Where(x => x.IsMaster == false))
@@ -598,8 +598,9 @@ namespace selbevex
 
                                     var namePackLoopName = namePackLoop.Split('~').First();
                                     var packIndex = wavIdx;
-                                    if (int.TryParse(namePackLoop.Split('_').First(), out packIndex))
+                                    if (int.TryParse(namePackLoop.Split('_').First(), out var parsedIndex))
                                     {
+                                        packIndex = parsedIndex;
                                         namePackLoopName = namePackLoopName.Substring(namePackLoopName.IndexOf('_') + 1);
                                     }
 
