@@ -113,7 +113,7 @@ namespace selbevex
             var savePath = PathHelper.FixPath(Settings.UserFolder + "\\" + SelbevexCoreGame.GameShortCut.ValleVio.UserId + "_Songs\\" + song.UID.ToString() + ".eez");
             song.LastModified = DateTime.Now;
             song.FileSystemPath = savePath;
-            var storeString = JsonConvert.SerializeObject(song);
+            var storeString = JsonConvert.SerializeObject(song, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             storeString = Funzip.Zip(storeString);
 
             System.IO.File.WriteAllText(savePath, storeString);
