@@ -274,6 +274,11 @@ public class AudioTests
             Assert.Equal(plain.Skip(slice).Take(slice).Reverse(), fxed.Skip(slice).Take(slice));
             Assert.InRange(Crossings(fxed, 2 * slice + 1000, 8000) / (double)Crossings(plain, 2 * slice + 1000, 8000), 1.9, 2.1);
             Assert.Equal(plain.Skip(3 * slice), fxed.Skip(3 * slice));
+
+            // Shuffle 1 (13) on slice 0: the slice's quarters in the order 2, 1, 3, 0
+            var shuffled = Through(tone, fx: block => block.SliceModel[0].TriggerFx.Add(new SongData.TriggerFXData { Id = 13 }));
+            var q = (slice - slice % 4) / 4 - (slice - slice % 4) / 4 % 4;
+            Assert.Equal(new[] { 2, 1, 3, 0 }.SelectMany(k => plain.Skip(k * q).Take(q)), shuffled.Take(4 * q));
         });
     }
 

@@ -185,6 +185,38 @@ public class SequencerTests : IDisposable
     }
 
     [Fact]
+    public void BelowAMovedChannelsTriggerFxLaneCopyTakesTheBlocksOfTheLaneSelected()
+    {
+        MoveTo(0, 2);
+        Do(screen.MoveChannelUp);
+        host.Run(g =>
+        {
+            g.MasterSong.UsingProAutomation = true;
+            g.MasterSong.OrderedChannels[1].ShowTriggerFx = true; // lanes: master, bass, bass TFX, breaks
+        });
+        Frame();
+        Blocks(1, "A0 A1");
+        Blocks(3, "B0 B1");
+        Select(0, 3, 1, 3);
+        Tap(Keys.LeftControl, Keys.C);
+
+        Assert.Equal(new[] { ((Guid?)loopB, 0), (loopB, 1) }, new[] { 0, 1 }.Select(x => (screen.CopyBuffer.CopyData[x, 0].Loop, screen.CopyBuffer.CopyData[x, 0].Slice)));
+    }
+
+    [Fact]
+    public void WithNothingUnderTheCursorQuickDeleteSliceAndAutomationCutLeaveTheSong()
+    {
+        Blocks(1, "A0");
+        MoveTo(2, 1);
+        Do(screen.ClearCurrentSlice); // "Quick Delete Slice" on an empty cell
+        Do(g => screen.RequestedMode = SequencerMode.AutomationEditor); // Mode menu, Automation Editor, Volume: no automation selection
+        Tap(Keys.LeftControl, Keys.X);
+
+        Assert.Equal("A0", Row(1));
+        Assert.Equal(SequencerMode.AutomationEditor, screen.Mode);
+    }
+
+    [Fact]
     public void AutomationEditorRaisesTheVolumeLineOverTheSelection()
     {
         Blocks(1, "A0 A1");

@@ -36,7 +36,7 @@ public class StartTests
         using (var pe = new PEReader(new MemoryStream(other)))
             other[pe.PEHeaders.MetadataStartOffset + pe.GetMetadataReader().GetTableMetadataOffset(TableIndex.Assembly) + 4] = 9;
 
-        // earlier alerts gone first: while one without a subtext is on screen, no new one shows
+        // earlier alerts gone first
         Assert.True(host.FramesUntil(g => ProgressManager.Progresses.Count == 0));
         Assert.Empty(Told());
         File.Move(program, program + ".running");  // the running program keeps its file
@@ -49,5 +49,16 @@ public class StartTests
         {
             File.Move(program + ".running", program, true);
         }
+    }
+
+    [Fact]
+    public void AnAlertShowsWhileAProgressWithoutASubtextIsOnScreen()
+    {
+        Assert.True(GameHost.Instance.Run(g =>
+        {
+            using var loading = new ProgressManager.ProgressInstance { Text = "Loading Loops", MaxValue = 1 }; // as NGPackStorage shows it
+            Messaging.NewMessage("Logged back in", "Welcome back", null);
+            return ProgressManager.Progresses.Any(p => p.Text == "Logged back in");
+        }));
     }
 }

@@ -228,6 +228,7 @@ public class StorageTests : IDisposable
     public void ASongSavedToTheLibraryReopensFromItsFileAndFromItsGzippedCloudCopy()
     {
         var song = MakeSong(InstallAndSync());
+        song.Name = "Storage Song Ж"; // a letter above code point 255
         var content = Content(song);
 
         var (userId, remembered) = host.Run(g =>
@@ -242,7 +243,7 @@ public class StorageTests : IDisposable
         written.Add(path);
         Assert.Equal(PathHelper.FixPath(path), PathHelper.FixPath(remembered));
         var toc = JsonConvert.DeserializeObject<List<SongData>>(File.ReadAllText(Path.Combine(songs, "toc.dat")));
-        Assert.Equal("Storage Song", Assert.Single(toc, s => s.UID == song.UID).Name);
+        Assert.Equal("Storage Song Ж", Assert.Single(toc, s => s.UID == song.UID).Name);
         var cloud = Path.Combine(host.DataHome, "valleVio", "users", userId.ToString(), "cloud", song.UID + ".eez");
         Assert.Equal("\u001f\u008b", File.ReadAllText(cloud)[..2]);
         foreach (var file in new[] { path, cloud })
@@ -307,13 +308,17 @@ public class StorageTests : IDisposable
 
         // Rename: the song is saved as a new one with the new name; the old file is gone
         var entry = Toc().Single(s => s.UID == song.UID);
-        host.Run(g =>
+        var dialog = host.Run(g =>
         {
             FileSubMenu.Open(g, entry, new StateAwareInputState(), "Completed", () => completed++);
             var menu = Opened<ContextMenu>();
             var model = (ContextMenu.ContextMenuModel)typeof(ContextMenu).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
             model.ContextMenuItems.Single(i => i.Text == "Rename Song").Action();
-            var dialog = Opened<DialogScreen>();
+            return Opened<DialogScreen>();
+        });
+        Assert.True(File.Exists(FileOf(song.UID))); // kept while the name is asked, so Cancel keeps the song
+        host.Run(g =>
+        {
             typeof(DialogScreen).GetField("textEntry", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, "Renamed Song");
             dialog.ClickOkay();
         });
