@@ -11,7 +11,7 @@ using static selbevex.NGPackStorage;
 
 namespace selbevex.Tests;
 
-/// <summary>The audio engine (issue 5): decode, stretch, mix, effects, playback through MonoGame, the OGG render.</summary>
+/// <summary>The audio engine: decode, stretch, mix, effects, playback through MonoGame, the OGG render.</summary>
 [Collection("game")]
 public class AudioTests
 {

@@ -7,7 +7,7 @@ using selbevex.Screens.Menus;
 
 namespace selbevex.Tests;
 
-/// <summary>Issue 9: the Discord bot (DiscordManager on Discord.Net) against the Discord stand-in.</summary>
+/// <summary>The Discord bot (DiscordManager on Discord.Net) against the Discord stand-in.</summary>
 [Collection("game")]
 public class DiscordTests
 {

@@ -6,7 +6,7 @@ using selbevex.Screens;
 
 namespace selbevex.Tests;
 
-/// <summary>Issue 3: the rules of StateAwareInputState, and Alt+Enter through the ScreenManager.</summary>
+/// <summary>The rules of StateAwareInputState, and Alt+Enter through the ScreenManager.</summary>
 [Collection("game")]
 public class InputTests
 {

@@ -14,7 +14,7 @@ using MenuItem = selbevex.Screens.ContextMenu.ContextMenuModel.MenuItem;
 namespace selbevex.Tests;
 
 /// <summary>
-/// Issue 6: menus, dialogs and the file dialog, opened as the program opens them: a SequencerScreen (as Pack Sync
+/// Menus, dialogs and the file dialog, opened as the program opens them: a SequencerScreen (as Pack Sync
 /// opens it after the licence check) takes the keys first, Esc opens the main menu, and so on.
 /// </summary>
 [Collection("game")]

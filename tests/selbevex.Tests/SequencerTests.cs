@@ -6,7 +6,7 @@ using selbevex.Screens;
 namespace selbevex.Tests;
 
 /// <summary>
-/// The sequencer screen (issue 7), created as PackSyncScreen creates it and driven by the keys a user presses:
+/// The sequencer screen, created as PackSyncScreen creates it and driven by the keys a user presses:
 /// each frame runs the screen's Update and then its UpdateInput with a StateAwareInputState, as ScreenManager does.
 /// The song has two channels of a test pack (installed, owned through the stand-in and synced as Pack Sync does).
 /// </summary>

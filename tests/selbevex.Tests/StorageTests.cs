@@ -12,7 +12,7 @@ using dorvezo.Screens;
 namespace selbevex.Tests;
 
 /// <summary>
-/// Issue 4: packs, songs, library and settings. Packs are written by the test into the game's pack folder and
+/// Packs, songs, library and settings. Packs are written by the test into the game's pack folder and
 /// owned (or not) through the valleVio stand-in; NGPackStorage, SongData, LibraryManager, FileSubMenu and
 /// DoLoadSettings run as the program runs them, on the game's thread.
 /// </summary>

@@ -9,7 +9,7 @@ using SysaZoShared;
 
 namespace selbevex.Tests;
 
-/// <summary>Issue 8: the valleVio account (sign-in, pack sync, cloud library) against the stand-in, and EasyEncryption.</summary>
+/// <summary>The valleVio account (sign-in, pack sync, cloud library) against the stand-in, and EasyEncryption.</summary>
 [Collection("game")]
 public class ValleVioTests
 {
