@@ -101,13 +101,13 @@ namespace dorvezo {
 
 		}
 
-		public static void pitchShift(ref short[] sm, int fxpos, int fxlen, int notes, bool down) {
+		public static void pitchShift(ref short[] sm, int fxpos, int fxlen, int notes, bool up) {
 
 			short[] toshift = new short[fxlen];
 
 			Buffer.BlockCopy(sm, fxpos * 2, toshift, 0, fxlen * 2);
 
-			short[] ishifted = dorvezo.Helpers.CSharpWavPack.SampleHelper.PitchShift(toshift, notes, down);
+			short[] ishifted = dorvezo.Helpers.CSharpWavPack.SampleHelper.PitchShift(toshift, notes, up);
 
 			Buffer.BlockCopy(ishifted, 0, sm, fxpos * 2, fxlen * 2);
 		}

@@ -326,11 +326,11 @@ namespace dorvezo.Helpers.CSharpWavPack
             return output;
         }
 
-        public static short[] PitchShift(short[] input, int notes, bool down)
+        public static short[] PitchShift(short[] input, int notes, bool up)
         {
             double toM = Pow(1.0594631433486938, notes);
             int DestLength = 0;
-            if (down == false)
+            if (up == false)
             {
                 DestLength = (int)(input.Length / toM);
             }
