@@ -234,9 +234,8 @@ namespace BriroLin
 					if (ts.TTL > maxTTL && ts.StoredTexture != null)
 					{
 						System.Diagnostics.Debug.WriteLine("removing texture:" + ts.FullPath);
-						Texture2D released = ts.StoredTexture;
+						ts.StoredTexture.Dispose();
 						ts.StoredTexture = null;
-						released.Dispose();
 					}
 				}
 			}

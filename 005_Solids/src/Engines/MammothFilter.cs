@@ -160,7 +160,7 @@ namespace selbevex
             lx2 = lx1;
             lx1 = outM;
             outM = temp_y;
-            return (short)System.Math.Max((int)short.MinValue, System.Math.Min((int)short.MaxValue, outM));
+            return (short)System.Math.Max(short.MinValue, System.Math.Min(short.MaxValue, outM));
         }
     }
 }
