@@ -78,25 +78,7 @@ namespace selbevex.Screens.Menus
         private static void RenameSong(string songFileSystemPath, SelbevexCoreGame game, string demos, Action onComplete)
         {
             var song = SongData.GetSong(songFileSystemPath);
-            ScreenManager.AddScreen(new DialogScreen(game, new DialogScreen.DialogParams
-            {
-                Title = "Chose song name",
-                Body = "Enter a name for your song",
-                StringOkayAction = (name) =>
-                {
-                    song.UID = Guid.NewGuid();
-                    song.Name = name;
-                    SelbevexCoreGame.GameShortCut.Library.SaveLocal(song, true);
-                    File.Delete(songFileSystemPath);
-                    SelbevexCoreGame.GameShortCut.Library.RefreshLocal().GetAwaiter().GetResult();
-                },
-                CancelAction = () =>
-                {
-                    Debug.WriteLine("Cancelled");
-                },
-                StringPlaceHolder = "Type song name...",
-                StringStarter = song.Name
-            }));
+            CloudSaveAs(song, game, demos, () => File.Delete(songFileSystemPath));
             onComplete();
         }
 
@@ -180,7 +162,7 @@ Are you really sure you want to move it?",
             ScreenManager.RemoveAllMenus();
         }
 
-        public static void CloudSaveAs(SongData song, SelbevexCoreGame game, string path)
+        public static void CloudSaveAs(SongData song, SelbevexCoreGame game, string path, Action onSaved = null)
         {
             ScreenManager.AddScreen(new DialogScreen(game, new DialogScreen.DialogParams
             {
@@ -191,6 +173,7 @@ Are you really sure you want to move it?",
                     song.UID = Guid.NewGuid();
                     song.Name = name;
                     SelbevexCoreGame.GameShortCut.Library.SaveLocal(song, true);
+                    onSaved?.Invoke();
                     SelbevexCoreGame.GameShortCut.Library.RefreshLocal().GetAwaiter().GetResult();
                 },
                 CancelAction = () =>
