@@ -195,14 +195,7 @@ namespace selbevex
                 SelbevexCoreGame.GameShortCut.MasterSong.DoSongEnd();
                 var seconds = (float)((SelbevexCoreGame.GameShortCut.MasterSong.SongLength) * 4) / SelbevexCoreGame.GameShortCut.MasterSong.BPM;
                 msg += " [" + TimeSpan.FromMinutes(seconds).ToString(@"mm\:ss") + "]";
-                try
-                {
-                    var res = await channel.SendFileAsync(SelbevexCoreGame.GameShortCut.MasterSong.FileSystemPath ?? (Guid.NewGuid().ToString() + ".eez"), msg, false, null, null, false);
-                }
-                catch (Exception ex)
-                {
-                    Debug.WriteLine(ex);
-                }
+                var res = await TrySendFileAsync(channel, SelbevexCoreGame.GameShortCut.MasterSong.FileSystemPath ?? (Guid.NewGuid().ToString() + ".eez"), msg);
             }
         }
 
@@ -233,15 +226,7 @@ namespace selbevex
 
             SelbevexCoreGame.GameShortCut.AudioCore.ConvertPCMToMP3(guid + ".pcm", guid + ".mp3");
 
-            IUserMessage res2 = null;
-            try
-            {
-                res2 = await channel.SendFileAsync(guid + ".mp3", msg, false, null, null, false);
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine(ex);
-            }
+            var res2 = await TrySendFileAsync(channel, guid + ".mp3", msg);
             await Task.Delay(TimeSpan.FromSeconds(10));
             try
             {
@@ -287,15 +272,7 @@ namespace selbevex
 
             SelbevexCoreGame.GameShortCut.AudioCore.ConvertPCMToOGG(guid + ".pcm", guid + ".ogg");
 
-            IUserMessage res2 = null;
-            try
-            {
-                res2 = await channel.SendFileAsync(guid + ".ogg", msg, false, null, null, false);
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine(ex);
-            }
+            var res2 = await TrySendFileAsync(channel, guid + ".ogg", msg);
             await Task.Delay(TimeSpan.FromSeconds(10));
             try
             {
@@ -305,6 +282,20 @@ namespace selbevex
             catch { }
 
             Debug.WriteLine(res2);
+        }
+
+        // an upload that fails (too large, connection lost) is logged: the callers are async void
+        private static async Task<IUserMessage> TrySendFileAsync(ISocketMessageChannel channel, string path, string msg)
+        {
+            try
+            {
+                return await channel.SendFileAsync(path, msg, false, null, null, false);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+                return null;
+            }
         }
 
         public String GenerateRegKey()
