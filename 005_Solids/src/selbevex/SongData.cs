@@ -1069,9 +1069,10 @@ namespace selbevex
         public static void CopySong(string path, string newPath)
         {
             var song = GetSong(path);
+            song.UID = Guid.NewGuid();
             song.LastModified = DateTime.Now;
             song.Folder = newPath;
-            SaveSong(path, song);
+            SelbevexCoreGame.GameShortCut.Library.SaveLocal(song, true);
         }
 
         public class SliceModel

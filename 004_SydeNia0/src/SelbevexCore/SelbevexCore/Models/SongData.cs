@@ -1137,9 +1137,10 @@ namespace selbevex
         {
 
             var s = GetSong(path);
+            s.UID = Guid.NewGuid();
             s.LastModified = DateTime.Now;
             s.Folder = newPath;
-            SaveSong(path, s);
+            SelbevexCoreGame.GameShortCut.Library.SaveLocal(s, true);
 
         }
     }
