@@ -222,7 +222,7 @@ namespace EZStorage
                 var directory = Path.GetDirectoryName(fileName.Replace("\\", "/"));
 		        string dirPath;
 		        if (directory != "")
-		            dirPath = Path.GetPathRoot(directory);
+		            dirPath = directory.Split('/', '\\')[0];
 		        else
 		            dirPath = "\\";
 		        var dirRoot = "";
@@ -233,7 +233,7 @@ namespace EZStorage
                     UpdateDirectory(dirRoot, dirPath);
 		            dirRoot = Path.Combine(dirRoot, dirPath);
 		            if (directory != "")
-		                dirPath = Path.GetPathRoot(directory);
+		                dirPath = directory.Substring(dirRoot.Length).TrimStart('/', '\\').Split('/', '\\')[0];
 		            if (dirPath == "\\") dirPath = "";
 		        }
 
@@ -285,13 +285,13 @@ namespace EZStorage
 	    private void DoUpdates(string fileName,string Details)
 	    {
 	        var directory = Path.GetDirectoryName(fileName.Replace("\\", "/"));
-	        var dirPath = Path.GetPathRoot(directory);
+	        var dirPath = directory.Split('/', '\\')[0];
 	        var dirRoot = "";
 	        while (!String.IsNullOrEmpty(dirPath))
 	        {
 	            UpdateDirectory(dirRoot, dirPath);
 	            dirRoot = Path.Combine(dirRoot, dirPath);
-	            dirPath = Path.GetPathRoot(directory);
+	            dirPath = directory.Substring(dirRoot.Length).TrimStart('/', '\\').Split('/', '\\')[0];
 	            if (dirPath == "\\") dirPath = "";
 	        }
 	        using (var fileStream = StorageFile.CreateFile(fileName))
@@ -953,13 +953,13 @@ namespace EZStorage
 				throw new Exception("File name is empty");
 			}
 			var directory = Path.GetDirectoryName(fileName.Replace("\\", "/"));
-			var dirPath = Path.GetPathRoot(directory);
+			var dirPath = directory.Split('/', '\\')[0];
 			var dirRoot = "";
 			while (!String.IsNullOrEmpty(dirPath))
 			{
 				UpdateDirectory(dirRoot, dirPath);
 				dirRoot = Path.Combine(dirRoot, dirPath);
-				dirPath = Path.GetPathRoot(directory);
+				dirPath = directory.Substring(dirRoot.Length).TrimStart('/', '\\').Split('/', '\\')[0];
 				if (dirPath == "\\") dirPath = "";
 			}
 			using (var fileStream = StorageFile.CreateFile(fileName))
@@ -988,13 +988,13 @@ namespace EZStorage
                 throw new Exception("File name is empty");
             }
             var directory = Path.GetDirectoryName(fileName.Replace("\\", "/"));
-            var dirPath = Path.GetPathRoot(directory);
+            var dirPath = directory.Split('/', '\\')[0];
             var dirRoot = "";
             while (!String.IsNullOrEmpty(dirPath))
             {
                 UpdateDirectory(dirRoot, dirPath);
                 dirRoot = Path.Combine(dirRoot, dirPath);
-                dirPath = Path.GetPathRoot(directory);
+                dirPath = directory.Substring(dirRoot.Length).TrimStart('/', '\\').Split('/', '\\')[0];
                 if (dirPath == "\\") dirPath = "";
             }
             using (var fileStream = StorageFile.CreateFile(fileName))
