@@ -284,7 +284,7 @@ public class StorageTests : IDisposable
     }
 
     [Fact]
-    public void MovingRenamingAndDeletingALibrarySongRewriteItsFileAndTheToc()
+    public void MovingCopyingRenamingAndDeletingALibrarySongRewriteItsFileAndTheToc()
     {
         var song = MakeSong(InstallAndSync());
         song.Name = "Library Song";
@@ -305,6 +305,15 @@ public class StorageTests : IDisposable
         });
         Assert.Equal("Completed", SongData.GetSong(FileOf(song.UID)).Folder);
         Assert.Equal("Completed", Toc().Single(s => s.UID == song.UID).Folder);
+
+        // Copy to Shared: a new song in folder Shared; the file copied from stays as it was
+        var moved = File.ReadAllText(FileOf(song.UID));
+        host.Run(g => SongData.CopySong(FileOf(song.UID), "Shared"));
+        Assert.Equal(moved, File.ReadAllText(FileOf(song.UID)));
+        var copy = Toc().Single(s => s.UID != song.UID && s.Name == "Library Song" && s.Folder == "Shared");
+        written.Add(FileOf(copy.UID));
+        songsMade.Add(copy.UID);
+        Assert.Equal(content, Content(SongData.GetSong(FileOf(copy.UID))));
 
         // Rename: the song is saved as a new one with the new name; the old file is gone
         var entry = Toc().Single(s => s.UID == song.UID);
@@ -343,6 +352,16 @@ public class StorageTests : IDisposable
         Assert.Equal("trashcan", Toc().Single(s => s.UID == renamed.UID).Folder);
         Assert.False(File.Exists(FileOf(renamed.UID)));
         Assert.Equal(3, completed);
+    }
+
+    [Fact]
+    public void TheSaveDeviceMakesTheFoldersOfARelativePathBeforeItWritesTheFile()
+    {
+        host.Run(g =>
+        {
+            g.saveDevice.Save("Songs/Saved/song.EZ5", stream => stream.WriteByte(5));
+            Assert.True(g.saveDevice.StorageFile.FileExists("Songs/Saved/song.EZ5"));
+        });
     }
 
     [Fact]
