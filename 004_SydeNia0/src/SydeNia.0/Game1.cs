@@ -839,8 +839,12 @@ namespace selbevex
 
             if (NGPackStorage?.NonDrawActions.Count > 0)
             {
-                var todo = NGPackStorage.NonDrawActions.ToList();
-                NGPackStorage.NonDrawActions.Clear();
+                List<Action> todo;
+                lock (NGPackStorage.NonDrawActions)
+                {
+                    todo = NGPackStorage.NonDrawActions.ToList();
+                    NGPackStorage.NonDrawActions.Clear();
+                }
                 foreach (var item in todo)
                 {
                     item.Invoke();

@@ -660,6 +660,7 @@ namespace selbevex
 
 			loopModel.RequestedImageGen = true;
 
+			lock (nonDrawActions)
 			nonDrawActions.Add(delegate
 			{
 				byte[] left = ci.Left;
