@@ -252,6 +252,7 @@ namespace dorvezo.Screens.Menus
                                                                                                                                       {
                                                                                                                                           song.UID = Guid.NewGuid();
                                                                                                                                           song.Name = name;
+                                                                                                                                          song.Folder = path;
                                                                                                                                           Game1.GameShortCut.Library.SaveLocal(song, true);
                                                                                                                                           Game1.GameShortCut.Library.RefreshLocal()
                                                                                                                                                .GetAwaiter()
