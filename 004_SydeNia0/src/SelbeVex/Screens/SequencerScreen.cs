@@ -704,7 +704,12 @@ namespace selbevex.Screens
 
                 var data = block.AutomationSystem[CurrentAutomationEdit].Automation[i % 4];
 
-                AutomationCopyBuffer[index] = data;
+                AutomationCopyBuffer[index] = new SongData.AutomationDataClass(data.Start, data.End)
+                {
+                    AmpStart = data.AmpStart,
+                    AmpEnd = data.AmpEnd,
+                    TrickSystem = new SongData.TrickSystem(data.TrickSystem)
+                };
 
                 index++;
 
