@@ -12,8 +12,8 @@ namespace selbevex
         public string ValleVioUserName;
         public string ValleVioAuthCode;
         public string ValleVioBaseUrl = "https://api.selbevex.example/";
-        public string ValleVioCdnUrl = "http://cdn.selbevex.example/packs/";
-        public string ValleVioWebUrl = "http://www.selbevex.example/";
+        public string ValleVioCdnUrl = "https://cdn.selbevex.example/packs/";
+        public string ValleVioWebUrl = "https://www.selbevex.example/";
         public string DiscordBotToken = "YOUR_DISCORD_BOT_TOKEN";
         public string DiscordApiUrl = "https://discord.com/api/v10/";
         public string DiscordGatewayUrl = "wss://gateway.discord.gg";

@@ -30,7 +30,7 @@ namespace dorvezo.valleVio
             cnxRequestId = Core.CreateAppConnectionRequest(ap);
             Core.ConnectionRequest = cnxRequestId;
             Core.ConnectionRequestId = ap.RequestId;
-            var url = "http://www.musicstudio.example/appconnection/" + Core.ConnectionRequestId.ToString();
+            var url = "https://www.musicstudio.example/appconnection/" + Core.ConnectionRequestId.ToString();
             
             Process.Start(url);
 

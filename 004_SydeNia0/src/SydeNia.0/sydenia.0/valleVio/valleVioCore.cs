@@ -19,7 +19,7 @@ namespace dorvezo.valleVio
 {
     public class valleVioCore
     {
-        const string baseUrl = "http://api.musicstudio.example/";
+        const string baseUrl = "https://api.musicstudio.example/";
         selbevex.Game1 game;
         LoginWindow loginWindow;
         Action onSuccessCallBack;        
@@ -332,7 +332,7 @@ namespace dorvezo.valleVio
             var url2 = baseUrl + "License/License/GetDownloadFileName/" + productId;
             var fnn = Get(url2, authKey);
             var fn = targetFolder + "\\" + fnn;
-            var url = "http://cdn.musicstudio.example/packs/" + fnn;
+            var url = "https://cdn.musicstudio.example/packs/" + fnn;
             var wc = new WebClient();
             wc.Headers.Add("authToken", authKey);
             await DownloadFile(url, fn, (x) =>
